@@ -155,7 +155,7 @@ public sealed class FlowCrashDialog : FlowWindow
             {
                 // The reason replaces the hint line only when the launcher reports one. A null
                 // failure leaves the hint as it was.
-                if (!DorraTra.Platform.Shell.ShellLauncher.TryOpenFolder(crashFolder, warnOnMissing: false, out var failure) && failure != null)
+                if (!DorraTra.Platform.Shell.ShellLauncher.TryOpenFolder(crashFolder, createIfMissing: false, out var failure) && failure != null)
                     hint.Text = failure; // 폴더를 열 수 없으면 안내 줄에 사유 표시
             };
             buttons.Children.Add(openFolder);

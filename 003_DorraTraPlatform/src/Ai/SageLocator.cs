@@ -18,7 +18,7 @@ public static class SageLocator
     public const int DefaultPort = 1235;
 
     // settings.json 위치. 표준은 "FlowSage" 폴더, 변형은 FlowSage* 이름 폴더에 저장된다.
-    public static (SageSettingsSnapshot? Settings, bool AnyFound) ReadSettings()
+    public static SageSettingsRead ReadSettings()
     {
         var roaming = FlowFolders.RoamingRoot;
         var dirs = new List<string> { Path.Combine(roaming, "FlowSage") };
@@ -55,7 +55,7 @@ public static class SageLocator
                 // and offline flag even when no folder has the local API turned on.
                 fallback ??= snapshot;
                 if (snapshot.Endpoint is not null)
-                    return (snapshot, true);
+                    return new(snapshot, true);
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException)
             {
@@ -64,7 +64,7 @@ public static class SageLocator
         }
         // AnyFound is true when a settings file exists even if none could be read, which tells
         // callers the assistant is installed.
-        return (fallback, anyFound);
+        return new(fallback, anyFound);
     }
 
     /// <summary>

@@ -86,7 +86,7 @@ public sealed class DokanInstallOp : ElevatedOp
     /// Relaunch only by op name: the user path is not forwarded, so the elevated run uses the
     /// bundled or downloaded MSI.
     /// </summary>
-    public override (string FileName, string Arguments) BuildCommand(ElevatedOpRequest request) =>
+    public override (string File, string Arguments) BuildCommand(ElevatedOpRequest request) =>
         ElevatedOps.SelfHostCommand(new ElevatedOpRequest(OpName));
 
     /// <summary>UAC 이후 단계 — MSI 확보·검증·옛 판 제거·설치.</summary>

@@ -47,7 +47,7 @@ public sealed class ServiceControlOp : ElevatedOp {
         });
 
     /// <summary>對 一項已知服務 下達 start／stop／restart【管理員操作實作層】。</summary>
-    public override (string FileName, string Arguments) BuildCommand(ElevatedOpRequest request) {
+    public override (string File, string Arguments) BuildCommand(ElevatedOpRequest request) {
         string name = Canonical(request.Arg("name"));
         // Any action other than start or stop falls to restart, which mirrors the default branch
         // in Describe.

@@ -28,7 +28,7 @@ public sealed class TailscaleIpv6Op : ElevatedOp {
     public override string Describe(ElevatedOpRequest request) =>
         request.Arg("enable") == "true" ? DorraTra.Platform.Resources.ElevationText.Elev_Op_Ipv6On : DorraTra.Platform.Resources.ElevationText.Elev_Op_Ipv6Off;
 
-    public override (string FileName, string Arguments) BuildCommand(ElevatedOpRequest request) {
+    public override (string File, string Arguments) BuildCommand(ElevatedOpRequest request) {
         // Anything other than "true" means disable. This is safe only because Validate has already
         // limited the value to true or false.
         bool enable = request.Arg("enable") == "true";

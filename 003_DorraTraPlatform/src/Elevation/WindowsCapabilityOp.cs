@@ -47,7 +47,7 @@ public sealed partial class WindowsCapabilityOp : ElevatedOp {
     /// 建指令：<c>$ErrorActionPreference='Stop'; Add-WindowsCapability -Online -Name '…'</c>。
     /// 名稱已通過白名單形狀比對，沒有單引號可逃出字面值。
     /// </summary>
-    public override (string FileName, string Arguments) BuildCommand(ElevatedOpRequest request) =>
+    public override (string File, string Arguments) BuildCommand(ElevatedOpRequest request) =>
         ("WindowsPowerShell\\v1.0\\powershell.exe",
          "-NoProfile -NonInteractive -ExecutionPolicy Bypass -Command \"$ErrorActionPreference='Stop'; Add-WindowsCapability -Online -Name '"
          + request.Arg("name") + "' | Out-Null\"");

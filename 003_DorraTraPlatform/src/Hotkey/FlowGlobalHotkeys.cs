@@ -634,7 +634,7 @@ public sealed class FlowGlobalHotkeys : IDisposable
 						});
 				}
 				return true;
-			}) == 0)
+			}) is SharedJsonFile.UpdateResult.Written or SharedJsonFile.UpdateResult.FirstRun)
 				_registryCleaned = true;
 		}
 		catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidOperationException)

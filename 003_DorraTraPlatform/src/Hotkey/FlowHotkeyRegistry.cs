@@ -15,8 +15,8 @@ public sealed record FlowHotkeyStatus(
     HotkeyConfig? Combo,
     bool Enabled,
     FlowHotkeyState State,
-    string ConflictApp,
-    int Win32Error)
+    string? ConflictApp = null,
+    int Win32Error = 0)
 {
     /// <summary>
     /// Empty when no combo was parsed, so lists can show the row without a shortcut text.
@@ -40,5 +40,5 @@ public sealed record FlowHotkeyRegistryEntry(
     /// ProcessStartUtc.
     /// </summary>
     public bool IsRunning { get; init; }
-    public string? ConflictApp { get; init; }
+    public string? ConflictApp { get; set; }
 }

@@ -25,13 +25,13 @@ public sealed class GlobalHotkeyManager : IDisposable
     /// <summary>RegisterHotKey id 발급 시작값(LLD-01 §4.3). 앱 내 다른 hotkey id(확장 API 등)와의 충돌을 방지한다.</summary>
     private const int HotkeyIdBase = 9000;
 
-    private readonly Window _owner;
+    private readonly System.Windows.Window _owner;
     private HwndSource? _source;
     private readonly ConcurrentDictionary<int, Action> _callbacks = new();
     private int _nextId = HotkeyIdBase;
     private bool _disposed;
 
-    public GlobalHotkeyManager(Window owner)
+    public GlobalHotkeyManager(System.Windows.Window owner)
     {
         _owner = owner ?? throw new ArgumentNullException(nameof(owner));
     }

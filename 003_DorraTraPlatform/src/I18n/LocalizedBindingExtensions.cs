@@ -42,7 +42,7 @@ namespace DorraTra.Platform.I18n
         public static T BindToolTip<T>(this T target, string key) where T : FrameworkElement => target.Bind(FrameworkElement.ToolTipProperty, key);
 
         /// <summary>창 제목(<see cref="Window.Title"/>)에 해당 키 바인딩을 건다.</summary>
-        public static Window BindTitle(this Window window, string key) => window.Bind(Window.TitleProperty, key);
+        public static System.Windows.Window BindTitle(this System.Windows.Window window, string key) => window.Bind(System.Windows.Window.TitleProperty, key);
 
         /// <summary>
         /// <paramref name="key"/>를 <see cref="LocalizedStrings"/>에 묶어 <paramref name="target"/>의 <paramref name="property"/>에 바인딩한다.

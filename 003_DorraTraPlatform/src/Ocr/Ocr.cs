@@ -10,11 +10,7 @@ using WinRtOcrResult = Windows.Media.Ocr.OcrResult;
 
 namespace DorraTra.Platform.Ocr
 {
-    /// <summary>인식 단어 한 개. 좌표는 OCR 에 준 비트맵의 픽셀 — <see cref="FlowOcrResult.Scale"/> 로 원본 좌표로 되돌린다.</summary>
-    public sealed record FlowOcrWord(string Text, double X, double Y, double Width, double Height);
-
-    /// <summary>인식 줄 한 개.</summary>
-    public sealed record FlowOcrLine(string Text, IReadOnlyList<FlowOcrWord> Words);
+    // FlowOcrWord·FlowOcrLine 은 FlowOcr.cs 에 있다(한 벌만 빌드).
 
     /// <summary>
     /// 인식 결과와, 박스 좌표를 어떤 비트맵 기준으로 돌려줬는지. 축소·확대 없이 인식했다면

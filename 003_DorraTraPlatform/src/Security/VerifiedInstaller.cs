@@ -62,7 +62,7 @@ public static class VerifiedInstaller
 
     /// <summary>
     /// 메모리의 바이트를 작업 폴더에 원본 파일명의 확장자를 유지한 채 저장하고 검증한다.
-    /// 호출자는 <see cref="VerifiedInstallerFile.FilePath"/>를 설치 프로그램 인자로 넘기고 끝나면
+    /// 호출자는 <see cref="VerifiedInstallerFile.Path"/>를 설치 프로그램 인자로 넘기고 끝나면
     /// Dispose를 호출한다(파일의 수명이 경로가 아니라 핸들에 묶인다).
     /// </summary>
     public static VerifiedInstallerFile Stage(byte[] data, string fileName, InstallerRequirements requirements)

@@ -149,7 +149,7 @@ public static class AppAutoUpdatePolicy
 			failMessage = ex.Message;
 			result = SharedJsonFile.UpdateResult.ReadFailed;
 		}
-		if (result == SharedJsonFile.UpdateResult.Success)
+		if (result is SharedJsonFile.UpdateResult.Success or SharedJsonFile.UpdateResult.FirstRun)
 		{
 			// Clearing the cache makes the next IsEnabled re-read the file even if the stamp has
 			// not changed.

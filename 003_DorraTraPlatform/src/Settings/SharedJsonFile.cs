@@ -25,8 +25,8 @@ public static class SharedJsonFile
     private const string LogArea = "SharedJsonFile";
 
     /// <summary>
-    /// Only Written means the file changed; ReadFailed and Corrupt both leave the file on disk as
-    /// it was.
+    /// Written and FirstRun mean the file changed (FirstRun: it did not exist before); ReadFailed
+    /// and Corrupt both leave the file on disk as it was.
     /// </summary>
     public enum UpdateResult
     {
@@ -34,6 +34,9 @@ public static class SharedJsonFile
         Unchanged,
         ReadFailed,
         Corrupt,
+        FirstRun,
+        /// <summary><see cref="Written"/> 의 다른 이름.</summary>
+        Success = Written,
     }
 
     /// <summary>
@@ -48,7 +51,8 @@ public static class SharedJsonFile
         string path,
         Func<JsonObject, bool> mutate,
         JsonSerializerOptions? serializerOptions = null,
-        bool replaceCorrupt = false)
+        bool replaceCorrupt = false,
+        bool createBackup = false)
     {
         ArgumentException.ThrowIfNullOrEmpty(path);
         ArgumentNullException.ThrowIfNull(mutate);
@@ -127,9 +131,12 @@ public static class SharedJsonFile
             var dir = Path.GetDirectoryName(path);
             if (!string.IsNullOrEmpty(dir))
                 Directory.CreateDirectory(dir);
+            // createBackup: 덮기 전의 파일을 .bak 으로 남긴다.
+            if (createBackup && readStatus == SharedReadStatus.Ok)
+                File.Copy(path, path + ".bak", overwrite: true);
             // Written atomically, so another reader never sees a half-written file.
             AtomicFile.WriteAllText(path, json);
-            result = UpdateResult.Written;
+            result = readStatus == SharedReadStatus.NotFound ? UpdateResult.FirstRun : UpdateResult.Written;
         });
 
         return result;
