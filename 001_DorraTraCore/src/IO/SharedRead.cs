@@ -19,4 +19,6 @@ public enum SharedReadStatus
     /// one that could not be read.
     /// </summary>
     Failed,        // 잠금 충돌로 소진했거나 기타 오류
+    Ok = Success,       // Success 의 다른 이름
+    Missing = NotFound, // NotFound 의 다른 이름
 }

@@ -206,7 +206,7 @@ public static class DiagLog
         try
         {
             var path = Path.Combine(Path.GetTempPath(), "DorraTra-diaglog-failed.txt");
-            File.AppendAllText(path, $"{KstClock.Timestamp()} KST [{Environment.ProcessId}] {Process.GetCurrentProcess().ProcessName}: {msg}{Environment.NewLine}");
+            File.AppendAllText(path, $"{KstClock.Timestamp()} KST [{Environment.ProcessId}] {System.Diagnostics.Process.GetCurrentProcess().ProcessName}: {msg}{Environment.NewLine}");
         }
         catch (Exception fex) when (fex is IOException or UnauthorizedAccessException or System.Security.SecurityException)
         { Trace.WriteLine("[DiagLog] 실패 기록 파일 쓰기도 실패: " + fex.Message); }

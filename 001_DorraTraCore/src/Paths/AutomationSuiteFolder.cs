@@ -183,7 +183,7 @@ public static class AutomationSuiteFolder
     public static IReadOnlyDictionary<string, ReaderStamp> ReadReaderStamps(string folder)
     {
         var path = Path.Combine(folder, ReadersFileName);
-        if (SharedFile.TryReadAllText(path, out var text) != SharedFileError.None || string.IsNullOrWhiteSpace(text))
+        if (SharedFile.TryReadAllText(path, out var text) != SharedReadStatus.Success || string.IsNullOrWhiteSpace(text))
         { return new Dictionary<string, ReaderStamp>(StringComparer.OrdinalIgnoreCase); }
         try
         {
@@ -270,8 +270,8 @@ public static class AutomationSuiteFolder
     public static IReadOnlyList<string> RunningOtherSuiteProcesses(int selfPid)
     {
         var found = new List<string>();
-        Process[] all;
-        try { all = Process.GetProcesses(); }
+        System.Diagnostics.Process[] all;
+        try { all = System.Diagnostics.Process.GetProcesses(); }
         catch (Exception ex) when (ex is InvalidOperationException or System.ComponentModel.Win32Exception)
         { found.Add("(프로세스 목록을 못 읽음)"); return found; }
 
@@ -470,7 +470,7 @@ public static class AutomationSuiteFolder
     public static MovedMarker? ReadMovedMarker(string newRoaming)
     {
         var path = Path.Combine(newRoaming, MovedMarkerName);
-        if (SharedFile.TryReadAllText(path, out var text) != SharedFileError.None || string.IsNullOrWhiteSpace(text)) { return null; }
+        if (SharedFile.TryReadAllText(path, out var text) != SharedReadStatus.Success || string.IsNullOrWhiteSpace(text)) { return null; }
         try { return JsonSerializer.Deserialize<MovedMarker>(text, JsonOptions.Pretty); }
         catch (System.Text.Json.JsonException) { return null; }
     }
@@ -488,7 +488,7 @@ public static class AutomationSuiteFolder
         var path = Path.Combine(folder, StationStampFileName);
         try
         {
-            if (SharedFile.TryReadAllText(path, out var text) == SharedFileError.None && !string.IsNullOrWhiteSpace(text))
+            if (SharedFile.TryReadAllText(path, out var text) == SharedReadStatus.Success && !string.IsNullOrWhiteSpace(text))
             {
                 var existing = JsonSerializer.Deserialize<StationStamp>(text, JsonOptions.Pretty);
                 // The same version and executable keep the original FirstSeenUtc, so the settle

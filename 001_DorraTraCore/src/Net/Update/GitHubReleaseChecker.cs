@@ -144,8 +144,8 @@ public sealed class GitHubReleaseChecker {
                 },
                 ct,
                 maxRetries: 3,
-                backoffBaseMs: 200,
-                label: "GitHub " + Repository
+                baseDelayMs: 200,
+                context: "GitHub " + Repository
             ).ConfigureAwait(false);
 
             // A 403 is treated as rate limiting because GitHub uses 403 for an exhausted quota;

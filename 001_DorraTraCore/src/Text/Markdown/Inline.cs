@@ -2,6 +2,12 @@ using System.Collections.Generic;
 
 namespace DorraTra.Core.Text.Markdown;
 
+/// <summary>Base of the inline nodes inside a paragraph, heading or table cell.</summary>
+public abstract record MdInline;
+
+/// <summary>Plain text run.</summary>
+public sealed record MdText(string Text) : MdInline;
+
 /// <summary>Bold or italic emphasis run. Children preserved so nested emphasis renders correctly.</summary>
 public sealed record MdEmphasis(IReadOnlyList<MdInline> Inlines, bool Strong) : MdInline();
 
