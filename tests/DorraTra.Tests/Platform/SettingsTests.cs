@@ -1,0 +1,69 @@
+using System.Text.Json.Nodes;
+using DorraTra.Platform.Games;
+using DorraTra.Platform.Settings;
+
+namespace DorraTra.Tests.Platform;
+
+public sealed class SettingsTests : IDisposable
+{
+    private readonly string _dir = Directory.CreateTempSubdirectory("dorratra-plat-").FullName;
+
+    public void Dispose() => Directory.Delete(_dir, recursive: true);
+
+    [Fact]
+    public void Shared_json_update_keeps_other_keys_and_leaves_a_corrupt_file_alone()
+    {
+        var path = Path.Combine(_dir, "shared.json");
+        Assert.Equal(SharedJsonFile.UpdateResult.FirstRun, SharedJsonFile.Update(path, o => { o["a"] = 1; return true; }));
+        var parallel = Enumerable.Range(0, 8).Select(i => Task.Run(() =>
+            SharedJsonFile.Update(path, o => { o["k" + i] = i; return true; }))).ToArray();
+        Task.WaitAll(parallel);
+        var root = JsonNode.Parse(File.ReadAllText(path))!.AsObject();
+        Assert.Equal(9, root.Count);
+        Assert.Equal(SharedJsonFile.UpdateResult.Unchanged, SharedJsonFile.Update(path, _ => false));
+
+        File.WriteAllText(path, "{broken");
+        Assert.Equal(SharedJsonFile.UpdateResult.Corrupt, SharedJsonFile.Update(path, o => { o["b"] = 2; return true; }));
+        Assert.Equal("{broken", File.ReadAllText(path));
+        Assert.Equal(SharedJsonFile.UpdateResult.Written,
+            SharedJsonFile.Update(path, o => { o["b"] = 2; return true; }, replaceCorrupt: true, createBackup: true));
+        Assert.Equal("{broken", File.ReadAllText(path + ".bak"));
+    }
+
+    [Fact]
+    public void Timed_confirm_settings_save_and_resolve_by_kind()
+    {
+        TimedConfirmSettings.PathOverride = Path.Combine(_dir, "timed-confirm.json");
+        try
+        {
+            TimedConfirmSettings.ResetCacheForTest();
+            Assert.True(TimedConfirmSettings.Update(d =>
+                d.Attended.Kinds["restart"] = new TimedConfirmRule { Seconds = 99999, Choice = TimedConfirmChoice.Yes }));
+            TimedConfirmSettings.ResetCacheForTest();
+            var data = TimedConfirmSettings.Load();
+
+            var restart = TimedConfirmSettings.Resolve(data, TimedConfirmKind.Restart, unattended: false);
+            Assert.Equal((TimedConfirmSettings.MaxSeconds, TimedConfirmChoice.Yes), (restart.Seconds, restart.Choice));
+            var delete = TimedConfirmSettings.Resolve(data, TimedConfirmKind.Delete, unattended: true);
+            Assert.Equal((15, TimedConfirmChoice.No), (delete.Seconds, delete.Choice));
+            Assert.Equal(TimedConfirmChoice.No, TimedConfirmSettings.Resolve(data, TimedConfirmKind.SystemRestart, true, callerChoice: TimedConfirmChoice.Yes).Choice);
+        }
+        finally
+        {
+            TimedConfirmSettings.PathOverride = null;
+            TimedConfirmSettings.ResetCacheForTest();
+        }
+    }
+
+    [Fact]
+    public void Game_order_store_saves_a_normalised_order_once()
+    {
+        var store = new GameOrderStore(Path.Combine(_dir, "g", GameOrderStore.FileName));
+        Assert.Empty(store.Load());
+        Assert.True(store.Save([" b", "a", "B", ""]));
+        Assert.Equal(["b", "a"], store.Load());
+        Assert.False(store.Save(["b", "a"]));
+        Assert.Equal(["a", "b"], GameOrder.Move(store.Load(), "a", -5));
+        Assert.Equal(["b", "a", "c"], GameOrder.Resolve(["b"], ["a", "b", "c"]));
+    }
+}
