@@ -34,7 +34,8 @@ public static class AppShutdown
             foreach (var w in app.Windows.Cast<System.Windows.Window>().Reverse().ToList())
             {
                 w.Close();
-                if (w.IsLoaded && w.IsVisible)
+                // 닫힌 창은 목록에서 빠진다 — 남아 있으면 그 창이 닫기를 취소했다.
+                if (app.Windows.Cast<System.Windows.Window>().Contains(w))
                 {
                     _exiting = false;
                     return false;

@@ -36,7 +36,7 @@ public static class ProtectedWorkDir
             new DirectoryInfo(dir).Create(security);
             return dir;
         }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or SystemException)
+        catch (SystemException ex)
         {
             DiagLog.Warn("ProtectedWorkDir", $"보호 폴더를 못 만듦({dir}): {ex.Message}");
             return null;
