@@ -59,4 +59,24 @@ public class AutostartTests
         Assert.Equal((@"C:\Program Files\Flow\Flow.exe", "/min"), (exe, args));
         Assert.False(RegistryRunProvider.TrySplitCommandLine("rundll32 shell32", out _, out _));
     }
+
+    private sealed class FakeProvider(string name, List<string> calls, bool enables = true) : IAutostartProvider
+    {
+        public bool IsEnabled => false;
+        public bool Enable() { calls.Add("enable " + name); return enables; }
+        public bool Disable() { calls.Add("disable " + name); return true; }
+    }
+
+    [Fact]
+    public void Startup_uses_the_task_when_admin_is_needed_and_keeps_the_old_entry_when_enabling_fails()
+    {
+        List<string> calls = [];
+        Assert.True(StartupOrchestrator.Apply(new StartupSettings { AutostartEnabled = true, AutostartAsAdmin = true },
+            new FakeProvider("task", calls), new FakeProvider("run", calls), appRequiresAdmin: false));
+        Assert.True(StartupOrchestrator.Apply(new StartupSettings { AutostartEnabled = true },
+            new FakeProvider("task", calls), new FakeProvider("run", calls), appRequiresAdmin: false));
+        Assert.False(StartupOrchestrator.Apply(new StartupSettings { AutostartEnabled = true },
+            new FakeProvider("task", calls, enables: false), new FakeProvider("run", calls), appRequiresAdmin: true));
+        Assert.Equal(["enable task", "disable run", "enable run", "disable task", "enable task"], calls);
+    }
 }
