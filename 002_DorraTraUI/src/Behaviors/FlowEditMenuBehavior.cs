@@ -1,6 +1,7 @@
 using DorraTra.UI.Controls;
 using DorraTra.UI.Resources;
 using System.Windows;
+using System.Windows.Controls;
 using System.Windows.Input;
 
 namespace DorraTra.UI.Behaviors;

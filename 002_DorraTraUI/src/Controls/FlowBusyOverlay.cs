@@ -4,8 +4,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
-using DorraTra.Core.Bridge;
-using DorraTra.UI.Helpers;
 
 namespace DorraTra.UI.Controls;
 

@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using DorraTra.UI.Helpers;
 
 namespace DorraTra.UI.Controls;
 

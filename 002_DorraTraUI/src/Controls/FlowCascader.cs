@@ -70,7 +70,7 @@ public class FlowCascader : Control
     public FlowCascader()
     {
         _selectedChain = new ObservableCollection<FlowCascaderNode>();
-        FlowUiStrings.BindDefault(this, PlaceholderProperty, nameof(FlowUiStrings.CascaderPlaceholder));
+        FlowUiStrings.BindDefault(this, PlaceholderProperty, nameof(DorraTra.UI.Resources.Strings.Pick));
         // Closes the popup on unload so it does not stay open after the control has left the tree.
         Unloaded += (_, _) =>
         {

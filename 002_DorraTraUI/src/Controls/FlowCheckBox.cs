@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using DorraTra.UI.Helpers;
 using DorraTra.UI;
 
 namespace DorraTra.UI.Controls;

@@ -3,9 +3,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
-using DorraTra.UI.Helpers;
 using DorraTra.UI;
-using DorraTra.UI.Theming;
 
 namespace DorraTra.UI.Controls;
 

@@ -2,7 +2,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
-using DorraTra.UI.Theming;
 
 namespace DorraTra.UI.Controls;
 
@@ -35,8 +34,8 @@ public static class FlowColorPickerDialog
             MinWidth = 84,
         };
 
-        FlowButton okButton = ChromeButton(DorraTra.UI.Resources.FlowStrings.Ok, FlowButtonVariant.PrimarySoft);
-        FlowButton cancelButton = ChromeButton(DorraTra.UI.Resources.FlowStrings.Cancel, FlowButtonVariant.Secondary);
+        FlowButton okButton = ChromeButton(FlowStrings.Ok, FlowButtonVariant.PrimarySoft);
+        FlowButton cancelButton = ChromeButton(FlowStrings.Cancel, FlowButtonVariant.Secondary);
         // Cancel is added first, so this right margin spaces it from OK. The result is Cancel then
         // OK at the right edge.
         cancelButton.Margin = new Thickness(0, 0, 8, 0);
@@ -72,7 +71,7 @@ public static class FlowColorPickerDialog
         // picker's natural height.
         FlowWindow window = new()
         {
-            Title = string.IsNullOrWhiteSpace(title) ? DorraTra.UI.Resources.FlowStrings.ColorPickerTitle : title,
+            Title = string.IsNullOrWhiteSpace(title) ? FlowStrings.ColorPickerTitle : title,
             Width = 460,
             SizeToContent = SizeToContent.Height,
             ResizeMode = ResizeMode.NoResize,

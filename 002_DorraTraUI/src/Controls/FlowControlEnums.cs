@@ -28,11 +28,6 @@ public enum FlowControlSize { Small, Base, Large }
 public enum FlowDialogButtons { Ok, OkCancel, YesNo, YesNoCancel, None }
 
 /// <summary>
-/// These reasons cover closes not made through a dialog button.
-/// </summary>
-public enum FlowDialogCloseReason { Programmatic, Escape, Backdrop }
-
-/// <summary>
 /// None is the default, meaning no result has been chosen yet.
 /// </summary>
 public enum FlowDialogResult { None, Ok, Cancel, Yes, No }

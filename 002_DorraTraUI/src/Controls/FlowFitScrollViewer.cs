@@ -1,5 +1,8 @@
 namespace DorraTra.UI.Controls;
 
+using System.Windows;
+using System.Windows.Controls;
+
 using PropertyChangedEventArgs = System.Windows.DependencyPropertyChangedEventArgs;
 using ScrollBarVisibility = System.Windows.Controls.ScrollBarVisibility;
 

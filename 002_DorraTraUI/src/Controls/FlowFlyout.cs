@@ -1,5 +1,8 @@
 namespace DorraTra.UI.Controls;
 
+using System.Windows;
+using System.Windows.Controls;
+
 using Key = System.Windows.Input.Key;
 using KeyEventArgs = System.Windows.Input.KeyEventArgs;
 using KeyEventHandler = System.Windows.Input.KeyEventHandler;

@@ -1,6 +1,8 @@
 namespace DorraTra.UI.Controls;
 
 using System.ComponentModel;
+using System.Windows;
+using System.Windows.Controls;
 
 using PropertyChangedEventArgs = System.Windows.DependencyPropertyChangedEventArgs;
 

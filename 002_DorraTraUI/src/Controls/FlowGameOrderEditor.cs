@@ -1,6 +1,7 @@
 namespace DorraTra.UI.Controls;
 
 using System.Windows.Automation;
+using System.Windows.Controls;
 
 /// <summary>
 /// Pattern-free reorder UI over one launcher's pure ordering program.

@@ -75,19 +75,19 @@ public static class FlowNav
 	/// FlowNavCard, so the template or style must bind to them.
 	/// </summary>
 	public static readonly DependencyProperty IconProperty =
-		DependencyProperty.RegisterAttached(nameof(Icon), typeof(Geometry), typeof(FlowNav),
+		DependencyProperty.RegisterAttached("Icon", typeof(Geometry), typeof(FlowNav),
 			new PropertyMetadata());
 
 	public static readonly DependencyProperty HueProperty =
-		DependencyProperty.RegisterAttached(nameof(Hue), typeof(FlowAreaHue), typeof(FlowNav),
+		DependencyProperty.RegisterAttached("Hue", typeof(FlowAreaHue), typeof(FlowNav),
 			new PropertyMetadata(FlowAreaHue.Blue));
 
 	public static readonly DependencyProperty HeaderProperty =
-		DependencyProperty.RegisterAttached(nameof(Header), typeof(object), typeof(FlowNav),
+		DependencyProperty.RegisterAttached("Header", typeof(object), typeof(FlowNav),
 			new PropertyMetadata());
 
 	public static readonly DependencyProperty CardMarginProperty =
-		DependencyProperty.RegisterAttached(nameof(CardMargin), typeof(Thickness), typeof(FlowNav),
+		DependencyProperty.RegisterAttached("CardMargin", typeof(Thickness), typeof(FlowNav),
 			new PropertyMetadata(default(Thickness)));
 
 	/// <summary>
@@ -95,7 +95,7 @@ public static class FlowNav
 	/// width.
 	/// </summary>
 	public static readonly DependencyProperty CardWidthProperty =
-		DependencyProperty.RegisterAttached(nameof(CardWidth), typeof(double), typeof(FlowNav),
+		DependencyProperty.RegisterAttached("CardWidth", typeof(double), typeof(FlowNav),
 			new PropertyMetadata(double.NaN));
 
 	public static Geometry? GetIcon(DependencyObject d) => (Geometry?)d.GetValue(IconProperty);

@@ -2,6 +2,7 @@ using System.IO;
 using System.Security;
 using System.Windows;
 using DorraTra.Core.Diagnostics;
+using DorraTra.Core.Logging;
 using DorraTra.UI.Resources;
 
 namespace DorraTra.UI.Services;

@@ -1,7 +1,6 @@
 using System;
 using System.Runtime.InteropServices.ComTypes;
 using DorraTra.Core.Logging;
-using DorraTra.UI.Shell.Interop;
 using WinFormsDrawing = System.Drawing;
 
 namespace DorraTra.UI.Services;

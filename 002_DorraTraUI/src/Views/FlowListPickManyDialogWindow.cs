@@ -7,7 +7,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Data;
 using System.Windows.Input;
 using DorraTra.UI.Controls;
-using DorraTra.UI.Feedback;
 using DorraTra.UI.Resources;
 using DorraTra.UI.Services;
 
@@ -356,7 +355,7 @@ public sealed class FlowListPickManyDialogWindow : FlowWindow
         {
             // The Confirm button isn't IsDefault here, so Enter confirms explicitly
             // unless a focused button takes the key.
-            if (DorraTra.UI.Feedback.DialogKeyRouting.TryClickFocusedButton(e)) return;
+            if (DialogKeyRouting.TryClickFocusedButton(e)) return;
             if (ConfirmButton.IsEnabled) Confirm();
             // Enter is marked handled even when Confirm is disabled, so it never falls through to
             // another handler in the window.
