@@ -115,4 +115,4 @@ public enum MarqueeHitMode { Auto, Rows, Bounds }
 /// <summary>
 /// Only User is an explicit choice. The other reasons record why no prompt answer was given.
 /// </summary>
-public enum TimedConfirmReason { User, Timeout, NoScreen, Remembered, Cancelled }
+public enum TimedConfirmReason { User, Timeout, NoScreen, Remembered, Cancelled, CountdownElapsed = Timeout }
