@@ -43,6 +43,16 @@ internal static class ModuleInitializer
         // 보조 다국어 파일(TimedConfirmStrings)도 로드 시점에 참조해 둔다.
         _ = TimedConfirmStrings.ResourceManager;
 
+        // The WPF hooks sit in their own method, so the assembly also loads where WPF is absent
+        // (the Linux test run): a method that names a missing WPF type fails as a whole when compiled.
+        if (OperatingSystem.IsWindows())
+        {
+            InstallWpfHooks();
+        }
+    }
+
+    private static void InstallWpfHooks()
+    {
         // ② 툴팁 잔상 방지 — 열린 툴팁을 추적해 두었다가 앱 창이 비활성화(포커스 이탈)될 때 전부 닫음니다.
         EventManager.RegisterClassHandler(typeof(ToolTip), ToolTip.OpenedEvent, new RoutedEventHandler(OnToolTipOpened));
         // Removing on close keeps the set limited to tooltips that are still open, so it does not

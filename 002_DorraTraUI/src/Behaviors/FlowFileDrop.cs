@@ -78,7 +78,9 @@ public static class FlowFileDrop
     {
         var set = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         if (string.IsNullOrWhiteSpace(accept)) return set;
-        foreach (var raw in accept.Split(AcceptSeparators, StringSplitOptions.RemoveEmptyEntries))
+        // The separators stay local: a static field here would run the class's WPF property
+        // registrations, which the Linux test run cannot load.
+        foreach (var raw in accept.Split([';', ',', '|', ' '], StringSplitOptions.RemoveEmptyEntries))
         {
             var v = raw.Trim();
             if (v.StartsWith('*')) v = v[1..];
@@ -128,8 +130,6 @@ public static class FlowFileDrop
     /// Elevation is looked up once and cached for the process.
     /// </summary>
     private static bool IsElevated => _elevated ??= ProcessElevation.IsElevated;
-
-    private static readonly char[] AcceptSeparators = [';', ',', '|', ' '];
 
     /// <summary>
     /// Handlers are always removed first so a repeated set never subscribes twice; a null value

@@ -72,13 +72,14 @@ internal static class PreviewTextDecoder
             }
         }
         var pairs = sample / 2;
-        // Integer thresholds: a 4096-byte sample has 2048 pairs and needs more than 614 zero bytes
-        // on one side and fewer than 102 on the other.
-        if (oddZeros > pairs * 3 / 10 && evenZeros < pairs / 20)
+        // A 4096-byte sample has 2048 pairs and needs more than 614 zero bytes on one side and at
+        // most 102 on the other. The 5% side is multiplied out, since pairs / 20 is 0 below 20 pairs
+        // and would refuse every short sample.
+        if (oddZeros > pairs * 3 / 10 && evenZeros * 20 < pairs)
         {
             return Encoding.Unicode;
         }
-        if (evenZeros > pairs * 3 / 10 && oddZeros < pairs / 20)
+        if (evenZeros > pairs * 3 / 10 && oddZeros * 20 < pairs)
         {
             return Encoding.BigEndianUnicode;
         }
