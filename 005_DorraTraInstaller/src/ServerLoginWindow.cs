@@ -73,7 +73,7 @@ public sealed class ServerLoginWindow : FlowWindow
         _ok = new FlowButton { Variant = FlowButtonVariant.Primary, IsDefault = true, Content = _s.Login, HorizontalAlignment = HorizontalAlignment.Stretch };
         _ok.SetResourceReference(HeightProperty, "HeightLG");
         _ok.Click += async (_, _) => await Go(); root.Children.Add(_ok);
-        var cancel = new FlowButton { Variant = FlowButtonVariant.Subtle, IsCancel = true, Content = _s.Cancel, HorizontalAlignment = HorizontalAlignment.Stretch, Margin = new(0, 8, 0, 0) };
+        var cancel = new FlowButton { Variant = FlowButtonVariant.Ghost, IsCancel = true, Content = _s.Cancel, HorizontalAlignment = HorizontalAlignment.Stretch, Margin = new(0, 8, 0, 0) };
         cancel.Click += (_, _) => { DialogResult = false; }; root.Children.Add(cancel);
         var hint = Hint($"{_s.Note}\n{string.Format(_s.Server, server)}"); hint.Margin = new(0, 12, 0, 0);
         root.Children.Add(hint);
@@ -81,7 +81,7 @@ public sealed class ServerLoginWindow : FlowWindow
         var close = new FlowButton { Icon = FlowIcons.WindowClose, ToolTip = FlowStrings.Close, IsTabStop = false };
         close.SetResourceReference(StyleProperty, "FlowAreaIconButton");
         close.Click += (_, _) => { DialogResult = false; };
-        var card = new FlowAreaCard { Area = FlowAreaHue.Action, Header = appName, Role = _s.Role, Content = root,
+        var card = new FlowAreaCard { Area = FlowAreaHue.Blue, Header = appName, Role = _s.Role, Content = root,
             IsCollapsible = false, CornerRadius = new(0), HeaderActions = close };
         if (Application.Current?.TryFindResource("Icon.User") is Geometry userIcon) card.Icon = userIcon;
         // 헤더를 끌어 창을 옮긴다(제목줄이 없음); 템플릿의 헤더 배경 파트(HeaderBg)만 잡고 닫기 버튼은 뺀다.

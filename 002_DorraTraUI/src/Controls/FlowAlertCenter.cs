@@ -24,18 +24,18 @@ namespace DorraTra.UI.Controls
 
         /// <summary>Failure notice on the toast rail. Non-modal, no return value.</summary>
         public static void Error(string message, string? title = null)
-            => FlowToastHost.Show(message, FlowToastType.Error, duration: 5, title: title);
+            => FlowToastHost.Show(message, FlowToastType.Error, durationSeconds: 5, title: title);
 
         /// <summary>Warning notice on the toast rail. Non-modal, no return value.</summary>
         public static void Warning(string message, string? title = null)
-            => FlowToastHost.Show(message, FlowToastType.Warning, duration: 4, title: title);
+            => FlowToastHost.Show(message, FlowToastType.Warning, durationSeconds: 4, title: title);
 
         /// <summary>Neutral informational notice on the toast rail.</summary>
         public static void Info(string message, string? title = null)
-            => FlowToastHost.Show(message, FlowToastType.Info, duration: 3, title: title);
+            => FlowToastHost.Show(message, FlowToastType.Info, durationSeconds: 3, title: title);
 
         /// <summary>Routine confirmation on the toast rail.</summary>
         public static void Success(string message, string? title = null)
-            => FlowToastHost.Show(message, FlowToastType.Success, duration: 2, title: title);
+            => FlowToastHost.Show(message, FlowToastType.Success, durationSeconds: 2, title: title);
     }
 }

@@ -180,6 +180,19 @@ public partial class FlowDateRangePicker : Control
 		SyncCalendarsFromState();
 	}
 
+	/// <summary>
+	/// Writes DisplayText ("start – end" in DateFormat; an open side stays blank) and HasRange,
+	/// which is true only when both dates are set.
+	/// </summary>
+	private void UpdateDisplay()
+	{
+		string Format(DateTime? d) => d?.ToString(DateFormat, System.Globalization.CultureInfo.CurrentCulture) ?? string.Empty;
+		SetValue(HasRangePropertyKey, StartDate.HasValue && EndDate.HasValue);
+		SetValue(DisplayTextPropertyKey, StartDate is null && EndDate is null
+			? string.Empty
+			: Format(StartDate) + " – " + Format(EndDate));
+	}
+
 	private void OnStartChanged(object? sender, SelectionChangedEventArgs e)
 	{
 		if (_suppressSync)

@@ -5,7 +5,7 @@ namespace DorraTra.UI.Controls;
 public static class FlowFilePicker
 {
     public static string? PickOpenFile(string? title = null, string? filter = null, string? initialDirectory = null, string? defaultFileName = null, bool dereferenceLinks = true, string? historyKey = null)
-        => FlowFileDialog.PickOpenFile(title, filter, ResolveInitialDirectory(initialDirectory, defaultFileName), parent: null, historyKey);
+        => FlowFileDialog.PickOpenFile(title, filter, ResolveInitialDirectory(initialDirectory, defaultFileName), owner: null, historyKey);
 
     /// <summary>确定对话框的初始目录：给了 <paramref name="initialDirectory"/> 就用它；否则 <paramref name="defaultFileName"/> 是已有目录就用它，
     /// 是带根的文件路径就用它所在的目录（目录存在时）；都不成立时退回 <paramref name="initialDirectory"/>。</summary>
@@ -38,22 +38,22 @@ public static class FlowFilePicker
     }
 
     public static string[]? PickOpenFiles(string? title = null, string? filter = null, string? initialDirectory = null, bool dereferenceLinks = true, string? historyKey = null)
-        => FlowFileDialog.PickOpenFiles(title, filter, initialDirectory, parent: null, historyKey);
+        => FlowFileDialog.PickOpenFiles(title, filter, initialDirectory, owner: null, historyKey);
 
     public static string? PickSaveFile(string? title = null, string? filter = null, string? initialDirectory = null, string? defaultFileName = null, string? defaultExt = null, string? historyKey = null)
-        => FlowFileDialog.PickSaveFile(title, filter, initialDirectory, defaultFileName, parent: null, defaultExt, historyKey, dereferenceLinks: true);
+        => FlowFileDialog.PickSaveFile(title, filter, initialDirectory, defaultFileName, owner: null, defaultExt, historyKey);
 }
 
 /// <summary>文件夹选择的入口，对话框本身由 <c>FlowFolderDialog</c> 提供。</summary>
 public static class FlowFolderPicker
 {
     public static string? PickFolder(string? title = null, string? initialDirectory = null, string? historyKey = null)
-        => FlowFolderDialog.PickFolder(title, initialDirectory, parent: null, historyKey);
+        => FlowFolderDialog.PickFolder(title, initialDirectory, owner: null, historyKey);
 
     /// <summary>多选入口：目前只选一个文件夹，包成单元素数组返回；取消时返回 null。</summary>
     public static string[]? PickFolders(string? title = null, string? initialDirectory = null, string? historyKey = null)
     {
-        var folder = FlowFolderDialog.PickFolder(title, initialDirectory, parent: null, historyKey);
+        var folder = FlowFolderDialog.PickFolder(title, initialDirectory, owner: null, historyKey);
         // Cancel maps to null rather than an empty array, so callers can tell cancel from an empty
         // result.
         return folder == null ? null : new[] { folder };

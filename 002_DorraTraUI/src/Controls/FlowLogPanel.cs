@@ -565,7 +565,7 @@ public class FlowLogPanel : System.Windows.Controls.Control, IFlowDockContent
             nameof(MinLevel), typeof(FlowLogLevel), typeof(FlowLogPanel),
             new PropertyMetadata(FlowLogLevel.Info, OnMinLevelChanged));
 
-    /// <summary>최소 표시 레벨 — 기본 Info, 상세(<see cref="FlowLogLevel.Verbose"/>)는 우클릭 메뉴 토글로 전환.</summary>
+    /// <summary>최소 표시 레벨 — 기본 Info, 상세(<see cref="FlowLogLevel.Debug"/>)는 우클릭 메뉴 토글로 전환.</summary>
     public FlowLogLevel MinLevel
     {
         get => (FlowLogLevel)GetValue(MinLevelProperty);
@@ -584,7 +584,7 @@ public class FlowLogPanel : System.Windows.Controls.Control, IFlowDockContent
         if (panel._verboseMenuItem is not null)
         {
             // Any level at or below Verbose counts as showing detail.
-            panel._verboseMenuItem.IsChecked = panel.MinLevel <= FlowLogLevel.Verbose;
+            panel._verboseMenuItem.IsChecked = panel.MinLevel <= FlowLogLevel.Debug;
         }
     }
 
@@ -787,9 +787,9 @@ public class FlowLogPanel : System.Windows.Controls.Control, IFlowDockContent
               () => CopyAllVisible(copyTargets), enabled: anyVisible);
             // 상세 표시 토글 — MinLevel을 Info↔Verbose로 전환.
             b.Toggle(FlowMenuGroup.List, DorraTra.UI.Resources.Strings.LogPanel_ShowVerbose,
-                MinLevel <= FlowLogLevel.Verbose,
+                MinLevel <= FlowLogLevel.Debug,
                 v => SetCurrentValue(MinLevelProperty,
-                    v ? FlowLogLevel.Verbose : FlowLogLevel.Info));
+                    v ? FlowLogLevel.Debug : FlowLogLevel.Info));
             // The toggle item is kept so OnMinLevelChanged can update its check mark when MinLevel
             // is changed from elsewhere.
             _verboseMenuItem = b.Last;
@@ -1178,7 +1178,7 @@ public class FlowLogPanel : System.Windows.Controls.Control, IFlowDockContent
         var minLevel = MinLevel;
         // Verbose is taken as the lowest level, so a minimum of Verbose passes every entry and no
         // level check is needed.
-        var hasMinLevel = minLevel > FlowLogLevel.Verbose;
+        var hasMinLevel = minLevel > FlowLogLevel.Debug;
 
         // 최소 레벨·카테고리로 거르고, 검색어는 메시지·카테고리·레벨 이름에서 찾는다.
         view.Filter = hasCat || hasQuery || hasMinLevel
@@ -1309,7 +1309,7 @@ public class FlowLogPanel : System.Windows.Controls.Control, IFlowDockContent
             : string.Create(CultureInfo.InvariantCulture, $"log-{KstClock.Now:yyyyMMdd-HHmmss}");
         var path = FlowFileDialog.PickSaveFile(
             filter: string.IsNullOrEmpty(filter) ? "Log (*.log)|*.log|Text (*.txt)|*.txt|All (*.*)|*.*" : filter,
-            fileName: fileName,
+            defaultFileName: fileName,
             owner: owner,
             defaultExt: string.IsNullOrEmpty(defaultExt) ? ".log" : defaultExt);
         // A cancelled dialog returns an empty path and counts as not exported, with no toast.
@@ -1340,7 +1340,7 @@ public class FlowLogPanel : System.Windows.Controls.Control, IFlowDockContent
         {
             // 입출력·권한·경로 오류는 경고 로그와 실패 토스트로 처리한다.
             DiagLog.Warn(nameof(FlowLogPanel), $"로그 내보내기 실패({path}): {ex}");
-            FlowToastHost.Show(CachedFormat.Format(DorraTra.UI.Resources.Strings.LogExport_Failed, new object[] { FriendlyExceptionMessage.Describe(ex) }), FlowToastType.Error, duration: 5);
+            FlowToastHost.Show(CachedFormat.Format(DorraTra.UI.Resources.Strings.LogExport_Failed, new object[] { FriendlyExceptionMessage.Describe(ex) }), FlowToastType.Error, durationSeconds: 5);
             return false;
         }
     }

@@ -158,8 +158,9 @@ public static class FlowMessageBox
     public static FlowDialogResult Show(string message) =>
         Show(message, string.Empty, FlowDialogButtons.Ok, FlowMessageBoxIcon.None);
 
-    public static FlowDialogResult Show(string message, string title) =>
-        Show(message, title, FlowDialogButtons.Ok, FlowMessageBoxIcon.None);
+    public static FlowDialogResult Show(string message, string title, Window? owner = null,
+        FlowMessageBoxIcon icon = FlowMessageBoxIcon.None) =>
+        Show(message, title, FlowDialogButtons.Ok, icon, owner);
 
     public static FlowDialogResult Show(string message, string title,
         FlowDialogButtons buttons) =>

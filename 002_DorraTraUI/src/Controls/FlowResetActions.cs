@@ -59,10 +59,10 @@ public static class FlowResetActions
         // Checked before the dialog so a missing action fails before the user is asked anything.
         ArgumentNullException.ThrowIfNull(reset);
 
-        // The same confirmation text serves the all-settings and one-page resets; isSevere marks
+        // The same confirmation text serves the all-settings and one-page resets; isDestructive marks
         // it as the irreversible kind.
         if (FlowMessageBox.Show(BuildSettingsConfirm(scopeName, keptExtra), ResetStrings.RD_ConfirmTitle,
-                FlowDialogButtons.YesNo, FlowMessageBoxIcon.Warning, owner, false, isSevere: true) != FlowDialogResult.Yes)
+                FlowDialogButtons.YesNo, FlowMessageBoxIcon.Warning, owner, false, isDestructive: true) != FlowDialogResult.Yes)
         {
             return FlowResetOutcome.NotDone;
         }

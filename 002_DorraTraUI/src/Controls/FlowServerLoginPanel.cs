@@ -111,8 +111,8 @@ public partial class FlowServerLoginPanel : UserControl
         // Before Configure, or without GetState, the status row keeps its previous text.
         var s = _opts?.GetState?.Invoke();
         if (s is null) return;
-        // Only Ok or Warn is shown; no other dot state is reachable from this panel.
-        StatusDot.State = s.Connected ? FlowStatusDotState.Ok : FlowStatusDotState.Warn;
+        // Only Online or Warning is shown; no other dot state is reachable from this panel.
+        StatusDot.State = s.Connected ? FlowStatusDotState.Online : FlowStatusDotState.Warning;
         // A non-null StatusText is shown as-is, even when empty; only null falls back to the
         // localized signed-in or not-signed-in text.
         TxtStatus.Text = s.StatusText ?? (s.Connected

@@ -1081,7 +1081,7 @@ namespace DorraTra.UI.Controls
 
             if (host.ShowTimedConfirm)
             {
-                var tcHeader = SubHeader(nameof(SettingsShellStrings.TC_Section_Title));
+                var tcHeader = SubHeader("TC_Section_Title");
                 tcHeader.Margin = new Thickness(0, 20, 0, 6);
                 stack.Children.Add(tcHeader);
 
@@ -1242,7 +1242,7 @@ namespace DorraTra.UI.Controls
                 Variant = FlowButtonVariant.PrimarySoft,
                 Icon = FlowCommandIcons.CheckUpdate,
             };
-            Bind(btn, ContentProperty, nameof(SettingsShellStrings.UpdPanel_Check));
+            Bind(btn, ContentProperty, nameof(Strings.UpdPanel_Check));
             btn.Click += async (_, _) =>
             {
                 btn.IsEnabled = false;
@@ -1477,7 +1477,7 @@ namespace DorraTra.UI.Controls
                     // http·https 링크만 연다.
                     if (e.Uri is { } u && (u.Scheme == Uri.UriSchemeHttp || u.Scheme == Uri.UriSchemeHttps))
                     {
-                        ShellLauncher.TryOpenUrl(u.AbsoluteUri, out _, false);
+                        ShellLauncher.TryOpenUrl(u.AbsoluteUri, out var _, false);
                     }
                     e.Handled = true;
                 };

@@ -118,7 +118,7 @@ public class FlowWindow : Window
         WindowDarkTitleBar.Attach(this);
         GhostPopupGuard.Attach(this);
         FlowInitialFocus.Install(this);
-        SchedulePullInside(this, () => !ManagesOwnPlacement);
+        SchedulePullInside(this, () => !ManagesOwnPlacement && WindowStartupLocation != WindowStartupLocation.Manual);
     }
 
     public bool ShowTitleBar

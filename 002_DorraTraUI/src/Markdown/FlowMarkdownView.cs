@@ -561,7 +561,7 @@ public sealed class FlowMarkdownView : Control
                                     Data = isChecked ? FlowIcons.CheckboxChecked : FlowIcons.Checkbox,
                                     Size = 14,
                                     Margin = new Thickness(0, 0, 5, 0),
-                                    Tone = isChecked ? FlowIconTone.Accent : FlowIconTone.Default,
+                                    Tone = isChecked ? FlowIconTone.Blue : FlowIconTone.Auto,
                                 })
                                 {
                                     BaselineAlignment = BaselineAlignment.Center,

@@ -58,7 +58,7 @@ internal static class JsonStoreHealthToasts
                 format.Replace("{0}", Path.GetFileName(path), StringComparison.Ordinal),
                 FlowToastType.Warning,
                 8,
-                dedupKey: "jsonstore:" + kind + path);
+                tag: "jsonstore:" + kind + path);
         }));
     }
 }

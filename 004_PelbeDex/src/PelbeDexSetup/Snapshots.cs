@@ -20,7 +20,7 @@ static class Snapshots
     public static int Run(string outDir, SetupLang L, SetupChoices c)
     {
         Directory.CreateDirectory(outDir);
-        InstallerHost.Ensure(AppTheme.Slate);
+        InstallerHost.Ensure(AppTheme.Dark);
         var info = new SetupInfo
         {
             Servers = new() { "http://192.168.0.34:18090", "https://station-host.example:15212" },

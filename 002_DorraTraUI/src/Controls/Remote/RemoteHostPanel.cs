@@ -195,7 +195,7 @@ public sealed class RemoteHostPanel : UserControl
         try
         {
             // Continues on the UI thread because the result touches controls.
-            var cap = await src.CaptureAsync().ConfigureAwait(true);
+            var cap = await src.CaptureAsync(System.Threading.CancellationToken.None).ConfigureAwait(true);
             // A null capture leaves the current preview untouched.
             if (cap == null || gen != _captureGen) return;
             ShowCapture(cap);

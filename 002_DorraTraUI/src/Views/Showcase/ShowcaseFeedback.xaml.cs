@@ -75,11 +75,11 @@ public partial class ShowcaseFeedback : UserControl
     // ── FlowAlertCenter ──
     private void OnAlertCriticalDestructive(object sender, RoutedEventArgs e)
     {
-        // With confirmationDialog set, the alert returns a result that is checked against Yes.
+        // With isDestructive set, the alert returns a result that is checked against Yes.
         var result = FlowAlertCenter.Critical(
             "선택한 페어링을 정말 제거하시겠습니까? 되돌릴 수 없습니다.",
             "페어링 제거",
-            confirmationDialog: true);
+            isDestructive: true);
         if (result == FlowDialogResult.Yes)
             FlowAlertCenter.Success("페어링이 제거되었습니다.");
     }

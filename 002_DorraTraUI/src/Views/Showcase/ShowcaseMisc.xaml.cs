@@ -166,8 +166,8 @@ public partial class ShowcaseMisc : UserControl
             if (!System.IO.File.Exists(path)) System.IO.File.WriteAllText(path, "");
             // 파일 추적은 끈 채로 두자 — 쇼케이스는 아래 단추로 예시 줄을 직접 넣는다.
             _fileLogDemo = new FlowFileLogView(path,
-                header: "데모 로그",
-                emptyMessage: "파일 추적 꺼짐 — 아래 단추로 넣은 줄만 보입니다",
+                title: "데모 로그",
+                statusText: "파일 추적 꺼짐 — 아래 단추로 넣은 줄만 보입니다",
                 searchPlaceholder: "검색",
                 300, 2000, null, FlowLogLevel.Info, true, null, false);
             FileLogHost.Child = _fileLogDemo;
