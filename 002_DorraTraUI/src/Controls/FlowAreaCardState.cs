@@ -123,8 +123,8 @@ namespace DorraTra.UI.Controls
         /// <summary>현재 보관 파일 경로(진단 로그용).</summary>
         public string FilePath => _file.FilePath;
 
-        /// <summary>기본 경로에 작성한 상태 파일.</summary>
-        internal static JsonUiStateStore CreateDefault()
+        /// <summary>기본 경로에 작성한 상태 파일(곁창 상태는 <c>dock-state.json</c>).</summary>
+        internal static JsonUiStateStore CreateDefault(string fileName = "ui-state.json")
         {
             // The entry assembly name separates state files per app under the same root; without
             // an entry assembly it falls back to the suite name.
@@ -134,7 +134,7 @@ namespace DorraTra.UI.Controls
             var suiteRoot = (overrideRoot is { Length: > 0 })
                 ? Path.Combine(overrideRoot, "DorraTra")
                 : Path.Combine(FlowFolders.RoamingRoot, "DorraTra");
-            return new JsonUiStateStore(Path.Combine(suiteRoot, company, "ui-state.json"));
+            return new JsonUiStateStore(Path.Combine(suiteRoot, company, fileName));
         }
 
         /// <summary>불리값 획득.</summary>
