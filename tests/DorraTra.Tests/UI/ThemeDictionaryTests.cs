@@ -36,6 +36,36 @@ public class ThemeDictionaryTests
         Assert.Subset(KeysOf(Path.Combine(Themes, "Default.xaml")), KeysOf(Path.Combine(Themes, "Density.Compact.xaml")));
     }
 
+    [Fact]
+    public void Every_themed_control_has_a_template_with_the_parts_it_looks_up()
+    {
+        var styles = Directory.EnumerateFiles(Themes, "Generic.*.xaml").SelectMany(f => XDocument.Load(f).Root!.Elements())
+            .Where(e => e.Name.LocalName == "Style" && ((string?)e.Attribute("TargetType") ?? "").StartsWith("{x:Type c:", StringComparison.Ordinal))
+            .ToDictionary(e => ((string)e.Attribute("TargetType")!)[10..^1],
+                e => e.Descendants().Select(d => (string?)d.Attribute(X + "Name")).OfType<string>().ToHashSet());
+        var faults = new List<string>();
+        foreach (var file in SourceFiles("*.cs"))
+        {
+            var code = File.ReadAllText(file);
+            foreach (Match themed in Regex.Matches(code, @"DefaultStyleKeyProperty\.OverrideMetadata\(\s*typeof\(\s*(\w+)\s*\)"))
+            {
+                var type = themed.Groups[1].Value;
+                if (!styles.TryGetValue(type, out var names)) { faults.Add(type + ": no default style"); continue; }
+                // The class from its attributes to its closing brace.
+                var at = Regex.Match(code, @"\bclass " + type + @"\b").Index;
+                var body = code[(code.LastIndexOfAny([';', '}'], at) + 1)..];
+                var open = body.IndexOf('{');
+                body = body[..(open + Arguments(body.Replace('{', '(').Replace('}', ')'), open + 1).Length + 1)];
+                var consts = Regex.Matches(body, @"const string (\w+) = ""([^""]*)""").ToDictionary(m => m.Groups[1].Value, m => m.Groups[2].Value);
+                var parts = Regex.Matches(body, @"GetTemplateChild\(\s*([^)]+?)\s*\)|TemplatePart\(Name = ([^,]+?),|(?<![.\w])Template\??\.FindName\(([^,]+?),")
+                    .Select(m => m.Groups.Cast<Group>().Skip(1).First(g => g.Success).Value.Trim())
+                    .Select(p => consts.TryGetValue(p, out var v) ? v : p.Trim('"'));
+                faults.AddRange(parts.Where(p => !names.Contains(p)).Distinct().Select(p => type + ": " + p));
+            }
+        }
+        Assert.True(faults.Count == 0, "Template faults: " + string.Join(", ", faults));
+    }
+
     /// <summary>Every lookup by name: XAML resource references and code lookups, with the key families the code builds.</summary>
     private static IEnumerable<(string Key, string Where)> LookedUp()
     {
