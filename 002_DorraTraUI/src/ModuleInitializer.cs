@@ -38,17 +38,18 @@ internal static class ModuleInitializer
     [ModuleInitializer]
     public static void Init()
     {
+        // The strings and the WPF hooks are Windows-only, so the assembly also loads where WPF is
+        // absent (the Linux test run): a ResourceManager reads the assembly's attributes, of which
+        // ThemeInfo names a WPF type, and a method that names a missing WPF type fails as a whole
+        // when compiled.
+        if (!OperatingSystem.IsWindows()) return;
+
         // ① UI 레이어 자신의 다국어 문자열 등록 — 여기가 빠지면 이 어셈블리의 화면이 읽는 문자열 조회가 실패함니다.
         LocalizedStrings.RegisterUIResourceManager(Resources.Strings.ResourceManager);
         // 보조 다국어 파일(TimedConfirmStrings)도 로드 시점에 참조해 둔다.
         _ = TimedConfirmStrings.ResourceManager;
 
-        // The WPF hooks sit in their own method, so the assembly also loads where WPF is absent
-        // (the Linux test run): a method that names a missing WPF type fails as a whole when compiled.
-        if (OperatingSystem.IsWindows())
-        {
-            InstallWpfHooks();
-        }
+        InstallWpfHooks();
     }
 
     private static void InstallWpfHooks()
