@@ -28,11 +28,6 @@ public enum FlowControlSize { Small, Base, Large }
 public enum FlowDialogButtons { Ok, OkCancel, YesNo, YesNoCancel, None }
 
 /// <summary>
-/// These reasons cover closes not made through a dialog button.
-/// </summary>
-public enum FlowDialogCloseReason { Programmatic, Escape, Backdrop }
-
-/// <summary>
 /// None is the default, meaning no result has been chosen yet.
 /// </summary>
 public enum FlowDialogResult { None, Ok, Cancel, Yes, No }
@@ -120,4 +115,4 @@ public enum MarqueeHitMode { Auto, Rows, Bounds }
 /// <summary>
 /// Only User is an explicit choice. The other reasons record why no prompt answer was given.
 /// </summary>
-public enum TimedConfirmReason { User, Timeout, NoScreen, Remembered, Cancelled }
+public enum TimedConfirmReason { User, Timeout, NoScreen, Remembered, Cancelled, CountdownElapsed = Timeout }
