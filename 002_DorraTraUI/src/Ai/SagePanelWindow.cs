@@ -47,6 +47,8 @@ public sealed class SagePanelWindow : FlowWindow
     private int _runId;
     /// <summary>마지막으로 보낸 질문과 템플릿 — 「다시」가 같은 것을 묻는다.</summary>
     private (string Question, SagePromptTemplate? Template)? _last;
+    /// <summary>마지막 묻기가 답을 받아 대화에 한 턴을 더했는지.</summary>
+    private bool _lastTurnAdded;
 
     private SagePanelWindow(ISageContextProvider provider, SageScope? scope)
     {
@@ -138,7 +140,7 @@ public sealed class SagePanelWindow : FlowWindow
         {
             if (_last is not { } last || _run != null) return;
             // 다시 물을 때는 지난 답을 앞선 대화로 치지 않는다.
-            if (_history.Count > 0) _history.RemoveAt(_history.Count - 1);
+            if (_lastTurnAdded) _history.RemoveAt(_history.Count - 1);
             Ask(last.Question, last.Template);
         };
         Closed += (_, _) => _run?.Cancel();
@@ -183,6 +185,7 @@ public sealed class SagePanelWindow : FlowWindow
         var run = _run = new CancellationTokenSource();
         int id = ++_runId;
         _last = (question, template);
+        _lastTurnAdded = false;
         _card.Visibility = Visibility.Collapsed;
         _actions.Children.Clear();
         _send.Content = SageUiStrings.Stop;
@@ -267,6 +270,7 @@ public sealed class SagePanelWindow : FlowWindow
     {
         ShowAnswer(Guard(() => template?.Present?.Invoke(result)) ?? result.Answer);
         _history.Add(new SagePromptComposer.Turn(question, result.Answer));
+        _lastTurnAdded = true;
         var problem = Guard(() => template?.Check?.Invoke(result));
         _status.Text = string.IsNullOrEmpty(problem)
             ? F(SageUiStrings.StatusDoneFormat, result.Seconds.ToString("0.0", CultureInfo.CurrentCulture))
