@@ -3,7 +3,7 @@ namespace DorraTra.UI.Controls;
 /// <summary>
 /// None means no area hue is applied.
 /// </summary>
-public enum FlowAreaHue { None, Blue, Green, Amber, Mint, Lavender, Rose, Peach, Gray }
+public enum FlowAreaHue { None, Blue, Green, Amber, Mint, Lavender, Rose, Peach, Gray, Teal }
 
 public enum FlowAvatarSize { XS, Small, Base, Large, XL }
 
