@@ -62,7 +62,7 @@ public partial class FlowFilePickerWindow : FlowWindow
         Explorer.ApplyViewState(FileDialogHistory.LoadExplorerState());
         // Panes other than the file list need more room, so the window is widened to at least
         // 1040.
-        if (Explorer.PaneMode != FlowFileExplorerPaneMode.FileListOnly && Width < 1040)
+        if (Explorer.PaneMode != FlowFileExplorerPane.None && Width < 1040)
             Width = 1040;
         // A missing initial directory is ignored, leaving whatever location the explorer already
         // shows.
@@ -85,7 +85,7 @@ public partial class FlowFilePickerWindow : FlowWindow
 
         if (mode != FlowFilePickerMode.PickFolder && !string.IsNullOrEmpty(filter))
         {
-            var groups = ParseFilterGroups(filter);
+            var groups = FlowFilePickerFilter.ParseFilterGroups(filter);
             if (groups.Count > 0)
             {
                 foreach (var g in groups)
@@ -205,27 +205,6 @@ public partial class FlowFilePickerWindow : FlowWindow
         }
     }
 
-    private static System.Collections.Generic.List<FilterGroup> ParseFilterGroups(string filter)
-    {
-        string[] tokens = filter.Split('|');
-        var list = new System.Collections.Generic.List<FilterGroup>();
-        // Tokens are read as label/pattern pairs. A trailing label with no pattern is ignored.
-        for (int i = 0; i + 1 < tokens.Length; i += 2)
-        {
-            string label = tokens[i].Trim();
-            string exts = tokens[i + 1].Trim();
-            if (string.IsNullOrEmpty(exts)) continue;
-            // A group made only of "*.*" entries, such as "*.*" or "*.*;*.*", becomes an empty
-            // glob, which is passed to the explorer as its filter.
-            string glob = exts.Split(';').All(p => p.Trim() == "*.*") ? string.Empty : exts;
-            // "Images" with "*.png;*.jpg" is shown as "Images (*.png;*.jpg)". A label that already
-            // contains "(" is kept unchanged.
-            string display = label.Contains('(') ? label : (label + " (" + exts + ")");
-            list.Add(new FilterGroup { Label = display, GlobPattern = glob });
-        }
-        return list;
-    }
-
     private void FilterBox_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
     {
         if (FilterBox.SelectedItem is FilterGroup group)
@@ -317,13 +296,6 @@ public partial class FlowFilePickerWindow : FlowWindow
         }
 
         return null;
-    }
-
-    private sealed class FilterGroup
-    {
-        public string Label { get; init; } = string.Empty;
-        public string GlobPattern { get; init; } = string.Empty;
-        public override string ToString() => Label;
     }
 
     private void Ok_Click(object sender, RoutedEventArgs e) => TryConfirm();
@@ -456,4 +428,36 @@ public partial class FlowFilePickerWindow : FlowWindow
         DialogResult = false;
         Close();
     }
+}
+
+/// <summary>The picker's filter string (label|patterns pairs), read apart from the window.</summary>
+internal static class FlowFilePickerFilter
+{
+    internal static System.Collections.Generic.List<FilterGroup> ParseFilterGroups(string filter)
+    {
+        string[] tokens = filter.Split('|');
+        var list = new System.Collections.Generic.List<FilterGroup>();
+        // Tokens are read as label/pattern pairs. A trailing label with no pattern is ignored.
+        for (int i = 0; i + 1 < tokens.Length; i += 2)
+        {
+            string label = tokens[i].Trim();
+            string exts = tokens[i + 1].Trim();
+            if (string.IsNullOrEmpty(exts)) continue;
+            // A group made only of "*.*" entries, such as "*.*" or "*.*;*.*", becomes an empty
+            // glob, which is passed to the explorer as its filter.
+            string glob = exts.Split(';').All(p => p.Trim() == "*.*") ? string.Empty : exts;
+            // "Images" with "*.png;*.jpg" is shown as "Images (*.png;*.jpg)". A label that already
+            // contains "(" is kept unchanged.
+            string display = label.Contains('(') ? label : (label + " (" + exts + ")");
+            list.Add(new FilterGroup { Label = display, GlobPattern = glob });
+        }
+        return list;
+    }
+}
+
+internal sealed class FilterGroup
+{
+    public string Label { get; init; } = string.Empty;
+    public string GlobPattern { get; init; } = string.Empty;
+    public override string ToString() => Label;
 }

@@ -148,7 +148,8 @@ public class ThemeDictionaryTests
     private static HashSet<string> DefinedWithMerged(string file)
     {
         var keys = KeysOf(file);
-        foreach (var source in XDocument.Load(file).Descendants().Select(e => (string?)e.Attribute("Source")).OfType<string>())
+        foreach (var source in XDocument.Load(file).Descendants().Where(e => e.Name.LocalName == "ResourceDictionary")
+                     .Select(e => (string?)e.Attribute("Source")).OfType<string>())
             keys.UnionWith(DefinedWithMerged(Path.Combine(Themes, Path.GetFileName(source))));
         return keys;
     }
