@@ -66,7 +66,7 @@ public sealed class FlowGameOrderEditor : DockPanel
     /// <summary>
     /// Seed one launcher's draft, optionally with a display-name lookup.
     /// </summary>
-    public void Load(IEnumerable<string> order, Func<string, string>? nameOf = null)
+    public void Load(IEnumerable<string>? order = null, Func<string, string>? nameOf = null)
     {
         // A null lookup keeps the previous name function rather than resetting it to identity.
         if (nameOf is not null)
