@@ -193,10 +193,7 @@ public partial class ShowcaseFile : UserControl
 
     private void OnOpenOsFile(object sender, RoutedEventArgs e)
     {
-        // Multi-select is requested, but only a single string comes back for the label.
-        var path = FlowFilePicker.PickOpenFile(
-            Strings.OpenOSFile_2,
-            multiSelect: true);
+        var path = FlowFilePicker.PickOpenFile(Strings.OpenOSFile_2);
         DialogResultLabel.Text = path ?? Strings.Cancelled;
     }
 
