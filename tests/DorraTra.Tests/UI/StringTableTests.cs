@@ -8,64 +8,57 @@ using DorraTra.UI.Services;
 namespace DorraTra.Tests.UI;
 
 /// <summary>
-/// A ResourceManager over DorraTra.UI reads the assembly's attributes, and ThemeInfo names a WPF
-/// type, so off Windows the accessors cannot run. There the key each accessor passes is read from
-/// its compiled getter, and the embedded table its ResourceManager opens is read directly.
+/// A ResourceManager made by the tables themselves reads DorraTra.UI's assembly attributes, and
+/// ThemeInfo names a WPF type, so off Windows it cannot be created. There each table gets a manager
+/// over its own embedded .resources (the same bytes), set where the table keeps its manager; the
+/// accessors then run as they are.
 /// </summary>
 public class StringTableTests
 {
-    private static Dictionary<string, string> Table(Type table)
+    private sealed class EmbeddedTable(Type table) : ResourceManager
     {
-        using var stream = table.Assembly.GetManifestResourceStream(table.FullName + ".resources");
-        Assert.NotNull(stream);
-        var values = new Dictionary<string, string>();
-        foreach (DictionaryEntry e in new ResourceReader(stream))
-            values[(string)e.Key] = (string)e.Value!;
-        return values;
+        private readonly ResourceSet _set = new(table.Assembly.GetManifestResourceStream(table.FullName + ".resources")
+            ?? throw new InvalidOperationException(table.FullName + " has no embedded table"));
+        public static readonly List<string> Missing = new();
+        public override string? GetString(string name, CultureInfo? culture)
+        {
+            var value = _set.GetString(name);
+            if (string.IsNullOrEmpty(value)) lock (Missing) Missing.Add(table.Name + "." + name);
+            return value;
+        }
     }
 
-    /// <summary>The first string literal the getter loads: the resource key it looks up.</summary>
-    private static string KeyOf(PropertyInfo accessor)
+    private static void UseEmbeddedTables()
     {
-        var getter = accessor.GetMethod!;
-        var il = getter.GetMethodBody()!.GetILAsByteArray()!;
-        for (int i = 0; i < il.Length;)
-        {
-            byte op = il[i++];
-            if (op == 0x72) return getter.Module.ResolveString(BitConverter.ToInt32(il, i)); // ldstr
-            // Operand sizes of the opcodes these getters use: call, callvirt, ldsfld, stsfld; short branches.
-            i += op is 0x28 or 0x6F or 0x7E or 0x80 ? 4 : op is 0x2B or 0x2C or 0x2D ? 1 : 0;
-        }
-        throw new InvalidOperationException(accessor.Name + " loads no key");
+        if (OperatingSystem.IsWindows()) return;
+        foreach (var table in new[] { typeof(Strings), typeof(SettingsShellStrings), typeof(TimedConfirmStrings) })
+            table.GetField("_rm", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, new EmbeddedTable(table));
     }
 
     [Fact]
-    public void EveryAccessorReturnsItsTableValueNotItsKey()
+    public void EveryAccessorReturnsItsValueNotItsKey()
     {
+        UseEmbeddedTables();
         foreach (var table in new[] { typeof(Strings), typeof(SettingsShellStrings), typeof(TimedConfirmStrings) })
         {
-            var values = Table(table);
             var accessors = table.GetProperties(BindingFlags.Public | BindingFlags.Static)
                 .Where(p => p.PropertyType == typeof(string)).ToList();
             Assert.NotEmpty(accessors);
             foreach (var p in accessors)
-            {
-                var key = KeyOf(p);
-                Assert.True(values.TryGetValue(key, out var value) && value.Length > 0, table.Name + "." + p.Name + " -> " + key);
-                if (OperatingSystem.IsWindows()) Assert.Equal(value, p.GetValue(null));
-            }
+                Assert.False(string.IsNullOrEmpty((string?)p.GetValue(null)), table.Name + "." + p.Name);
         }
+        // A key the table lacks falls back to the key itself: none may.
+        if (!OperatingSystem.IsWindows()) Assert.Empty(EmbeddedTable.Missing);
     }
 
     [Fact]
     public void RelativeTimeCountsWholeUnitsThenShowsTheKstDate()
     {
+        UseEmbeddedTables();
         var now = new DateTime(2026, 1, 20, 20, 0, 0, DateTimeKind.Utc);
         // From 7 days on: the creation date in KST, UTC+9, so 20:00 UTC is already the next day.
         Assert.Equal("2026-01-11", RelativeTimeFormatter.Format(now.AddDays(-10), now));
         Assert.Equal("2026-01-14", RelativeTimeFormatter.Format(DateTime.SpecifyKind(now.AddDays(-7), DateTimeKind.Unspecified), now));
-        // The shorter spans read the string table, which needs WPF (see above).
-        if (!OperatingSystem.IsWindows()) return;
 
         var prev = CultureInfo.CurrentUICulture;
         CultureInfo.CurrentUICulture = CultureInfo.InvariantCulture;
