@@ -81,9 +81,8 @@ static class Program
 
         var app = InstallerHost.Ensure(AppTheme.Dark);
         var w = new SetupWindow(p, c, L) { };
-        // The app shuts down when the window closes, so Run returns and Main exits with 0 whatever
-        // the window's outcome was.
-        w.Window.Closed += (_, _) => app.Shutdown();
+        // The app shuts down when its last window closes (a language switch replaces the window), so
+        // Run returns and Main exits with 0 whatever the window's outcome was.
         w.Window.Show();
         app.Run();
         return 0;

@@ -1,3 +1,4 @@
+using System.IO;
 namespace PelbeDex;
 
 public sealed class CleanScope

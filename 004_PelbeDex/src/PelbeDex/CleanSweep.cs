@@ -144,7 +144,7 @@ public static class CleanSweep
         var roots = new List<string> { appDir };
         // If the registration points at a different folder that holds an install manifest,
         // processes and leftovers there are treated as ours too; roots[0] is always appDir.
-        string? boundTo = Registration.Registered(s.RegId).exe;
+        string? boundTo = Registration.Registered(s.RegId).AppDir;
         if (!string.IsNullOrEmpty(boundTo) && !Same(boundTo, appDir)
             && File.Exists(InstallManifest.PathOf(boundTo)))
             roots.Add(Full(boundTo));          // what the task actually runs
