@@ -3,7 +3,7 @@ namespace DorraTra.UI.Controls;
 /// <summary>
 /// None means no area hue is applied.
 /// </summary>
-public enum FlowAreaHue { None, Blue, Green, Amber, Mint, Lavender, Rose, Peach, Gray }
+public enum FlowAreaHue { None, Blue, Green, Amber, Mint, Lavender, Rose, Peach, Gray, Teal }
 
 public enum FlowAvatarSize { XS, Small, Base, Large, XL }
 
@@ -26,11 +26,6 @@ public enum FlowControlSize { Small, Base, Large }
 /// None shows a dialog with no buttons.
 /// </summary>
 public enum FlowDialogButtons { Ok, OkCancel, YesNo, YesNoCancel, None }
-
-/// <summary>
-/// These reasons cover closes not made through a dialog button.
-/// </summary>
-public enum FlowDialogCloseReason { Programmatic, Escape, Backdrop }
 
 /// <summary>
 /// None is the default, meaning no result has been chosen yet.
@@ -120,4 +115,4 @@ public enum MarqueeHitMode { Auto, Rows, Bounds }
 /// <summary>
 /// Only User is an explicit choice. The other reasons record why no prompt answer was given.
 /// </summary>
-public enum TimedConfirmReason { User, Timeout, NoScreen, Remembered, Cancelled }
+public enum TimedConfirmReason { User, Timeout, NoScreen, Remembered, Cancelled, CountdownElapsed = Timeout }
