@@ -161,7 +161,7 @@ internal static class ShellThumbnailService
     private static extern int SHCreateItemFromParsingName(string pszPath, IntPtr pbc, ref Guid riid,
         [MarshalAs(UnmanagedType.Interface)] out IShellItemImageFactory? factory);
 
-    [DllImport("gdi32.dll")]
+    [DllImport("gdi32.dll", EntryPoint = "GetObjectW")]
     private static extern int GetObject(IntPtr hgdiobj, int cbBuffer, out BITMAP bitmap);
 
     [DllImport("gdi32.dll")]
