@@ -57,6 +57,7 @@ public class TextLogicTests
     [Fact]
     public void SagePromptComposer_masks_secrets_and_clips_context_blocks()
     {
+        UiStringTables.UseEmbedded();
         var contexts = new List<(string Label, string Text, int Chars)> { ("Log", "token: abc123\n" + new string('x', 400), 250) };
         var history = new[] { new SagePromptComposer.Turn("what is password=hunter2", "a secret") };
 
