@@ -53,4 +53,35 @@ public class FileDialogTests
             dir.Delete(recursive: true);
         }
     }
+
+    [Fact]
+    public void Remembered_folder_leads_the_next_dialog_and_falls_back_to_a_live_parent()
+    {
+        var dir = Directory.CreateTempSubdirectory("file-dialog-history-");
+        try
+        {
+            var store = new FileDialogHistoryStore(Path.Combine(dir.FullName, "file-dialog-history.json"));
+            var work = Directory.CreateDirectory(Path.Combine(dir.FullName, "work", "deep")).FullName;
+            string key = FileDialogHistoryStore.ExplicitKey("export");
+
+            // A picked file remembers its folder, under its key and as the last place of any dialog.
+            store.Remember(key, FileDialogKind.Open, Path.Combine(work, "a.txt"));
+            Assert.Equal(work, store.ResolveInitialDirectory(key, null));
+            Assert.Equal(work, store.ResolveInitialDirectory("other", null));
+            // The caller's own existing folder wins.
+            Assert.Equal(dir.FullName, store.ResolveInitialDirectory(key, dir.FullName));
+
+            // A deleted folder leads to its nearest live parent.
+            Directory.Delete(work);
+            Assert.Equal(Path.GetDirectoryName(work), store.ResolveInitialDirectory(key, null));
+
+            // Switched off, nothing is remembered or offered.
+            store.Enabled = false;
+            Assert.Null(store.ResolveInitialDirectory(key, null));
+        }
+        finally
+        {
+            dir.Delete(recursive: true);
+        }
+    }
 }
