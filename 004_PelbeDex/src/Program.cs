@@ -83,6 +83,7 @@ static class Program
         var w = new SetupWindow(p, c, L) { };
         // The app shuts down when its last window closes (a language switch replaces the window), so
         // Run returns and Main exits with 0 whatever the window's outcome was.
+        app.ShutdownMode = System.Windows.ShutdownMode.OnLastWindowClose;
         w.Window.Show();
         app.Run();
         return 0;

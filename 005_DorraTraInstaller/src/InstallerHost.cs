@@ -18,11 +18,13 @@ public static class InstallerHost
 
     /// <summary>
     /// Makes the application once, with DorraTra.UI's Generic dictionary merged, and applies
-    /// <paramref name="theme"/>. The application lives until its last window closes.
+    /// <paramref name="theme"/>. It shuts down only when told to, so windows made, shot and closed
+    /// one after another (snapshots, self-tests) don't end it; a caller that runs it sets its own
+    /// <see cref="Application.ShutdownMode"/>.
     /// </summary>
     public static Application Ensure(AppTheme theme)
     {
-        var app = Application.Current ?? new Application { ShutdownMode = ShutdownMode.OnLastWindowClose };
+        var app = Application.Current ?? new Application { ShutdownMode = ShutdownMode.OnExplicitShutdown };
         if (_theme is null)
         {
             app.Resources.MergedDictionaries.Add(new ResourceDictionary

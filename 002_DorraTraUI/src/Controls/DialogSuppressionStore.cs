@@ -17,20 +17,14 @@ internal static class DialogSuppressionStore
     private static readonly object Gate = new();
     private static JsonFileStore<DialogSuppressionData>? _store;
 
-    /// <summary>테스트가 다른 파일을 쓰게 한다. null이면 앱별 기본 경로.</summary>
-    internal static string? PathOverride { get; set; }
-
     private static JsonFileStore<DialogSuppressionData> Store
     {
         get
         {
             lock (Gate)
             {
-                string path = PathOverride ?? Path.Combine(FlowFolders.RoamingRoot, "DorraTra",
-                    System.Reflection.Assembly.GetEntryAssembly()?.GetName().Name ?? "DorraTra", "dialog-suppression.json");
-                if (_store is null || !string.Equals(_store.FilePath, path, StringComparison.OrdinalIgnoreCase))
-                    _store = new JsonFileStore<DialogSuppressionData>(path, null);
-                return _store;
+                return _store ??= new JsonFileStore<DialogSuppressionData>(Path.Combine(FlowFolders.RoamingRoot, "DorraTra",
+                    System.Reflection.Assembly.GetEntryAssembly()?.GetName().Name ?? "DorraTra", "dialog-suppression.json"), null);
             }
         }
     }

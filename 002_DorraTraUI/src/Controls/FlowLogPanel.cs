@@ -583,7 +583,7 @@ public class FlowLogPanel : System.Windows.Controls.Control, IFlowDockContent
         // The verbose toggle only exists after the context menu was built at least once.
         if (panel._verboseMenuItem is not null)
         {
-            // Any level at or below Verbose counts as showing detail.
+            // Any level at or below Debug counts as showing detail.
             panel._verboseMenuItem.IsChecked = panel.MinLevel <= FlowLogLevel.Debug;
         }
     }
@@ -785,7 +785,7 @@ public class FlowLogPanel : System.Windows.Controls.Control, IFlowDockContent
                 () => copyTargets.SelectAll(), "Ctrl+A", enabled: anyVisible);
             b.Item(FlowMenuGroup.List, DorraTra.UI.Resources.Strings.LogPanel_CopyAllVisible,
               () => CopyAllVisible(copyTargets), enabled: anyVisible);
-            // 상세 표시 토글 — MinLevel을 Info↔Verbose로 전환.
+            // 상세 표시 토글 — MinLevel을 Info↔Debug로 전환.
             b.Toggle(FlowMenuGroup.List, DorraTra.UI.Resources.Strings.LogPanel_ShowVerbose,
                 MinLevel <= FlowLogLevel.Debug,
                 v => SetCurrentValue(MinLevelProperty,
@@ -1176,7 +1176,7 @@ public class FlowLogPanel : System.Windows.Controls.Control, IFlowDockContent
         var hasCat = !string.IsNullOrEmpty(cat) && cat != AllCategoryLabel;
         var hasQuery = !string.IsNullOrEmpty(query);
         var minLevel = MinLevel;
-        // Verbose is taken as the lowest level, so a minimum of Verbose passes every entry and no
+        // Debug is the lowest level, so a minimum of Debug passes every entry and no
         // level check is needed.
         var hasMinLevel = minLevel > FlowLogLevel.Debug;
 

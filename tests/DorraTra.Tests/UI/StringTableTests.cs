@@ -20,7 +20,7 @@ public class StringTableTests
                 Assert.False(string.IsNullOrEmpty((string?)p.GetValue(null)), table.Name + "." + p.Name);
         }
         // A key the table lacks falls back to the key itself: none may.
-        if (!OperatingSystem.IsWindows()) Assert.Empty(UiStringTables.Missing);
+        Assert.Empty(UiStringTables.Missing);
     }
 
     [Fact]

@@ -7,9 +7,9 @@ namespace DorraTra.Tests.UI;
 
 /// <summary>
 /// A ResourceManager made by the string tables themselves reads DorraTra.UI's assembly attributes,
-/// and ThemeInfo names a WPF type, so off Windows it cannot be created. There each table gets a
-/// manager over its own embedded .resources (the same bytes), set where the table keeps its manager;
-/// the accessors then run as they are.
+/// and ThemeInfo names a WPF type, so off Windows it cannot be created. Each table gets a manager
+/// over its own embedded .resources (the same bytes), set where the table keeps its manager; the
+/// accessors then run as they are, and every key a table lacks is noted.
 /// </summary>
 internal static class UiStringTables
 {
@@ -30,11 +30,10 @@ internal static class UiStringTables
 
     public static void UseEmbedded()
     {
-        if (OperatingSystem.IsWindows()) return;
         foreach (var table in new[] { typeof(Strings), typeof(SettingsShellStrings), typeof(TimedConfirmStrings), typeof(SageUiStrings) })
         {
             var field = table.GetField("_rm", BindingFlags.NonPublic | BindingFlags.Static)!;
-            if (field.GetValue(null) is null) field.SetValue(null, new EmbeddedTable(table));
+            if (field.GetValue(null) is not EmbeddedTable) field.SetValue(null, new EmbeddedTable(table));
         }
     }
 }
