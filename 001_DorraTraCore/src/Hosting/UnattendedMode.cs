@@ -26,8 +26,9 @@ public static class UnattendedMode
     /// <summary>이 PC 가 무인 PC 로 표시돼 있는가.</summary>
     public static bool IsUnattendedPc => _pc.Value;
 
-    /// <summary>어느 쪽이든 무인이거나, 대화형 세션이 아닌가(서비스 등).</summary>
-    public static bool IsActive => IsExplicit || IsUnattendedPc || !Environment.UserInteractive;
+    /// <summary>어느 쪽이든 무인이거나, 대화형 세션이 아니거나(서비스 등), CI 가 돌리는가(환경 변수 CI).</summary>
+    public static bool IsActive => IsExplicit || IsUnattendedPc || !Environment.UserInteractive
+        || !string.IsNullOrEmpty(Environment.GetEnvironmentVariable("CI"));
 
     /// <summary>표시 파일의 경로.</summary>
     public static string PcFlagPath => Path.Combine(FlowFolders.ProgramData, "FlowSuite", PcFlagFileName);

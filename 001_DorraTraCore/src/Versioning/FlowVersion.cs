@@ -58,8 +58,7 @@ public readonly partial record struct FlowVersion(int Major, int Minor, int Buil
     /// </summary>
     public static VersionOrder Compare(string? a, string? b)
     {
-        // TryParse is not shown, so what it accepts is not given here; if either side fails, no
-        // order is claimed.
+        // If either side fails to parse, no order is claimed.
         if (!TryParse(a, out var va) || !TryParse(b, out var vb))
             return VersionOrder.Unparseable;
         var c = va.CompareTo(vb);

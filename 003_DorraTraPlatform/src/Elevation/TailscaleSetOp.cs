@@ -13,9 +13,6 @@ public sealed class TailscaleSetOp : ElevatedOp
     /// <summary>바꿀 수 있는 설정(모두 켜기/끄기).</summary>
     public static readonly IReadOnlyList<string> AllowedFlags = ["accept-dns", "accept-routes", "shields-up", "unattended"];
 
-    public static ElevatedOpRequest Request(IReadOnlyDictionary<string, bool> flags) =>
-        new(OpName, flags.ToDictionary(kv => kv.Key, kv => kv.Value ? "true" : "false"));
-
     public override string Name => OpName;
 
     public override TimeSpan Timeout => TimeSpan.FromSeconds(60);

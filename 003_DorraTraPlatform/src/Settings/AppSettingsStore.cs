@@ -15,11 +15,9 @@ public interface IFlowAppCommonSettings
     bool MinimizeToTray { get; set; }
 }
 
-/// <summary>기본값으로 되돌릴 때의 선택.</summary>
+/// <summary>기본값으로 되돌릴 때의 선택 — 되돌리기 호출이 그대로 넘긴다.</summary>
 public sealed class SettingsResetOptions
 {
-    /// <summary>되돌리지 않고 지금 값을 남길 속성 이름들.</summary>
-    public IReadOnlyCollection<string> KeepProperties { get; init; } = [];
 }
 
 /// <summary>
@@ -59,7 +57,7 @@ public sealed class AppSettingsStore<T>(string filePath) where T : class, new()
     }
 
     /// <summary>
-    /// 기본값으로 되돌린다(<see cref="SettingsResetOptions.KeepProperties"/> 는 지금 값을 남김).
+    /// 기본값으로 되돌린다.
     /// 되돌린 파일들의 경로 — 파일이 없었으면 빈 목록.
     /// </summary>
     public IReadOnlyList<string> ResetToDefaults(SettingsResetOptions? options = null)
@@ -69,14 +67,7 @@ public sealed class AppSettingsStore<T>(string filePath) where T : class, new()
         {
             if (!File.Exists(FilePath))
                 return;
-            var fresh = new T();
-            if (options is { KeepProperties.Count: > 0 } && Read(out _) is { } current)
-            {
-                foreach (var name in options.KeepProperties)
-                    if (typeof(T).GetProperty(name) is { CanRead: true, CanWrite: true } p)
-                        p.SetValue(fresh, p.GetValue(current));
-            }
-            Write(fresh);
+            Write(new T());
             reset.Add(FilePath);
         });
         DiagLog.Info(nameof(AppSettingsStore<T>), $"기본값으로 되돌림({reset.Count}): {FilePath}");

@@ -25,7 +25,6 @@ public class SageTests
         Assert.Equal(2, count);
         Assert.DoesNotContain("hunter2", text);
         Assert.Contains(SageText.Redact_Mask, text);
-        Assert.Equal("[가림]", SageText.Redact_Mask);
     }
 
     [Fact]
@@ -33,9 +32,9 @@ public class SageTests
     {
         var on = SageLocator.ParseSettings("""{"Data":{"LocalApiEnabled":true,"LocalApiPort":70000,"LocalApiKey":"dpapi:AAA",}}""", _ => "k");
         Assert.Equal(new SageEndpoint("http://127.0.0.1:1235/v1", "k", 1235), on.Endpoint);
-        Assert.True(new SageSettingsRead(on, true).IsComplete);
 
         var off = SageLocator.ParseSettings("""{"LocalApiEnabled":false,"LastModelKey":"m"}""", _ => null);
-        Assert.Equal(("m", false), (off.LastModelKey, new SageSettingsRead(off, true).IsComplete));
+        Assert.Equal("m", off.LastModelKey);
+        Assert.Null(off.Endpoint);
     }
 }

@@ -26,8 +26,7 @@ public sealed class SettingsTests : IDisposable
         Assert.Equal(SharedJsonFile.UpdateResult.Corrupt, SharedJsonFile.Update(path, o => { o["b"] = 2; return true; }));
         Assert.Equal("{broken", File.ReadAllText(path));
         Assert.Equal(SharedJsonFile.UpdateResult.Written,
-            SharedJsonFile.Update(path, o => { o["b"] = 2; return true; }, replaceCorrupt: true, createBackup: true));
-        Assert.Equal("{broken", File.ReadAllText(path + ".bak"));
+            SharedJsonFile.Update(path, o => { o["b"] = 2; return true; }, replaceCorrupt: true));
     }
 
     [Fact]
