@@ -3,7 +3,9 @@ using System.Net;
 using System.Security.Cryptography;
 using System.Text;
 using DorraTra.Core.Net.Http;
+using DorraTra.Core.Net;
 using DorraTra.Core.Net.Retry;
+using DorraTra.Core.Net.Update;
 
 namespace DorraTra.Tests.Core;
 
@@ -109,6 +111,39 @@ public class NetTests
             Assert.Equal(new[] { target }, Directory.GetFiles(dir));
         }
         finally { Directory.Delete(dir, true); }
+    }
+
+    [Fact]
+    public async Task Public_only_handler_refuses_a_private_address_before_connecting()
+    {
+        using var server = new LocalHttp((ctx, _) => LocalHttp.Reply(ctx, 200, "ok"));
+        using var client = new HttpClient(PublicOnlyHttp.CreateHandler());
+
+        await Assert.ThrowsAsync<HttpRequestException>(() => client.GetAsync(server.Url));
+        Assert.Equal(0, server.Requests);
+        Assert.True(PublicOnlyHttp.IsPrivateAddress(IPAddress.Parse("::ffff:192.168.0.1")));
+        Assert.True(PublicOnlyHttp.IsPrivateAddress(IPAddress.Parse("fd00::1")));
+        Assert.False(PublicOnlyHttp.IsPrivateAddress(IPAddress.Parse("100.64.0.1"), allowCarrierGradeNat: true));
+        Assert.False(PublicOnlyHttp.IsPrivateAddress(IPAddress.Parse("203.0.113.9")));
+    }
+
+    [Fact]
+    public async Task Release_check_reads_the_latest_tag_and_maps_403_to_rate_limit()
+    {
+        string? path = null;
+        using var server = new LocalHttp((ctx, i) =>
+        {
+            path = ctx.Request.Url!.AbsolutePath;
+            if (i == 0) LocalHttp.Reply(ctx, 403, "{}");
+            else LocalHttp.Reply(ctx, 200, """{"tag_name":"v1.2.4"}""", "application/json");
+        });
+        var checker = new GitHubReleaseChecker("owner/repo") { BaseApiUrl = server.Url };
+
+        Assert.Equal(UpdateErrorKind.RateLimit, (await checker.CheckAsync()).ErrorKind);
+        Assert.Equal("/repos/owner/repo/releases/latest", path);
+        var ok = await checker.CheckAsync();
+        Assert.Equal("1.2.4", ok.LatestVersion);
+        Assert.True(ok.HasNewerThan("1.2.3"));
     }
 
     private sealed class SyncProgress(List<DownloadProgress> sink) : IProgress<DownloadProgress>

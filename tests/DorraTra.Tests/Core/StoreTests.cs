@@ -111,4 +111,16 @@ public sealed class StoreTests : IDisposable
         Assert.False(File.Exists(path + ".bak2"));
         Assert.Matches(@"^\[\d{4}-\d\d-\d\d \d\d:\d\d:\d\d KST\] \[WARN\] \[Area\] ", File.ReadAllLines(path)[0]);
     }
+
+    [Fact]
+    public async Task FileHash_gives_lowercase_hex_and_EmbeddedText_reads_a_resource()
+    {
+        var path = Path.Combine(_dir, "abc.txt");
+        File.WriteAllText(path, "abc");
+        Assert.Equal("ba7816bf8f01cfea414140de5dae2223b00361a396177a9cb410ff61f20015ad", await FileHash.Sha256FileAsync(path));
+        Assert.Equal("900150983cd24fb0d6963f7d28e17f72", FileHash.Md5File(path));
+        var core = typeof(FileHash).Assembly;
+        Assert.Contains("\"FlowRPA\"", EmbeddedText.Read(core, "DorraTra.Core.Compat.legacy-names.json"));
+        Assert.Null(EmbeddedText.Read(core, "DorraTra.Core.none.json"));
+    }
 }

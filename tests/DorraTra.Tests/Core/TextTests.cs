@@ -1,3 +1,4 @@
+using System.Text;
 using DorraTra.Core.Text;
 using DorraTra.Core.Text.Markdown;
 using DorraTra.Core.Text.Search;
@@ -63,5 +64,16 @@ public class TextTests
         Assert.Throws<FormatException>(() => ExpressionEvaluator.Evaluate("(1"));
         Assert.False(ExpressionEvaluator.TryEvaluate("sqrt(-1)", out _));
         Assert.False(ExpressionEvaluator.TryEvaluate("nope(1)", out _));
+    }
+
+    [Fact]
+    public void Encoding_detector_reads_utf8_then_a_bom_then_cp949()
+    {
+        Assert.Equal("가나", TextEncodingDetector.Decode(Encoding.UTF8.GetBytes("가나"), out var utf8));
+        Assert.Equal(65001, utf8.CodePage);
+        Assert.Equal("hi", TextEncodingDetector.Decode([0xFF, 0xFE, (byte)'h', 0, (byte)'i', 0], out var utf16));
+        Assert.Equal(1200, utf16.CodePage);
+        Assert.Equal("한글", TextEncodingDetector.Decode([0xC7, 0xD1, 0xB1, 0xDB], out var cp949));
+        Assert.Equal(949, cp949.CodePage);
     }
 }

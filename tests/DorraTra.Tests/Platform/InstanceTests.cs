@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.Text;
 using DorraTra.Platform.Instance;
 
 namespace DorraTra.Tests.Platform;
@@ -43,5 +44,17 @@ public class InstanceTests
         Assert.NotNull(channel.Accept(again));
         Assert.Null(channel.Accept(again));
         Assert.Null(channel.Accept("{\"rid\":\"x\"}"));
+    }
+
+    [Fact]
+    public void Restart_commands_wait_for_this_process_then_start_with_the_same_arguments()
+    {
+        Assert.Equal("a.txt --wait-pid 42", SelfRestart.BuildWaitPidArguments("a.txt  ", 42));
+        Assert.Equal("--wait-pid 42", SelfRestart.BuildWaitPidArguments(" ", 42));
+        Assert.Equal(@"Wait-Process -Id 42 -Timeout 1 -ErrorAction SilentlyContinue; Start-Process -FilePath 'C:\it''s\a.exe' -ArgumentList '--x ''y'''",
+            SelfRestart.BuildPowerShellScript(@"C:\it's\a.exe", "--x 'y'", 0, 42));
+        var command = SelfRestart.BuildPowerShellCommand(@"C:\a.exe", null, 40, 42);
+        Assert.Equal(SelfRestart.BuildPowerShellScript(@"C:\a.exe", null, 40, 42),
+            Encoding.Unicode.GetString(Convert.FromBase64String(command.Split(' ')[^1])));
     }
 }

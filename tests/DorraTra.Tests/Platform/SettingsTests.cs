@@ -65,4 +65,46 @@ public sealed class SettingsTests : IDisposable
         Assert.Equal(["a", "b"], GameOrder.Move(store.Load(), "a", -5));
         Assert.Equal(["b", "a", "c"], GameOrder.Resolve(["b"], ["a", "b", "c"]));
     }
+
+    [Fact]
+    public void Toast_sound_is_off_only_when_its_file_says_0()
+    {
+        var file = ToastSoundSettings.FilePath;
+        var dirExisted = Directory.Exists(Path.GetDirectoryName(file));
+        var saved = File.Exists(file) ? File.ReadAllText(file) : null;
+        try
+        {
+            ToastSoundSettings.SetEnabled(false);
+            ToastSoundSettings.Reload();
+            Assert.False(ToastSoundSettings.IsEnabled());
+            File.Delete(file);
+            ToastSoundSettings.Reload();
+            Assert.True(ToastSoundSettings.IsEnabled());
+        }
+        finally
+        {
+            if (saved is not null) File.WriteAllText(file, saved);
+            else if (!dirExisted) Directory.Delete(Path.GetDirectoryName(file)!, recursive: true);
+            ToastSoundSettings.Reload();
+        }
+    }
+
+    [Fact]
+    public void Auto_update_policy_disables_normalised_ids_and_falls_back_to_defaults_on_a_bad_file()
+    {
+        AppAutoUpdatePolicy.PathOverride = Path.Combine(_dir, "policy", AppAutoUpdatePolicy.FileName);
+        try
+        {
+            Assert.False(AppAutoUpdatePolicy.IsEnabled("FlowVPN64.exe"));
+            Assert.Equal(AppAutoUpdatePolicy.WriteResult.Written, AppAutoUpdatePolicy.Set(["Flow2.exe"], false, "test"));
+            Assert.Equal(AppAutoUpdatePolicy.WriteResult.Unchanged, AppAutoUpdatePolicy.Set(["flow"], false, "test"));
+            Assert.False(AppAutoUpdatePolicy.IsEnabled("Flow"));
+            Assert.False(AppAutoUpdatePolicy.IsEnabled("FlowVPN"));
+
+            File.WriteAllText(AppAutoUpdatePolicy.FilePath, "[1]");
+            Assert.True(AppAutoUpdatePolicy.IsEnabled("Flow"));
+            Assert.False(AppAutoUpdatePolicy.IsEnabled("FlowVPN"));
+        }
+        finally { AppAutoUpdatePolicy.PathOverride = null; }
+    }
 }
