@@ -34,7 +34,7 @@ public static class ShellIconService
     // -------------------------------------------------------------------------
 
     [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
-    private struct SHFILEINFO
+    internal struct SHFILEINFO
     {
         public IntPtr hIcon;
         public int    iIcon;
@@ -52,7 +52,7 @@ public static class ShellIconService
     // -------------------------------------------------------------------------
 
     [DllImport("shell32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
-    private static extern IntPtr SHGetFileInfo(
+    internal static extern IntPtr SHGetFileInfo(
         string pszPath,
         uint dwFileAttributes,
         ref SHFILEINFO psfi,
