@@ -78,7 +78,7 @@ public static class Registration
         // produce different .lnk names that would otherwise be left behind.
         if (old != null) foreach (var p in old.Shortcuts) TryDelete(p);
 
-        var dir = Path.Combine(programsRoot, m.RegId);
+        var dir = Path.Combine(programsRoot, m.DisplayName);
         Directory.CreateDirectory(dir);
         var tray = TrayExe(m.AppDir);
         var icon = MainExe(m.AppDir) + ",0";
@@ -99,7 +99,7 @@ public static class Registration
         Link(Path.Combine(dir, Safe(t.Main) + ".lnk"), ("tray " + homeArg).Trim(), t.MainTip);
         Link(Path.Combine(dir, Safe(t.Status) + ".lnk"), ("tray --show " + homeArg).Trim(), t.StatusTip);
         Link(Path.Combine(dir, Safe(t.Uninstall) + ".lnk"), ("uninstall " + homeArg).Trim(), t.UninstallTip);
-        if (desktop) Link(Path.Combine(desktopRoot, Safe(t.Main) + ".lnk"), ("tray " + homeArg).Trim(), t.MainTip);
+        if (desktop) Link(Path.Combine(desktopRoot, Safe(m.DisplayName) + ".lnk"), ("tray " + homeArg).Trim(), t.MainTip);
 
         m.StartMenuDir = dir;
         m.InstalledAt = DateTime.Now;

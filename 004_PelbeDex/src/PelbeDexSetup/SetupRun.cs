@@ -182,7 +182,7 @@ namespace PelbeDexSetup
                 if (_choices.WhatIf)
                 {
                     Step(1, "plan",
-                        _lang.F("d.register_plan", Path.Combine(_choices.ProgramsRoot ?? Environment.GetFolderPath(Environment.SpecialFolder.Programs), _choices.RegId), _choices.RegId));
+                        _lang.F("d.register_plan", Path.Combine(_choices.ProgramsRoot ?? Environment.GetFolderPath(Environment.SpecialFolder.Programs), _choices.DisplayName), _choices.RegId));
                 }
                 else
                 {
