@@ -1,9 +1,6 @@
 namespace DorraTra.Platform.Ocr;
 
-/// <summary>
-/// OCR 응답의 단어 하나와 그 경계 상자.
-/// 인식 단어 한 개. 좌표는 OCR 에 준 비트맵의 픽셀 — <see cref="FlowOcrResult.Scale"/> 로 원본 좌표로 되돌린다.
-/// </summary>
+/// <summary>인식 단어 한 개. 좌표는 OCR 에 준 비트맵의 픽셀 — <see cref="FlowOcrResult.Scale"/> 로 원본 좌표로 되돌린다.</summary>
 /// <param name="X">왼쪽 가장자리.</param>
 /// <param name="Y">위 가장자리.</param>
 public sealed record FlowOcrWord(string Text, double X, double Y, double Width, double Height);

@@ -10,7 +10,7 @@ using WinRtOcrResult = Windows.Media.Ocr.OcrResult;
 
 namespace DorraTra.Platform.Ocr
 {
-    // FlowOcrWord·FlowOcrLine 은 FlowOcr.cs 에 있다(한 벌만 빌드).
+    // FlowOcrWord·FlowOcrLine 은 FlowOcr.cs 에 있다.
 
     /// <summary>
     /// 인식 결과와, 박스 좌표를 어떤 비트맵 기준으로 돌려줬는지. 축소·확대 없이 인식했다면
