@@ -156,7 +156,7 @@ public class ThemeDictionaryTests
 
     private static IEnumerable<string> SourceFiles(string pattern) =>
         Directory.GetDirectories(Root, "00*").SelectMany(d => Directory.EnumerateFiles(d, pattern, SearchOption.AllDirectories))
-            .Where(f => !f.Split(Path.DirectorySeparatorChar).Any(p => p is "bin" or "obj" || p.StartsWith("_wip_", StringComparison.Ordinal)));
+            .Where(f => !f.Split(Path.DirectorySeparatorChar).Any(p => p is "bin" or "obj"));
 
     private static string FindRoot()
     {
