@@ -23,8 +23,8 @@ public static class FlowContract
 
         // 사유값 자체를 표에 싣는다.
         var reasons = new JsonObject();
-        // Reasons come from FlowReasons.For; codes that For does not map, such as 1, 3, 4 and 5,
-        // come out as "error".
+        // Reasons come from FlowReasons.For; a code that For does not map, such as 1, comes out as
+        // "error".
         foreach (var (name, code) in CodeTable)
             reasons[name] = FlowReasons.For(code);
 

@@ -25,6 +25,9 @@ public static class FlowReasons
     {
         0 => Ok,
         2 => Usage,
+        3 => Password,
+        4 => Engine,
+        5 => Timeout,
         6 => LoginRequired,
         7 => NotRunning,
         11 => Partial,

@@ -26,6 +26,13 @@ public class ContractTests
     }
 
     [Fact]
+    public void FlowReasons_give_back_the_code_they_were_made_from()
+    {
+        foreach (var code in new[] { FlowCodes.Password, FlowCodes.Engine, FlowCodes.Timeout })
+            Assert.Equal(code, FlowReasons.CodeFor(FlowReasons.For(code)));
+    }
+
+    [Fact]
     public void HubCommandNames_map_old_spellings_from_the_shipped_list()
     {
         Assert.Equal(HubCommandNames.RefreshStatus, HubCommandNames.Canonical("Refresh_Status"));
