@@ -65,7 +65,21 @@ public sealed class FolderItemStore<T> where T : class
         var quarantined = new List<string>();
 
         if (!Directory.Exists(Folder))
+        {
+            // Exists also reports false when the folder cannot be reached, so only a folder that
+            // is really missing counts as empty.
+            try { File.GetAttributes(Folder); }
+            catch (Exception ex) when (ex is (IOException and not FileNotFoundException and not DirectoryNotFoundException)
+                                    or UnauthorizedAccessException or System.Security.SecurityException)
+            {
+                DiagLog.Warn(_o.LogArea, $"폴더에 닿지 못함 — 빈 목록(저장으로 덮지 말 것): {Folder}: {ex.Message}");
+                return new FolderItemLoadResult<T>(items, failed, quarantined, true);
+            }
+            catch (Exception ex) when (ex is FileNotFoundException or DirectoryNotFoundException)
+            {
+            }
             return new FolderItemLoadResult<T>(items, failed, quarantined, false);
+        }
 
         string[] files;
         try
