@@ -313,9 +313,11 @@ public static class ProcessRunner
         var outEof = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
         var errEof = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
 
-        // EnableRaisingEvents is needed for WaitForExitAsync to see the exit. The handlers must be
+        // EnableRaisingEvents is needed for the Exited event to see the exit. The handlers must be
         // attached before Start so that no early line is missed.
         using var proc = new System.Diagnostics.Process { StartInfo = psi, EnableRaisingEvents = true };
+        var exitSignal = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        proc.Exited += (_, _) => exitSignal.TrySetResult();
         proc.OutputDataReceived += (_, e) => Emit(e.Data, outSb, onOut, outEof);
         proc.ErrorDataReceived += (_, e) => Emit(e.Data, errSb, onErr, errEof);
 
@@ -337,7 +339,7 @@ public static class ProcessRunner
         bool exited;
         try
         {
-            await proc.WaitForExitAsync(cts.Token).ConfigureAwait(false);
+            await exitSignal.Task.WaitAsync(cts.Token).ConfigureAwait(false);
             exited = true;
         }
         catch (OperationCanceledException)

@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using DorraTra.Core.Process;
 
 namespace DorraTra.Tests.Core;
@@ -22,5 +23,14 @@ public class ProcessRunnerTests
 
         var missing = ProcessRunner.Run("no-such-program-dorratra", "");
         Assert.True(missing.StartFailed);
+    }
+
+    [Fact]
+    public async Task Line_run_returns_soon_after_exit_when_a_grandchild_keeps_the_pipes()
+    {
+        var clock = Stopwatch.StartNew();
+        var r = await ProcessRunner.RunWithLinesAsync("sh", ["-c", "sleep 30 & echo hi; exit 4"], null, null, TimeSpan.FromSeconds(20));
+        Assert.Equal((false, 4, "hi"), (r.TimedOut, r.ExitCode, r.StdOut.Trim()));
+        Assert.True(clock.Elapsed < TimeSpan.FromSeconds(15), clock.Elapsed.ToString());
     }
 }
