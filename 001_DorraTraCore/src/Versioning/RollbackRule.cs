@@ -53,7 +53,7 @@ public static class RollbackRule
         return order switch
         {
             VersionOrder.Newer => ClientAction.Update,
-            VersionOrder.Same => rollbackFlag ? ClientAction.Ignore : ClientAction.Update,
+            VersionOrder.Same => ClientAction.Ignore,
             VersionOrder.Older => rollbackFlag ? ClientAction.Rollback : ClientAction.Ignore,
             _ => ClientAction.Ignore,
         };

@@ -24,6 +24,7 @@ public class VersionTests
         Assert.Equal(ClientAction.Rollback, ClientDecide("1.0.0.6", "1.0.0.5", rollbackFlag: true));
         Assert.Equal(ClientAction.Ignore, ClientDecide("1.0.0.6", "1.0.0.5", rollbackFlag: false));
         Assert.Equal(ClientAction.Ignore, ClientDecide("1.0.0.6", "garbage", rollbackFlag: true));
+        Assert.Equal(ClientAction.Ignore, ClientDecide("1.0.0.5", "1.0.0.5", rollbackFlag: false));
 
         Assert.True(ServerShouldOfferRollback(true, "1.0.0.6", "1.0.0.5", ["1.0.0.6"]));
         Assert.False(ServerShouldOfferRollback(true, "1.0.0.6", "1.0.0.5", ["1.0.0.4"]));
