@@ -202,7 +202,8 @@ public static class FlowDragReorder
         {
             Source = host,
             Indices = indices,
-            Items = indices.Select(host.ItemAt).ToList()
+            Items = indices.Select(host.ItemAt).ToList(),
+            Pressed = pressed
         };
         var data = new DataObject(PayloadFormat, payload);
         try
@@ -350,7 +351,8 @@ public static class FlowDragReorder
         switch (kind)
         {
             case Kind.Same:
-                ApplySame(host, payload.Indices, insertion.Index);
+                // Without ReorderMany only the pressed item can move within the same container.
+                ApplySame(host, payload.Indices.Count > 1 && host.Handler?.ReorderMany == null ? new[] { payload.Pressed } : payload.Indices, insertion.Index);
                 e.Effects = DragDropEffects.Move;
                 break;
             case Kind.Cross:
@@ -507,6 +509,7 @@ public static class FlowDragReorder
         public required Host Source { get; init; }
         public required IReadOnlyList<int> Indices { get; init; }
         public required IReadOnlyList<object> Items { get; init; }
+        public int Pressed { get; init; }
     }
 
     private abstract class Host
