@@ -319,6 +319,9 @@ public static class FlowItemCommands
             // A single-select ListBox cannot select all, so it falls through and returns false.
             case ListBox { SelectionMode: not SelectionMode.Single } lb:
                 ; lb.SelectAll(); return true;
+            // A single-select DataGrid cannot select all either, so it returns false.
+            case DataGrid { SelectionMode: DataGridSelectionMode.Single }:
+                return false;
             case MultiSelector ms: // DataGrid
                 ; ms.SelectAll(); return true;
         }
