@@ -45,7 +45,7 @@ public static class ColumnFill
             typeof(ColumnFill),
             new PropertyMetadata(false));
 
-    /// <summary>채움 칸의 디자인 폭 — 처음 비어 있다가(NaN) Apply 첫 진입에서 그때의 <see cref="GridViewColumn.Width"/>
+    /// <summary>채움 칸의 디자인 폭 — 처음 비어 있다가(NaN) 양의 폭을 처음 보는 Apply 에서 그때의 <see cref="GridViewColumn.Width"/>
     /// (Auto 면 ActualWidth)를 기록함.</summary>
     private static readonly DependencyProperty DesignWidthProperty =
         DependencyProperty.RegisterAttached(
@@ -118,10 +118,10 @@ public static class ColumnFill
         // for the whole table.
         if (!(bool)lv.GetValue(UserSizedProperty))
         {
-            if (double.IsNaN((double)col.GetValue(DesignWidthProperty)))
+            if (!((double)col.GetValue(DesignWidthProperty) > 0))
             {
-                // The design width is captured once, on the first Apply; an Auto column records
-                // the ActualWidth it had at that moment.
+                // The design width is captured on the first Apply that sees a positive width; an
+                // Auto column records the ActualWidth it had at that moment.
                 col.SetValue(DesignWidthProperty, double.IsNaN(col.Width) ? col.ActualWidth : col.Width);
             }
             double design = (double)col.GetValue(DesignWidthProperty);
@@ -155,11 +155,12 @@ public static class ColumnFill
 
         // 이미 처리된 이벤트도 받도록 handledEventsToo = true 로 구독.
         lv.AddHandler(System.Windows.Controls.Primitives.Thumb.DragCompletedEvent,
-            (System.Windows.Controls.Primitives.DragCompletedEventHandler)((_, _) =>
+            (System.Windows.Controls.Primitives.DragCompletedEventHandler)((_, e) =>
             {
-                // Any Thumb drag inside the ListView sets this flag, including scrollbar thumbs,
-                // since the event is routed from every descendant.
-                lv.SetValue(UserSizedProperty, true);
+                // The event is routed from every descendant Thumb, so only the gripper of a
+                // column header sets this flag; scrollbar thumbs are ignored.
+                if (e.OriginalSource is System.Windows.Controls.Primitives.Thumb { TemplatedParent: GridViewColumnHeader })
+                    lv.SetValue(UserSizedProperty, true);
             }), true);
     }
 }
