@@ -233,6 +233,11 @@ public class FlowAutocomplete : Control
             return;
         }
 
+        if (fa._textBox is not null && fa._textBox.Text != (fa.Text ?? string.Empty))
+        {
+            fa._textBox.Text = fa.Text ?? string.Empty;
+        }
+
         fa.RecomputeSuggestions();
 
         if (fa._textBox is not null && fa._textBox.IsKeyboardFocusWithin)
@@ -323,7 +328,7 @@ public class FlowAutocomplete : Control
         // Returns early when the box already matches Text, which happens after CommitSelection or
         // OnApplyTemplate write both sides.
         string newText = _textBox.Text ?? string.Empty;
-        if (newText == Text)
+        if (newText == (Text ?? string.Empty))
         {
             return;
         }
