@@ -514,6 +514,7 @@ public class FlowBrowser : Control
         // Watch for popup children that raise routine Click events (e.g. the user picks a menu item),
         // so the popup can auto-close.
         _menuPopup?.AddHandler(ButtonBase.ClickEvent, new RoutedEventHandler(OnMenuPopupInnerClick));
+        _menuPopup?.AddHandler(MenuItem.ClickEvent, new RoutedEventHandler(OnMenuPopupInnerClick));
 
         if (_minimizeButton is not null)
             _minimizeButton.Click += OnMinimizeClick;
@@ -588,6 +589,15 @@ public class FlowBrowser : Control
         _innerWebView.CoreWebView2InitializationCompleted += OnCoreReady;
 
         RefreshHistoryState();
+
+        // The initialization event does not fire again for a core that already exists.
+        var ready = _innerWebView.CoreWebView2;
+        if (ready is not null)
+        {
+            ready.DocumentTitleChanged -= OnDocumentTitleChanged;
+            ready.DocumentTitleChanged += OnDocumentTitleChanged;
+            PageTitle = ready.DocumentTitle ?? string.Empty;
+        }
     }
 
     private void OnCoreReady(object? sender, CoreWebView2InitializationCompletedEventArgs e)
@@ -633,7 +643,9 @@ public class FlowBrowser : Control
     private void SyncUrlFromWebView()
     {
         if (_webView is null) return;
-        var url = _webView.Source?.ToString() ?? string.Empty;
+        // The inner WebView2's Source follows in-page navigation; FlowWebView.Source keeps the
+        // last requested address.
+        var url = (_innerWebView?.Source ?? _webView.Source)?.ToString() ?? string.Empty;
         // _suppressUrlSync stays set while UrlText is written so OnSourceChanged, if it runs
         // during this sync, leaves the URL bar text alone. The finally block clears the flag even
         // if a setter throws, so later Source changes still update the bar.
@@ -709,16 +721,21 @@ public class FlowBrowser : Control
     private void OnHomeClick(object sender, RoutedEventArgs e)
     {
         // A null HomeUrl makes the Home button do nothing. Setting Source routes the navigation
-        // through OnSourceChanged.
+        // through OnSourceChanged; the inner WebView2, whose Source follows in-page navigation, is
+        // also set directly, since Source (and FlowWebView.Source) may already equal HomeUrl.
         if (HomeUrl is not null)
+        {
             Source = HomeUrl;
+            if (_innerWebView?.CoreWebView2 is not null)
+                _innerWebView.Source = HomeUrl;
+        }
     }
 
     private void OnBookmarkClick(object sender, RoutedEventArgs e)
     {
         // Source can be null, for example before any navigation, so subscribers may receive null
         // despite the non-nullable Uri event argument.
-        BookmarkClicked?.Invoke(this, Source);
+        BookmarkClicked?.Invoke(this, _innerWebView?.Source ?? Source);
     }
 
     private void OnMenuClick(object sender, RoutedEventArgs e)
@@ -814,6 +831,7 @@ public class FlowBrowser : Control
         // RemoveHandler needs a handler that compares equal to the one added. A new delegate over
         // the same method and target does, so a fresh instance works here.
         _menuPopup?.RemoveHandler(ButtonBase.ClickEvent, new RoutedEventHandler(OnMenuPopupInnerClick));
+        _menuPopup?.RemoveHandler(MenuItem.ClickEvent, new RoutedEventHandler(OnMenuPopupInnerClick));
 
         if (_minimizeButton is not null)
             _minimizeButton.Click -= OnMinimizeClick;
