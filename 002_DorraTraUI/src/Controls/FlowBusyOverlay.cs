@@ -369,6 +369,7 @@ public class FlowBusyOverlay : ContentControl
             else Dispatcher.BeginInvoke((Action)(() => SetCurrentValue(IsBusyProperty, busy)));
         };
         FlowAsyncGuard.SubscribeBusy(_busyListener);
+        if (IsBusy != FlowAsyncGuard.IsBusy) SetCurrentValue(IsBusyProperty, FlowAsyncGuard.IsBusy);
     }
 
     private void UnsubscribeGlobalBusy()
