@@ -32,11 +32,11 @@ public class FlowCircularProgress : Control
 
     public static readonly DependencyProperty ShowLabelProperty =
         DependencyProperty.Register(nameof(ShowLabel), typeof(bool), typeof(FlowCircularProgress),
-            new PropertyMetadata(true));
+            new PropertyMetadata(true, OnVisualChanged));
 
     public static readonly DependencyProperty LabelProperty =
         DependencyProperty.Register(nameof(Label), typeof(string), typeof(FlowCircularProgress),
-            new PropertyMetadata(string.Empty));
+            new PropertyMetadata(string.Empty, OnVisualChanged));
 
     private const string PartArc = "PART_Arc";
     private const string PartLabel = "PART_Label";
