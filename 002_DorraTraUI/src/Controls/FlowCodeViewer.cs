@@ -230,6 +230,23 @@ public class FlowCodeViewer : RichTextBox
     private static string ExtractPlainText(RichTextBox rtb)
         => new TextRange(rtb.Document.ContentStart, rtb.Document.ContentEnd).Text;
 
+    private static TextPointer? PositionAtCharOffset(FlowDocument doc, int chars)
+    {
+        TextPointer? p = doc.ContentStart;
+        while (p is not null)
+        {
+            if (p.GetPointerContext(LogicalDirection.Forward) == TextPointerContext.Text)
+            {
+                int len = p.GetTextRunLength(LogicalDirection.Forward);
+                if (chars <= len)
+                    return p.GetPositionAtOffset(chars);
+                chars -= len;
+            }
+            p = p.GetNextContextPosition(LogicalDirection.Forward);
+        }
+        return null;
+    }
+
     /// <summary>Gutter shows 1..line count of the source text (not rendered-wrap lines).</summary>
     private void RebuildLineNumbers()
     {
@@ -261,9 +278,9 @@ public class FlowCodeViewer : RichTextBox
         {
             try
             {
-                // This is a symbol offset into the old document. It is reapplied to the new one,
-                // and GetPositionAtOffset may return null if the new one is shorter.
-                caretOffset = Document.ContentStart.GetOffsetToPosition(CaretPosition);
+                // This is a character offset into the old document's text. It is mapped back onto
+                // the new document's runs, and may not be found if the new one is shorter.
+                caretOffset = new TextRange(Document.ContentStart, CaretPosition).Text.Length;
             }
             catch (Exception ex)
             {
@@ -307,7 +324,7 @@ public class FlowCodeViewer : RichTextBox
             Document = doc;
             if (preserveCaret && caretOffset >= 0)
             {
-                TextPointer? restored = Document.ContentStart.GetPositionAtOffset(caretOffset);
+                TextPointer? restored = PositionAtCharOffset(Document, caretOffset);
                 if (restored is not null)
                     CaretPosition = restored;
             }
