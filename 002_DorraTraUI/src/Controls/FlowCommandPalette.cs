@@ -447,6 +447,10 @@ public class FlowCommandPalette : Control
                 e.Handled = true;
                 break;
             case Key.Enter:
+                if (_debounce.IsEnabled)
+                {
+                    OnDebounceTick(_debounce, EventArgs.Empty);
+                }
                 InvokeSelected();
                 e.Handled = true;
                 break;
@@ -636,7 +640,6 @@ public class FlowCommandPalette : Control
             unhooked = true;
             isOpenDescriptor.RemoveValueChanged(palette, isOpenHandler);
         }
-        host.Closed += (_, _) => Unhook();
         EventHandler? shutdownHandler = null;
         shutdownHandler = (_, _) =>
         {
@@ -645,6 +648,11 @@ public class FlowCommandPalette : Control
             {
                 host.Dispatcher.ShutdownStarted -= shutdownHandler;
             }
+        };
+        host.Closed += (_, _) =>
+        {
+            Unhook();
+            host.Dispatcher.ShutdownStarted -= shutdownHandler;
         };
         host.Dispatcher.ShutdownStarted += shutdownHandler;
 
