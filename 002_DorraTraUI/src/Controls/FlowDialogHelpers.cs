@@ -21,7 +21,7 @@ internal static class FlowDialogHelpers
 
     /// <summary>
     /// Run a UI-touching dialog <paramref name="show"/> factory on the UI thread and return its
-    /// result, regardless of the caller's thread. An STA caller that owns a dispatcher runs it
+    /// result, regardless of the caller's thread. An STA caller that owns a dispatcher (and the owner, if any) runs it
     /// directly; any other thread marshals via the owner's dispatcher, else the application's.
     /// </summary>
     public static T OnUiThread<T>(Func<T> show, Window? owner = null)
@@ -30,9 +30,10 @@ internal static class FlowDialogHelpers
         // without a dispatcher hop, which would otherwise risk re-entrancy while the dialog is
         // modal.
         var current = Thread.CurrentThread;
-        // STA callers with their own dispatcher run directly.
+        // STA callers with their own dispatcher run directly, unless the owner lives on another thread.
         if (current.GetApartmentState() == ApartmentState.STA
-            && System.Windows.Threading.Dispatcher.FromThread(current) is not null)
+            && System.Windows.Threading.Dispatcher.FromThread(current) is not null
+            && (owner is null || owner.CheckAccess()))
             return show();
 
         // The owner's dispatcher wins over the application's, so a dialog for a window on a
