@@ -623,10 +623,10 @@ public class FlowFilePreviewPane : Control, IDisposable
                     short s => s,
                     uint ui => (int)Math.Min(ui, 9u),
                     int i => i,
-                    _ => 1
+                    _ => 0
                 };
-                // Out-of-range values, including the 1 from an unknown type, fall through to the
-                // next query path. The result is always in 1..8.
+                // Out-of-range values, including the 0 from a missing tag or unknown type, fall
+                // through to the next query path. The result is always in 1..8.
                 if (orientation >= 1 && orientation <= 8)
                 {
                     return orientation;
