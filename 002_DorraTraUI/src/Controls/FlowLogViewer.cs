@@ -467,6 +467,16 @@ public class FlowLogViewer : Control
     {
         if (d is FlowLogViewer viewer)
         {
+            if (e.Property == SearchQueryProperty && viewer._searchBox != null
+                && viewer._searchBox.Text != viewer.SearchQuery)
+            {
+                viewer._searchBox.Text = viewer.SearchQuery;
+            }
+            if (e.Property == ErrorsOnlyProperty && viewer._errorsOnlyToggle != null
+                && viewer._errorsOnlyToggle.IsChecked != viewer.ErrorsOnly)
+            {
+                viewer._errorsOnlyToggle.IsChecked = viewer.ErrorsOnly;
+            }
             viewer.ApplyFilteredTextToViewer();
         }
     }
