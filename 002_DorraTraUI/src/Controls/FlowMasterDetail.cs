@@ -217,7 +217,7 @@ public class FlowMasterDetail : Grid
     {
         // Infinite widths (for example inside a horizontal ScrollViewer) skip fitting and keep the
         // wanted width.
-        if (IsDetailOpen && double.IsFinite(constraint.Width))
+        if (IsDetailOpen && double.IsFinite(constraint.Width) && !_splitter.IsDragging)
         {
             var splitter = _splitter.Width;
             var splitterWidth = double.IsFinite(splitter) ? splitter : 8;
@@ -268,9 +268,7 @@ public class FlowMasterDetail : Grid
     private void OnSplitterDragCompleted(object sender, System.Windows.Controls.Primitives.DragCompletedEventArgs e)
     {
         var key = StateKey;
-        // Without a key there is nowhere to save, so a drag with no key only changes the current
-        // layout.
-        if (string.IsNullOrEmpty(key) || !IsDetailOpen) return;
+        if (!IsDetailOpen) return;
         var width = _detailCol.ActualWidth;
         if (!double.IsFinite(width) || width < MinDetailWidth) return;
 
@@ -280,6 +278,9 @@ public class FlowMasterDetail : Grid
         // pinned to a pixel width.
         _detailCol.Width = new GridLength(width);
         _wantedWidth = width;
+        // Without a key there is nowhere to save, so a drag with no key only changes the current
+        // layout.
+        if (string.IsNullOrEmpty(key)) return;
         try
         {
             // Rounded to whole pixels before saving, so 431.6 is stored as 432.
