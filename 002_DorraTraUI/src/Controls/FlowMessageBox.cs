@@ -22,11 +22,22 @@ public static class FlowMessageBox
 
     /// <summary>
     /// Thread-static, so a token set through CancelNextWith on one thread never reaches a box shown
-    /// from another thread. OnUiThread may marshal the core onto the dispatcher thread, where this
-    /// slot stays default.
+    /// from another thread. Confirm and Show carry it themselves when OnUiThread marshals the core
+    /// onto the dispatcher thread.
     /// </summary>
     [System.ThreadStatic]
     private static CancellationToken _nextCancel;
+
+    private static T OnUiThreadWithNextCancel<T>(Func<T> core, Window? owner)
+    {
+        var token = _nextCancel;
+        _nextCancel = default;
+        return FlowDialogHelpers.OnUiThread(() =>
+        {
+            _nextCancel = token;
+            return core();
+        }, owner);
+    }
 
     /// <summary>
     /// 예/아니요 확인 상자를 UI 스레드에서 띄웁니다. 백그라운드 호출도 UI Dispatcher로 감싸 처리합니다.
@@ -38,7 +49,7 @@ public static class FlowMessageBox
         string? cancelText = null,
         bool isDestructive = false,
         Window? owner = null) =>
-        FlowDialogHelpers.OnUiThread(
+        OnUiThreadWithNextCancel(
             () => ConfirmCore(message, title, confirmText, cancelText, isDestructive, owner),
             owner);
 
@@ -179,7 +190,7 @@ public static class FlowMessageBox
         bool? showCopyButton = null,
         bool isDestructive = false,
         string? dontAskAgainKey = null) =>
-        FlowDialogHelpers.OnUiThread(
+        OnUiThreadWithNextCancel(
             () => ShowCore(message, title, buttons, icon, owner, showCopyButton, isDestructive, dontAskAgainKey),
             owner);
 
