@@ -118,6 +118,12 @@ public class FlowMiniWindow : FlowOverlayWindow
 		EntryPoint = "SendMessage")]
 	private static extern IntPtr SendMessage(IntPtr hWnd, int msg, IntPtr wParam, IntPtr lParam);
 
+	[System.Runtime.InteropServices.DllImport("user32.dll", CharSet = System.Runtime.InteropServices.CharSet.Auto)]
+	private static extern int GetWindowLong(IntPtr hWnd, int nIndex);
+
+	[System.Runtime.InteropServices.DllImport("user32.dll", CharSet = System.Runtime.InteropServices.CharSet.Auto)]
+	private static extern int SetWindowLong(IntPtr hWnd, int nIndex, int dwNewLong);
+
 	/// <inheritdoc />
 	public override void OnApplyTemplate()
 	{
@@ -210,7 +216,20 @@ public class FlowMiniWindow : FlowOverlayWindow
 
 		// SendMessage blocks while the system sizing loop runs and returns once the mouse is
 		// released.
-		SendMessage(hwnd, wmSysCommand, new IntPtr(scSizeBottomRight), IntPtr.Zero);
+		// The system only runs the sizing loop for a WS_THICKFRAME window, so the style is added
+		// for the duration of the loop and restored afterwards.
+		const int gwlStyle = -16;
+		const int wsThickFrame = 0x00040000;
+		int style = GetWindowLong(hwnd, gwlStyle);
+		SetWindowLong(hwnd, gwlStyle, style | wsThickFrame);
+		try
+		{
+			SendMessage(hwnd, wmSysCommand, new IntPtr(scSizeBottomRight), IntPtr.Zero);
+		}
+		finally
+		{
+			SetWindowLong(hwnd, gwlStyle, style);
+		}
 		// Marking the preview press handled keeps the grip's own mouse handlers from also seeing
 		// the press.
 		e.Handled = true;
