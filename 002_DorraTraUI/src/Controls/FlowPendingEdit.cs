@@ -26,9 +26,9 @@ public static class FlowPendingEdit
 
     /// <summary>요소 자체의 미커밋 여부. / Whether the element itself has uncommitted input.</summary>
     public static bool IsUncommitted(DependencyObject? element)
-        => element is TextBox tb
+        => OwnerOf(element) is TextBox tb
             ? tb.GetBindingExpression(TextBox.TextProperty)?.IsDirty == true
-            : element is ComboBox { IsEditable: true } cb
+            : OwnerOf(element) is ComboBox { IsEditable: true } cb
                 && cb.GetBindingExpression(ComboBox.TextProperty)?.IsDirty == true;
 
     /// <summary>
@@ -41,7 +41,7 @@ public static class FlowPendingEdit
     {
         // Slider-type RangeBase values can be committed here, but IsUncommitted does not check
         // them.
-        BindingExpressionBase? be = element switch
+        BindingExpressionBase? be = OwnerOf(element) switch
         {
             TextBox tb => tb.GetBindingExpression(TextBox.TextProperty),
             ComboBox { IsEditable: true } cb => cb.GetBindingExpression(ComboBox.TextProperty),
@@ -74,6 +74,10 @@ public static class FlowPendingEdit
         root.AddHandler(TextBoxBase.TextChangedEvent, handler);
         return new Unhook(() => root.RemoveHandler(TextBoxBase.TextChangedEvent, handler));
     }
+
+    // The inner edit box of an editable ComboBox stands for the ComboBox that owns the binding.
+    private static DependencyObject? OwnerOf(DependencyObject? element)
+        => element is TextBox { TemplatedParent: ComboBox { IsEditable: true } cb } ? cb : element;
 
     // TR: 포커스 요소가 scope 안(자신·비주얼 자손·논리 자손)에 있을 때만 돌려준다. / EN: Returns the focused element only when it lies within scope (itself, a visual descendant or a logical descendant).
     private static DependencyObject? FocusedIn(DependencyObject? scope)
