@@ -420,9 +420,9 @@ namespace DorraTra.UI.Controls
             {
                 if (!IsAcceptable(ch, AllowLetters)) continue;
                 filtered.Append(AllowLetters ? char.ToUpperInvariant(ch) : ch);
-                // Stops at the room left from startIndex, e.g. Length 6, start 2: at most 4
-                // characters.
-                if (filtered.Length >= Length - startIndex) break;
+                // Stops at the room left from where the paste lands (startIndex, or the end of a
+                // shorter Value), e.g. Length 6, start 2: at most 4 characters.
+                if (filtered.Length >= Length - Math.Min(startIndex, (Value ?? string.Empty).Length)) break;
             }
             if (filtered.Length == 0) return;
 
