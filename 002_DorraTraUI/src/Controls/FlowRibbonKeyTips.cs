@@ -20,7 +20,7 @@ namespace DorraTra.UI.Controls;
 /// - Releasing Alt (alone) shows the tier-1 tips: the tabs.
 /// - A tab tip selects that tab and shows its tier-2 tips.
 /// - A tip on a control invokes it: toggles the Toggle's IsChecked, raises the
-///   Button's Click (so Command still wires), or moves Focus.
+///   Button's Click and runs its Command, or moves Focus.
 /// - Escape goes back from tier 2 to tier 1, or closes tier 1; another Alt
 ///   release or any other non-letter key closes the tips.
 /// </summary>
@@ -244,17 +244,34 @@ public static class FlowRibbonKeyTips
             // An indeterminate (null) state counts as unchecked, so it becomes checked.
             toggle.IsChecked = !toggle.IsChecked.GetValueOrDefault();
             toggle.RaiseEvent(new RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent, toggle));
+            ExecuteCommand(toggle);
             return;
         }
         if (target is ButtonBase button)
         {
             Hide(s);
             button.RaiseEvent(new RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent, button));
+            ExecuteCommand(button);
             return;
         }
 
         Hide(s);
         target.Focus(); // TabItem, etc.
+    }
+
+    private static void ExecuteCommand(ButtonBase b)
+    {
+        var command = b.Command;
+        if (command is RoutedCommand routed)
+        {
+            var commandTarget = b.CommandTarget ?? b;
+            if (routed.CanExecute(b.CommandParameter, commandTarget))
+                routed.Execute(b.CommandParameter, commandTarget);
+        }
+        else if (command != null && command.CanExecute(b.CommandParameter))
+        {
+            command.Execute(b.CommandParameter);
+        }
     }
 
     private static void ShowCurrent(Session s)
