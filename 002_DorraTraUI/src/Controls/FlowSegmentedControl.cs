@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Collections.Specialized;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
@@ -152,6 +153,9 @@ public class FlowSegmentedControl : ItemsControl
         // Select itself writes SelectedItem; this guard stops that write from feeding back in.
         if (self._syncing) return;
 
+        // An item set before Items is populated is kept and applied in OnItemsChanged.
+        if (e.NewValue is not null && self.Items.Count == 0) return;
+
         var newIdx = e.NewValue is null ? -1 : self.Items.IndexOf(e.NewValue);
         self.Select(newIdx);
     }
@@ -161,6 +165,9 @@ public class FlowSegmentedControl : ItemsControl
         // Re-entry happens when the IsChecked writes below raise OnChecked or OnUnchecked on the
         // items; the flag turns those calls into no-ops.
         if (_syncing) return;
+
+        // While Items is empty the requested index is kept and applied in OnItemsChanged.
+        if (index >= 0 && Items.Count == 0) return;
 
         // An index past the end is treated as no selection. A negative index other than -1 is
         // passed through unchanged.
@@ -201,6 +208,17 @@ public class FlowSegmentedControl : ItemsControl
         // not swallowed by the guard.
         if (changed)
             RaiseEvent(new RoutedEventArgs(SelectionChangedEvent, this));
+    }
+
+    /// <summary>Applies a selection that was set while Items was still empty.</summary>
+    protected override void OnItemsChanged(NotifyCollectionChangedEventArgs e)
+    {
+        base.OnItemsChanged(e);
+        if (_syncing || Items.Count == 0) return;
+
+        var itemIdx = SelectedItem is null ? -1 : Items.IndexOf(SelectedItem);
+        if (itemIdx >= 0 && itemIdx != SelectedIndex) Select(itemIdx);
+        else if (SelectedItem is null && SelectedIndex >= 0 && SelectedIndex < Items.Count) Select(SelectedIndex);
     }
 
     /// <summary>子項按下（Toggle 切到 Checked） — 由容器回呼，把選擇同步到 SelectedIndex。</summary>
