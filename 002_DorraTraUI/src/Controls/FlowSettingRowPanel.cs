@@ -138,7 +138,10 @@ namespace DorraTra.UI.Controls
             double topHeight = Math.Max(iconHeight, label?.DesiredSize.Height ?? 0);
             // Stacked height is the taller of icon or label, plus the row gap, plus the content
             // height.
-            return new Size(available, topHeight + RowGap.Top + (content?.DesiredSize.Height ?? 0));
+            double stackedWidth = double.IsInfinity(available)
+                ? iconWidth + Math.Max(label?.DesiredSize.Width ?? 0, content?.DesiredSize.Width ?? 0)
+                : available;
+            return new Size(stackedWidth, topHeight + RowGap.Top + (content?.DesiredSize.Height ?? 0));
         }
 
         protected override Size ArrangeOverride(Size finalSize)
