@@ -284,7 +284,7 @@ public class FlowVirtualizingWrapPanel : VirtualizingPanel, IScrollInfo
             case NotifyCollectionChangedAction.Move:
                 // Containers at the changed position are dropped here and regenerated on the next
                 // measure.
-                RemoveInternalChildRange(args.Position.Index, args.ItemUICount);
+                RemoveInternalChildRange(args.Action == NotifyCollectionChangedAction.Move ? args.OldPosition.Index : args.Position.Index, args.ItemUICount);
                 break;
             case NotifyCollectionChangedAction.Reset:
                 // After a reset the old offset may point past the new content.
