@@ -317,7 +317,7 @@ public static class MarqueeSelection
 
         // With logical scrolling the offset counts items, so only the sign is used and the list
         // moves one item per tick.
-        if (ScrollViewer.GetCanContentScroll(c) || sv.CanContentScroll)
+        if (LogicalScroll(c, sv))
             sv.ScrollToVerticalOffset(sv.VerticalOffset + Math.Sign(edge)); // 가상화 목록은 한 번에 한 줄씩
         else
             sv.ScrollToVerticalOffset(sv.VerticalOffset + edge);
@@ -336,7 +336,7 @@ public static class MarqueeSelection
         {
             // Under logical scrolling the offset change is in items and is converted to pixels. A
             // change of 3 items with 24 px rows gives a shift of 72.
-            double rowH = ScrollViewer.GetCanContentScroll(c) || sv.CanContentScroll ? RowHeightGuess(c) : 1;
+            double rowH = LogicalScroll(c, sv) ? RowHeightGuess(c) : 1;
             shift = (sv.VerticalOffset - s.OriginScrollY) * rowH;
         }
         var origin = new Point(s.Origin.X, s.Origin.Y - shift);
@@ -362,7 +362,8 @@ public static class MarqueeSelection
             for (int i = 0; i < n; i++)
                 bounds.Add(ContainerBounds(c, ic, i));
             foreach (int i in FlowSelectionMath.MarqueeHits(bounds, raw))
-                if (!InCollapsedGroup(ic, ic.Items[i])) hit.Add(ic.Items[i]);
+                if (!ReferenceEquals(ic.Items[i], CollectionView.NewItemPlaceholder) && !InCollapsedGroup(ic, ic.Items[i]))
+                    hit.Add(ic.Items[i]);
             ApplySelection(c, s, hit);
             return;
         }
@@ -544,6 +545,13 @@ public static class MarqueeSelection
         }
         return null;
     }
+
+    /// <summary>Content scrolling counts items only when a stack panel hosts the items and scrolls by item;
+    /// other hosts (WrapPanel, FlowVirtualizingWrapPanel) and ScrollUnit.Pixel scroll in pixels.</summary>
+    private static bool LogicalScroll(Control c, ScrollViewer sv) =>
+        (ScrollViewer.GetCanContentScroll(c) || sv.CanContentScroll)
+        && FlowVisualTree.FindDescendant<Panel>(c, p => p.IsItemsHost) is StackPanel or VirtualizingStackPanel
+        && VirtualizingPanel.GetScrollUnit(c) == ScrollUnit.Item;
 
     private static double RowHeightGuess(Control c)
     {
