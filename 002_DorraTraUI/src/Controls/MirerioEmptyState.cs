@@ -101,9 +101,16 @@ public static class MirerioEmptyState
         }
         Refresh();
         // Re-splits on every Text change, so the source block stays the one place code writes to.
-        // The handler holds the source and never unsubscribes.
-        DependencyPropertyDescriptor.FromProperty(TextBlock.TextProperty, typeof(TextBlock))
-            .AddValueChanged(source, (_, _) => Refresh());
+        // The handler is attached while the card is loaded and removed when it unloads.
+        var textDescriptor = DependencyPropertyDescriptor.FromProperty(TextBlock.TextProperty, typeof(TextBlock));
+        EventHandler onTextChanged = (_, _) => Refresh();
+        wrapped.Loaded += (_, _) =>
+        {
+            textDescriptor.RemoveValueChanged(source, onTextChanged);
+            textDescriptor.AddValueChanged(source, onTextChanged);
+            Refresh();
+        };
+        wrapped.Unloaded += (_, _) => textDescriptor.RemoveValueChanged(source, onTextChanged);
 
         // The card shows and hides with the source, which must stay in the tree (usually
         // collapsed) for this binding and the text tracking to matter.
