@@ -32,7 +32,7 @@ public sealed class RemoteHostPanel : UserControl
     private FlowBadge _secureBadge;
     private FlowButton _captureButton;
     /// <summary>
-    /// Bumped by every capture start and on unload; a capture that completes under an older value
+    /// Bumped by every capture start, on unload and on Source change; a capture that completes under an older value
     /// is dropped so a stale image never replaces a newer one.
     /// </summary>
     private int _captureGen;
@@ -50,7 +50,7 @@ public sealed class RemoteHostPanel : UserControl
     /// </summary>
     public void Refresh() { Rebuild(keepImage: true); }
 
-    private void Rebuild() { Rebuild(keepImage: false); }
+    private void Rebuild() { _captureGen++; Rebuild(keepImage: false); }
 
     private void Rebuild(bool keepImage)
     {
