@@ -237,9 +237,11 @@ public static class ScrollOverflowProbe
         }
 
         // 짝 — 같은 칸에 겹친 이름 붙은 자식들. 하나씩만 보이게 해서 그려 보고, 원래 표시 상태로 되돌린다.
+        HashSet<Panel> cycledHere = new();
         foreach ((Panel switcher, List<FrameworkElement> images) in Switchers(root).ToList())
         {
-            if (!seenSwitchers.Add(switcher)) continue;
+            if (!seenSwitchers.Add(switcher) && !cycledHere.Contains(switcher)) continue;
+            cycledHere.Add(switcher);
             // Visibility values are saved in list order so they can be restored one to one after
             // each pick.
             Visibility[] saved = images.Select(c => c.Visibility).ToArray();
