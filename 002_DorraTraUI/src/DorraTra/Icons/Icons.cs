@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Windows.Media;
 
@@ -16,6 +17,13 @@ public sealed record MirerioIconData(string Id, string NameKo, string NameEn, st
     /// property is first read, so icons that are never drawn are never parsed.
     /// </summary>
     private Geometry? _s, _f;
+    private MirerioIconData(MirerioIconData original)
+    {
+        Id = original.Id; NameKo = original.NameKo; NameEn = original.NameEn; Stroke = original.Stroke; Fill = original.Fill;
+    }
+    public bool Equals(MirerioIconData? other) =>
+        other is not null && Id == other.Id && NameKo == other.NameKo && NameEn == other.NameEn && Stroke == other.Stroke && Fill == other.Fill;
+    public override int GetHashCode() => HashCode.Combine(Id, NameKo, NameEn, Stroke, Fill);
     /// <summary>
     /// An empty Stroke yields Geometry.Empty rather than null, so callers can always draw
     /// StrokeGeometry without checking. Geometry.Parse throws on malformed path text, but only on
