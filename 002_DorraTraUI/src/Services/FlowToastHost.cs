@@ -562,7 +562,7 @@ public static class FlowToastHost
             // 이전 알림들을 위로 밀어 올립니다.
             foreach (var other in _active)
             {
-                if (other == this) continue;
+                if (other == this || other._isClosing) continue;
                 // Uses this toast's height, so with FallbackHeight (80) before measure the others
                 // move 88 DIP up with the default gap.
                 other.AnimateTo(targetX, other.Top - height - ToastGap);
