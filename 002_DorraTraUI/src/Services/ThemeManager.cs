@@ -261,6 +261,11 @@ public sealed class ThemeManager
         // is back.
         if (!string.IsNullOrEmpty(_currentAccentHex) && !isHc)
             ApplyAccentColor(_currentAccentHex);
+        else if (isHc)
+            foreach (var key in new[] { "AccentColor", "AccentHoverColor", "AccentPressedColor", "AccentSubtleColor", "AccentOnColor", "FocusRingColor",
+                                        "AccentBrush", "AccentHoverBrush", "AccentPressedBrush", "AccentSubtleBrush", "AccentOnBrush", "FocusRingBrush",
+                                        "AccentTextColor", "AccentTextBrush" })
+                app.Resources.Remove(key);
 
         ThemeChanged?.Invoke(this, actual);
         NotifyThemeApplied(this, actual);
