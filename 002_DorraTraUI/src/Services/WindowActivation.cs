@@ -335,8 +335,9 @@ public static class WindowActivation
             window.Topmost = wasTopmost;
 
             // ForceForeground 가 false 여도 이미 창을 보여 줬으니 호출자에게 실패로 돌리지 않는다.
-            success = ForceForeground(hwnd, o.UseAttachThreadInput);
-            if (!success)
+            bool foreground = ForceForeground(hwnd, o.UseAttachThreadInput);
+            success = foreground || window.IsVisible;
+            if (!foreground)
             {
                 DiagLog.Info("WindowActivation", "창을 보였지만 전경 전환은 포커스 잠금에 막혔습니다(작업 표시줄 깜빡임으로 대신).");
             }
