@@ -100,7 +100,7 @@ namespace DorraTra.UI.Services
                 // The handler is captured per window on an application-wide event. Without this
                 // removal, the closed window would stay referenced and would try to save again at
                 // logoff.
-                if (app is not null) app.SessionEnding -= OnSessionEnding; // 앱 전체 수명의 구독을 창 닫힘에서 해제
+                if (app is not null && app.Dispatcher.CheckAccess()) app.SessionEnding -= OnSessionEnding; // 앱 전체 수명의 구독을 창 닫힘에서 해제
                 window.IsVisibleChanged -= OnVisibilityChanged;
             };
 
