@@ -143,6 +143,7 @@ public partial class FlowFilePickerWindow : FlowWindow
         {
             if (ValidationMessage.Visibility == Visibility.Visible)
                 ClearValidationMessage();
+            UpdateOkEnabled();
         };
 
         // AddValueChanged on a DependencyPropertyDescriptor keeps a strong reference to the
