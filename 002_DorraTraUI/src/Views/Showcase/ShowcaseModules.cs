@@ -131,7 +131,12 @@ public sealed class ShowcaseModules : UserControl
         Content = root;
         // Picks the first sample only if nothing was chosen earlier, so a Select made before
         // loading is kept.
-        Loaded += (_, _) => { if (_list.SelectedIndex < 0) _list.SelectedIndex = 0; };
+        // A selection whose element was detached by ReleaseSandbox is rebuilt here.
+        Loaded += (_, _) =>
+        {
+            if (_list.SelectedIndex < 0) _list.SelectedIndex = 0;
+            else if (_host.Content == null && _list.SelectedItem is ListBoxItem { Tag: FlowShowcaseSample s }) Show(s);
+        };
     }
 
     /// <summary>All modules × samples, for screenshot runs.</summary>
