@@ -99,6 +99,12 @@ public sealed class MicRecorder : IDisposable
             ReleaseDevice();
             throw;
         }
+        lock (_lock)
+        {
+            _pcm.SetLength(0);
+        }
+        HitMaxLength = false;
+        _stopping = false;
         _pump = new Thread(Pump) { IsBackground = true, Name = "DorraTra.MicRecorder" };
         _pump.Start();
     }
