@@ -8,7 +8,7 @@ namespace DorraTra.Platform.Autostart;
 /// <see cref="AutostartTargetRepair.Run"/> 의 한 항목(예약 작업 또는 Run 값)이 어떻게 끝났는지.
 /// </summary>
 public enum AutostartTargetOutcome {
-    /// <summary>건드리지 않음 — 등록되지 않았거나 설치본 경로가 올바르지 않음.</summary>
+    /// <summary>건드리지 않음 — 등록되지 않았거나 설치본 경로가 올바르지 않거나 사용자가 끈 작업임.</summary>
     None = 0,
     /// <summary>이미 이 설치본을 가리킴.</summary>
     Canonical = 1,
@@ -190,6 +190,8 @@ public static class AutostartTargetRepair {
                 s.DeleteTask(taskName) ? AutostartTargetOutcome.DeadTaskRemoved : AutostartTargetOutcome.Failed,
                 "작업", taskName, registered);
         }
+        // A task the user disabled is left as it is, since registering it again would switch it back on.
+        if (task.IsDisabled) return Log(AutostartTargetOutcome.None, "작업", taskName, registered);
         // 최고 권한 작업은 관리자만 다시 등록할 수 있다 — 비관리자가 시도하면 등록 실패와 권한 확인 창이 난다.
         var runsHighest = task.RunsHighest.GetValueOrDefault(true);
         if (!runsHighest || isElevated()) {
@@ -200,7 +202,7 @@ public static class AutostartTargetRepair {
         }
         // A task whose target still exists is never moved to Run, because that would leave two
         // live entries.
-        if (missing && !appRequiresAdmin()) {
+        if (missing && !appRequiresAdmin() && string.IsNullOrWhiteSpace(s.ReadRun(appId))) {
             // Run is written before the task is deleted, so a failed write never leaves the app
             // with no startup entry.
             if (!s.WriteRun(appId, canonical, task.Arguments)) return Log(AutostartTargetOutcome.Failed, "작업→Run", taskName, registered, canonical);

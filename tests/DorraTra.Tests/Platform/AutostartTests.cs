@@ -39,6 +39,28 @@ public class AutostartTests
     }
 
     [Fact]
+    public void Repair_leaves_a_disabled_task_and_a_foreign_run_value_alone()
+    {
+        var disabled = new FakeStore
+        {
+            Task = new ScheduledAutostartTask(false, true, "/opt/DorraTra/v1/FlowApp.exe", "--min", RunsHighest: false, null),
+        };
+        var kept = AutostartTargetRepair.Run("FlowApp", "FlowApp.Start", Installed, disabled, () => false, _ => true, appRequiresAdmin: false);
+        Assert.Equal(AutostartTargetOutcome.None, kept.Task);
+        Assert.Empty(disabled.Calls);
+
+        var foreign = new FakeStore
+        {
+            Run = "\"/opt/Other/tool.exe\"",
+            Task = new ScheduledAutostartTask(true, false, "/opt/DorraTra/v1/FlowApp.exe", "--min", RunsHighest: true, null),
+        };
+        var result = AutostartTargetRepair.Run("FlowApp", "FlowApp.Start", Installed, foreign, () => false,
+            p => p != "/opt/DorraTra/v1/FlowApp.exe", appRequiresAdmin: false);
+        Assert.Equal((AutostartTargetOutcome.NeedsElevation, AutostartTargetOutcome.Foreign), (result.Task, result.Run));
+        Assert.Empty(foreign.Calls);
+    }
+
+    [Fact]
     public void Task_xml_action_and_run_value_are_read_back()
     {
         const string xml = """
