@@ -62,7 +62,7 @@ internal static class FlowBusWire {
     /// </summary>
     /// <remarks>
     /// Everyone 을 넓히지 않는다. <paramref name="userMayCreateInstances"/>=true 면 현재 사용자에게
-    /// 읽기·쓰기 전체를, false(기본)면 데이터 읽기·쓰기·속성 읽기·동기화만 준다.
+    /// 읽기·쓰기 전체와 새 인스턴스 생성을, false(기본)면 데이터 읽기·쓰기·속성 읽기·동기화만 준다.
     /// </remarks>
     public static PipeSecurity CreateSecurity(bool userMayCreateInstances) {
         var security = new PipeSecurity();
@@ -78,7 +78,7 @@ internal static class FlowBusWire {
         if (user is not null) {
             security.AddAccessRule(new PipeAccessRule(
                 user,
-                userMayCreateInstances ? PipeAccessRights.ReadWrite
+                userMayCreateInstances ? PipeAccessRights.ReadWrite | PipeAccessRights.CreateNewInstance
                                        : PipeAccessRights.ReadData | PipeAccessRights.WriteData
                                          | PipeAccessRights.ReadAttributes | PipeAccessRights.Synchronize,
                 AccessControlType.Allow));
