@@ -141,7 +141,7 @@ namespace DorraTra.Platform.I18n
                 catch (Exception e)
                 {
                     LastSaveError = e;
-                    DiagLog.Warn("LanguageService", "SaveToDisk 실패: " + e.Message + "  path=" + FilePath);
+                    DiagLog.Warn("LanguageService", "SaveToDisk 실패: " + e.Message + "  path=" + Path.Combine(FlowFolders.LocalRoot, "DorraTra", "language.json"));
                 }
             }
 
