@@ -172,14 +172,14 @@ namespace DorraTra.Platform.Instance
         {
             // The timeout is clamped to at least 1 second. Zero or negative values become 1.
             int w = Math.Max(1, waitSeconds);
-            // Start-Process 측 인수는 단일 따옴표 이스케이프 규칙을 따르면 충분(경로와 인수에 ' 자체가 거의 없음).
-            string exeQuoted = exePath.Replace("'", "''");
+            // Start-Process 측 경로와 인수는 단일 따옴표 문자열로 싣는다(QuoteEscape 참고).
+            string exeQuoted = QuoteEscape(exePath);
             string startCmd = "Start-Process -FilePath '" + exeQuoted + "'";
             if (!string.IsNullOrWhiteSpace(arguments))
             {
                 // Inside PowerShell single quotes, '' is a literal quote, so it's becomes 'it''s'.
                 // All arguments are passed as one string to -ArgumentList.
-                string argsQuoted = arguments!.Replace("'", "''");
+                string argsQuoted = QuoteEscape(arguments!);
                 startCmd += " -ArgumentList '" + argsQuoted + "'";
             }
             // SilentlyContinue keeps an already-exited PID or an expired timeout from stopping the
@@ -187,6 +187,13 @@ namespace DorraTra.Platform.Instance
             // a parent that is still alive.
             return $"Wait-Process -Id {parentPid} -Timeout {w} -ErrorAction SilentlyContinue; {startCmd}";
         }
+
+        /// <summary>
+        /// PowerShell 은 ' 와 ‘ ’ ‚ ‛ 를 모두 단일 따옴표로 읽으므로 각각 두 번 써서 글자 그대로 남긴다(O’Brien → O’’Brien).
+        /// </summary>
+        private static string QuoteEscape(string s) => s.Replace("'", "''")
+            .Replace("\u2018", "\u2018\u2018").Replace("\u2019", "\u2019\u2019")
+            .Replace("\u201A", "\u201A\u201A").Replace("\u201B", "\u201B\u201B");
 
         /// <summary>powershell.exe 의 경로(SystemExecutable 이 정한다).</summary>
         private static string PowerShellPath() => SystemExecutable.PowerShell;

@@ -57,4 +57,11 @@ public class InstanceTests
         Assert.Equal(SelfRestart.BuildPowerShellScript(@"C:\a.exe", null, 40, 42),
             Encoding.Unicode.GetString(Convert.FromBase64String(command.Split(' ')[^1])));
     }
+
+    [Fact]
+    public void Restart_script_keeps_typographic_quotes_in_the_path_and_arguments()
+    {
+        Assert.Equal(@"Wait-Process -Id 42 -Timeout 1 -ErrorAction SilentlyContinue; Start-Process -FilePath 'C:\Users\O’’Brien\a.exe' -ArgumentList '--name ‘‘x’’'",
+            SelfRestart.BuildPowerShellScript(@"C:\Users\O’Brien\a.exe", "--name ‘x’", 0, 42));
+    }
 }
