@@ -195,7 +195,7 @@ public static class TimedConfirmSettings
         if (rule?.Seconds is { } kindSeconds)
         {
             seconds = kindSeconds;
-            choice = rule.Choice ?? profile.Choice;
+            choice = rule.Choice ?? callerChoice ?? profile.Choice;
         }
         else if (callerSeconds is { } cs)
         {
@@ -206,7 +206,7 @@ public static class TimedConfirmSettings
         else
         {
             seconds = profile.Seconds;
-            choice = rule?.Choice ?? profile.Choice;
+            choice = rule?.Choice ?? callerChoice ?? profile.Choice;
         }
 
         // For Delete, the choice becomes No unless the rule or the caller set one explicitly.

@@ -55,6 +55,15 @@ public sealed class SettingsTests : IDisposable
     }
 
     [Fact]
+    public void Timed_confirm_caller_choice_beats_the_profile_without_caller_seconds()
+    {
+        var data = new TimedConfirmSettingsData();
+        data.Attended.Choice = TimedConfirmChoice.Yes;
+        Assert.Equal(TimedConfirmChoice.No,
+            TimedConfirmSettings.Resolve(data, TimedConfirmKind.Delete, unattended: false, callerChoice: TimedConfirmChoice.No).Choice);
+    }
+
+    [Fact]
     public void Game_order_store_saves_a_normalised_order_once()
     {
         var store = new GameOrderStore(Path.Combine(_dir, "g", GameOrderStore.FileName));
