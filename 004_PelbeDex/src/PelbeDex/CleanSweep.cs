@@ -253,16 +253,19 @@ public static class CleanSweep
             ?? Environment.GetFolderPath(Environment.SpecialFolder.Programs);
         string desktop = s.DesktopRoot
             ?? Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
+        // In this-instance scope the default name's wildcard must not take named instances.
+        bool OtherInstance(string p) => !s.Global && s.RegId == "PelbeDex"
+            && Path.GetFileName(p).StartsWith("PelbeDex (", StringComparison.OrdinalIgnoreCase);
         foreach (var nm in s.Global
             ? OldNames.Prepend("PelbeDex").ToArray()
             : new[] { s.RegId == "PelbeDex" ? "PelbeDex"
                                                  : $"PelbeDex ({s.RegId})" })
         {
-            try { foreach (var d in Directory.EnumerateDirectories(programs, nm + "*")) sm.Add(d); }
+            try { foreach (var d in Directory.EnumerateDirectories(programs, nm + "*")) if (!OtherInstance(d)) sm.Add(d); }
             catch { }
-            try { foreach (var f in Directory.EnumerateFiles(programs, nm + "*.lnk")) sm.Add(f); }
+            try { foreach (var f in Directory.EnumerateFiles(programs, nm + "*.lnk")) if (!OtherInstance(f)) sm.Add(f); }
             catch { }
-            try { foreach (var f in Directory.EnumerateFiles(desktop, nm + "*.lnk")) sm.Add(f); }
+            try { foreach (var f in Directory.EnumerateFiles(desktop, nm + "*.lnk")) if (!OtherInstance(f)) sm.Add(f); }
             catch { }
             if (s.Global)
                 try

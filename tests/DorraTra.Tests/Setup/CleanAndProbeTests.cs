@@ -44,6 +44,30 @@ public class CleanAndProbeTests
     }
 
     [Fact]
+    public void Scan_without_manifest_takes_only_this_instances_shortcuts()
+    {
+        var root = Directory.CreateTempSubdirectory("pbdx-lnk").FullName;
+        try
+        {
+            string P(params string[] parts) => Path.Combine([root, .. parts]);
+            void Put(string path) { Directory.CreateDirectory(Path.GetDirectoryName(path)!); File.WriteAllText(path, ""); }
+            Put(P("programs", "PelbeDex", "PelbeDex.lnk"));
+            Put(P("programs", "PelbeDex (Lab)", "PelbeDex.lnk"));
+            Put(P("desktop", "PelbeDex.lnk"));
+            Put(P("desktop", "PelbeDex (Lab).lnk"));
+            var c = new SetupChoices { AppDir = P("app"), Home = P("home"), ProgramsRoot = P("programs"), DesktopRoot = P("desktop") };
+
+            var mine = CleanSweep.Scan(c.Scope).Where(i => i.Kind == "shortcut").Select(i => i.Target).ToList();
+
+            Assert.Equal(new[] { P("desktop", "PelbeDex.lnk"), P("programs", "PelbeDex") }.Order(), mine.Order());
+            c.RegId = "Lab";
+            var lab = CleanSweep.Scan(c.Scope).Where(i => i.Kind == "shortcut").Select(i => i.Target).ToList();
+            Assert.Equal(new[] { P("desktop", "PelbeDex (Lab).lnk"), P("programs", "PelbeDex (Lab)") }.Order(), lab.Order());
+        }
+        finally { Directory.Delete(root, true); }
+    }
+
+    [Fact]
     public void Slots_follow_cores_and_memory_within_1_to_16()
     {
         Assert.Equal(4, Probe.SuggestSlots(8, 16 * 1024));
