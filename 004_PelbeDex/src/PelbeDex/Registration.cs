@@ -296,7 +296,7 @@ public static class Registration
         {
             try { a(); return; }
             catch (Exception) when (i < 10) { Thread.Sleep(300); }
-            catch (Exception) { }
+            catch (Exception) { return; }
         }
     }
 
