@@ -21,6 +21,7 @@ public sealed class ServerLoginWindow : FlowWindow
     private readonly Border _strip; private readonly TextBlock _stripText;
     private readonly TextBlock _caps; private readonly TextBlock _ime;
     private readonly FlowButton _ok;
+    private bool _closed;
 
     /// <summary>한글 자모·음절이 들어 있는지 — 조합 중인 음절도 잡힌다.</summary>
     public static bool HasHangul(string? s) => s?.Any(ch => (ch >= '가' && ch <= '힣') || (ch >= 'ㄱ' && ch <= 'ㆎ') || (ch >= 'ᄀ' && ch <= 'ᇿ')) == true;
@@ -102,6 +103,7 @@ public sealed class ServerLoginWindow : FlowWindow
         // Caps Lock is read on every key press, so toggling it while the dialog is focused updates
         // the warning.
         PreviewKeyDown += (_, _) => _caps.Visibility = Keyboard.IsKeyToggled(Key.CapsLock) ? Visibility.Visible : Visibility.Collapsed;
+        Closed += (_, _) => _closed = true;
         Loaded += (_, _) =>
         {
             // 아이디를 이미 써 뒀으면 비밀번호부터 묻는다.
@@ -165,6 +167,7 @@ public sealed class ServerLoginWindow : FlowWindow
         // dialog open and the user can retry instead of it closing.
         try { err = await _check(u, p); }
         catch (Exception e) { err = e.Message; }
+        if (_closed) return;
         _ok.IsEnabled = true;
         if (err is not null)
         {
