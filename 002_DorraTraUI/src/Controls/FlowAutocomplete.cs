@@ -371,6 +371,12 @@ public class FlowAutocomplete : Control
                 break;
 
             case Key.Enter:
+                // A pending debounce is flushed first, so Enter commits a match for the text
+                // typed so far rather than the stale highlighted suggestion.
+                if (IsDropDownOpen && _debounce.IsEnabled)
+                {
+                    OnDebounceTick(_debounce, EventArgs.Empty);
+                }
                 if (IsDropDownOpen && _list.SelectedItem is not null)
                 {
                     CommitSelection(_list.SelectedItem);
