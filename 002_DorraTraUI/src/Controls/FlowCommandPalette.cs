@@ -296,6 +296,12 @@ public class FlowCommandPalette : Control
     {
         if (d is FlowCommandPalette self)
         {
+            // A Query set from outside is shown in the box, so the next keystroke does not push the
+            // box's stale text back into Query.
+            if (self._queryBox != null && self._queryBox.Text != self.Query)
+            {
+                self._queryBox.Text = self.Query;
+            }
             self.RecomputeFiltered();
         }
     }
