@@ -28,10 +28,17 @@ public static class FlowMessageBox
     [System.ThreadStatic]
     private static CancellationToken _nextCancel;
 
-    private static T OnUiThreadWithNextCancel<T>(Func<T> core, Window? owner)
+    /// <summary>Reads and clears this thread's one-time token, for a caller that carries it to another thread.</summary>
+    internal static CancellationToken TakeNextCancel()
     {
         var token = _nextCancel;
         _nextCancel = default;
+        return token;
+    }
+
+    internal static T OnUiThreadWithNextCancel<T>(Func<T> core, Window? owner)
+    {
+        var token = TakeNextCancel();
         return FlowDialogHelpers.OnUiThread(() =>
         {
             _nextCancel = token;

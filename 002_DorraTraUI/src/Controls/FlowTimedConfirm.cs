@@ -18,7 +18,7 @@ public static class FlowTimedConfirm
         ArgumentNullException.ThrowIfNull(request);
         if (NoScreen() is { } fallback) return fallback(request);
         var policy = TimedConfirmSettings.ResolveNow(request.Kind, request.DefaultSeconds, request.DefaultChoice);
-        return FlowDialogHelpers.OnUiThread(
+        return FlowMessageBox.OnUiThreadWithNextCancel(
             () => FlowMessageBox.ShowTimedCore(request, policy, modal: true, onClosed: null)!.Value,
             request.Owner);
     }
@@ -30,10 +30,13 @@ public static class FlowTimedConfirm
         if (NoScreen() is { } fallback) return Task.FromResult(fallback(request));
         var policy = TimedConfirmSettings.ResolveNow(request.Kind, request.DefaultSeconds, request.DefaultChoice);
         var done = new TaskCompletionSource<TimedConfirmOutcome>(TaskCreationOptions.RunContinuationsAsynchronously);
+        // The one-time cancel token is taken on the caller's thread and set again on the UI thread.
+        var token = FlowMessageBox.TakeNextCancel();
         Application.Current.Dispatcher.BeginInvoke(new Action(() =>
         {
             try
             {
+                using var next = FlowMessageBox.CancelNextWith(token);
                 var immediate = FlowMessageBox.ShowTimedCore(request, policy, modal: false, onClosed: o => done.TrySetResult(o));
                 if (immediate is { } outcome) done.TrySetResult(outcome);
             }
