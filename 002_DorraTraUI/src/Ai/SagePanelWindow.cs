@@ -366,7 +366,10 @@ public sealed class SagePanelWindow : FlowWindow
         });
         chip.SetBinding(FlowChip.VariantProperty, new Binding(nameof(FlowChip.IsSelected)) { Source = chip, Converter = ChipOnVariant.Instance });
         void Tip(object? s, EventArgs e) => chip.ToolTip = chip.IsSelected ? SageUiStrings.ChipOnTip : SageUiStrings.ChipOffTip;
-        DependencyPropertyDescriptor.FromProperty(FlowChip.IsSelectedProperty, typeof(FlowChip)).AddValueChanged(chip, Tip);
+        // AddValueChanged keeps the chip and handler alive from a static table, so it is removed on close.
+        var isSelected = DependencyPropertyDescriptor.FromProperty(FlowChip.IsSelectedProperty, typeof(FlowChip));
+        isSelected.AddValueChanged(chip, Tip);
+        Closed += (_, _) => isSelected.RemoveValueChanged(chip, Tip);
         Tip(null, EventArgs.Empty);
         _chips.Add((item, chip));
         return chip;
