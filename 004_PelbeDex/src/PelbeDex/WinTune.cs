@@ -60,9 +60,10 @@ public static class WinTune
 
     /// <summary>
     /// Wraps the value as a PowerShell single-quoted literal, where an embedded quote is written
-    /// twice: O'Brien becomes 'O''Brien'.
+    /// twice: O'Brien becomes 'O''Brien'. PowerShell also reads ‘ ’ ‚ ‛ as single quotes, so they
+    /// are doubled the same way.
     /// </summary>
-    private static string Ps(string s) => "'" + s.Replace("'", "''") + "'";
+    private static string Ps(string s) => "'" + System.Text.RegularExpressions.Regex.Replace(s, "['\u2018-\u201B]", "$0$0") + "'";
 
     /// <summary>관리자 상승 PowerShell을 한 번 띄우고, 완료 신호 파일을 본다(기본 2분).</summary>
     private static bool Elevated(string cmd, string doneFile, int timeoutSec = 120)
