@@ -27,7 +27,7 @@ public sealed class InstallerWindow : FlowWindow
         Failed,
     }
 
-    private readonly InstallerStrings _s;
+    private readonly InstallerStrings _strings;
     private readonly StackPanel _content = new();
     private readonly ScrollViewer _scroll;
     private readonly TextBlock _intro;
@@ -76,7 +76,7 @@ public sealed class InstallerWindow : FlowWindow
     {
         // Each positional argument is one UI text. The order must match the InstallerStrings
         // parameters used by the properties below.
-        _s = strings ?? new InstallerStrings("판 ", "설치", "취소", "닫기", "다시 시도", "취소하는 중…",
+        _strings = strings ?? new InstallerStrings("판 ", "설치", "취소", "닫기", "다시 시도", "취소하는 중…",
             "자세한 기록 보기", "자세한 기록 숨기기", "{0}% · 남은 시간 약 {1}", "{0}%", "다 됐습니다",
             "설치를 멈출까요?", "지금 하던 단계를 멈춥니다. 다시 실행하면 이어서 합니다.");
 
@@ -125,14 +125,14 @@ public sealed class InstallerWindow : FlowWindow
         _eta.SetResourceReference(TextBlock.ForegroundProperty, "TextSecondaryBrush");
         _log.SetResourceReference(Control.FontFamilyProperty, "FontFamilyMono");
         _log.SetResourceReference(Control.FontSizeProperty, "FontSizeXS");
-        _logToggle.Content = _s.ShowLog;
+        _logToggle.Content = _strings.ShowLog;
         _logToggle.Click += (_, _) =>
         {
             // Anything not Visible counts as hidden, so the first click shows the log and switches
             // the label.
             bool show = _log.Visibility != Visibility.Visible;
             _log.Visibility = show ? Visibility.Visible : Visibility.Collapsed;
-            _logToggle.Content = show ? _s.HideLog : _s.ShowLog;
+            _logToggle.Content = show ? _strings.HideLog : _strings.ShowLog;
         };
 
         _progress.Children.Add(_status);
@@ -172,8 +172,8 @@ public sealed class InstallerWindow : FlowWindow
         grid.Children.Add(footer);
         Content = grid;
 
-        _cancel.Content = _s.Cancel;
-        _primary.Content = _s.Install;
+        _cancel.Content = _strings.Cancel;
+        _primary.Content = _strings.Install;
         _cancel.Click += (_, _) => OnCancel();
         _primary.Click += async (_, _) =>
         {
@@ -245,7 +245,7 @@ public sealed class InstallerWindow : FlowWindow
         var name = new TextBlock { Text = brand.DisplayName, FontWeight = FontWeights.SemiBold };
         name.SetResourceReference(TextBlock.FontSizeProperty, "FontSize2XL");
         name.SetResourceReference(TextBlock.ForegroundProperty, "TextPrimaryBrush");
-        var version = new TextBlock { Text = _s.VersionPrefix + brand.Version + "  ·  " + brand.Publisher,
+        var version = new TextBlock { Text = _strings.VersionPrefix + brand.Version + "  ·  " + brand.Publisher,
             Margin = new Thickness(0, 4, 0, 0) };
         version.SetResourceReference(TextBlock.ForegroundProperty, "TextSecondaryBrush");
         text.Children.Add(name);
@@ -438,7 +438,7 @@ public sealed class InstallerWindow : FlowWindow
         // Install stays disabled through the install. ShowResult replaces the footer buttons and
         // BackToOptions re-enables it.
         _primary.IsEnabled = false;
-        _cancel.Content = _s.Cancel;
+        _cancel.Content = _strings.Cancel;
         _scroll.ScrollToEnd();
     }
 
@@ -486,9 +486,9 @@ public sealed class InstallerWindow : FlowWindow
         // The percentage truncates the raw fraction rather than the clamped one. 0.999 shows 99%.
         // Only frac >= 1 shows the done text, and a negative leftSec picks the format without a
         // time.
-        _eta.Text = frac >= 1 ? _s.EtaDone
-            : leftSec >= 0 ? string.Format(_s.Eta, (int)(frac * 100), dur(leftSec))
-            : string.Format(_s.EtaUnknown, (int)(frac * 100));
+        _eta.Text = frac >= 1 ? _strings.EtaDone
+            : leftSec >= 0 ? string.Format(_strings.Eta, (int)(frac * 100), dur(leftSec))
+            : string.Format(_strings.EtaUnknown, (int)(frac * 100));
     }
 
     public void Log(string line)
@@ -571,7 +571,7 @@ public sealed class InstallerWindow : FlowWindow
         _footerRight.Children.Add(_cancel);
         _footerRight.Children.Add(_primary);
         _primary.IsEnabled = true;
-        _cancel.Content = _s.Cancel;
+        _cancel.Content = _strings.Cancel;
         _scroll.ScrollToHome();
     }
 
@@ -588,14 +588,14 @@ public sealed class InstallerWindow : FlowWindow
         }
 
         // Stopping a running install is the user's decision, so ask first.
-        bool stop = FlowMessageBox.Show(_s.CancelConfirmText, _s.CancelConfirmTitle,
+        bool stop = FlowMessageBox.Show(_strings.CancelConfirmText, _strings.CancelConfirmTitle,
             FlowDialogButtons.YesNo, FlowMessageBoxIcon.Warning, this) == FlowDialogResult.Yes;
         if (!stop) return;
 
         // Set before CancelRequested so a close request raised while the handler runs is refused
         // without a second prompt.
         _closeAsked = true;
-        _status.Text = _s.Cancelling;
+        _status.Text = _strings.Cancelling;
         // Only raises the event. State stays Installing until the handler calls ShowResult,
         // BackToOptions or ForceClose, so the window keeps refusing to close until then.
         CancelRequested?.Invoke();

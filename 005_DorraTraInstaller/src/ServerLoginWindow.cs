@@ -15,7 +15,7 @@ namespace DorraTra.Installer;
 public sealed class ServerLoginWindow : FlowWindow
 {
     private readonly Func<string, string, Task<string?>> _check;        // (ID, 비밀번호) ⇒ 서버 오류 설명(성공이면 null)
-    private readonly LoginStrings _s;
+    private readonly LoginStrings _strings;
     private readonly FlowTextBox _user;
     private readonly FlowTextBox _pw;
     private readonly Border _strip; private readonly TextBlock _stripText;
@@ -34,10 +34,10 @@ public sealed class ServerLoginWindow : FlowWindow
     {
         // A null strings argument falls back to the same Korean defaults that LoginStrings
         // declares, so the dialog always has text to show.
-        _check = check; _s = strings ?? new LoginStrings("렌더 서버 로그인", "아이디", "비밀번호", "로그인", "취소", "로그인하는 중…",
+        _check = check; _strings = strings ?? new LoginStrings("렌더 서버 로그인", "아이디", "비밀번호", "로그인", "취소", "로그인하는 중…",
             "아이디와 비밀번호를 넣으세요", "Caps Lock 이 켜져 있습니다", "비밀번호는 이 PC 를 등록할 때 한 번만 쓰고 저장하지 않습니다.",
             "서버: {0}", "한/영 키 — 지금 한글로 입력 중입니다(아이디·비밀번호는 영문)");
-        Title = $"{appName} — {_s.Login}"; Width = 400; SizeToContent = SizeToContent.Height;
+        Title = $"{appName} — {_strings.Login}"; Width = 400; SizeToContent = SizeToContent.Height;
         ResizeMode = ResizeMode.NoResize; WindowStartupLocation = WindowStartupLocation.CenterScreen;
         ShowTitleBar = false; BorderThickness = new(0);
         SetResourceReference(BackgroundProperty, "SurfaceBackgroundBrush");
@@ -48,16 +48,16 @@ public sealed class ServerLoginWindow : FlowWindow
         _stripText = new TextBlock { TextWrapping = TextWrapping.Wrap };
 
         var root = new StackPanel { Margin = new(20, 16, 20, 20) };
-        root.Children.Add(Label(_s.User)); _user.Text = userPrefill ?? ""; root.Children.Add(Input(_user));
-        root.Children.Add(Label(_s.Password)); root.Children.Add(Input(_pw));
+        root.Children.Add(Label(_strings.User)); _user.Text = userPrefill ?? ""; root.Children.Add(Input(_user));
+        root.Children.Add(Label(_strings.Password)); root.Children.Add(Input(_pw));
 
-        _caps = new TextBlock { Text = "⚠ " + _s.Caps, Visibility = Visibility.Collapsed, Margin = new(0, -6, 0, 8) };
+        _caps = new TextBlock { Text = "⚠ " + _strings.Caps, Visibility = Visibility.Collapsed, Margin = new(0, -6, 0, 8) };
         _caps.SetResourceReference(TextBlock.ForegroundProperty, "StatusWarningBrush");
         _caps.SetResourceReference(TextBlock.FontSizeProperty, "FontSizeXS");
         root.Children.Add(_caps);
 
         // 아이디에 한글이 들어오면(한/영 키가 한글 상태) 경고를 띄운다.
-        _ime = new TextBlock { Text = "⚠ " + _s.Ime, Visibility = Visibility.Collapsed, Margin = new(0, -6, 0, 8), TextWrapping = TextWrapping.Wrap };
+        _ime = new TextBlock { Text = "⚠ " + _strings.Ime, Visibility = Visibility.Collapsed, Margin = new(0, -6, 0, 8), TextWrapping = TextWrapping.Wrap };
         _ime.SetResourceReference(TextBlock.ForegroundProperty, "StatusWarningBrush");
         _ime.SetResourceReference(TextBlock.FontSizeProperty, "FontSizeXS");
         root.Children.Add(_ime);
@@ -71,18 +71,18 @@ public sealed class ServerLoginWindow : FlowWindow
         _strip.Child = _stripText; _strip.SetResourceReference(Border.CornerRadiusProperty, "RadiusMD");
         root.Children.Add(_strip);
 
-        _ok = new FlowButton { Variant = FlowButtonVariant.Primary, IsDefault = true, Content = _s.Login, HorizontalAlignment = HorizontalAlignment.Stretch };
+        _ok = new FlowButton { Variant = FlowButtonVariant.Primary, IsDefault = true, Content = _strings.Login, HorizontalAlignment = HorizontalAlignment.Stretch };
         _ok.SetResourceReference(HeightProperty, "HeightLG");
         _ok.Click += async (_, _) => await Go(); root.Children.Add(_ok);
-        var cancel = new FlowButton { Variant = FlowButtonVariant.Ghost, IsCancel = true, Content = _s.Cancel, HorizontalAlignment = HorizontalAlignment.Stretch, Margin = new(0, 8, 0, 0) };
+        var cancel = new FlowButton { Variant = FlowButtonVariant.Ghost, IsCancel = true, Content = _strings.Cancel, HorizontalAlignment = HorizontalAlignment.Stretch, Margin = new(0, 8, 0, 0) };
         cancel.Click += (_, _) => { DialogResult = false; }; root.Children.Add(cancel);
-        var hint = Hint($"{_s.Note}\n{string.Format(_s.Server, server)}"); hint.Margin = new(0, 12, 0, 0);
+        var hint = Hint($"{_strings.Note}\n{string.Format(_strings.Server, server)}"); hint.Margin = new(0, 12, 0, 0);
         root.Children.Add(hint);
 
         var close = new FlowButton { Icon = FlowIcons.WindowClose, ToolTip = FlowStrings.Close, IsTabStop = false };
         close.SetResourceReference(StyleProperty, "FlowAreaIconButton");
         close.Click += (_, _) => { DialogResult = false; };
-        var card = new FlowAreaCard { Area = FlowAreaHue.Blue, Header = appName, Role = _s.Role, Content = root,
+        var card = new FlowAreaCard { Area = FlowAreaHue.Blue, Header = appName, Role = _strings.Role, Content = root,
             IsCollapsible = false, CornerRadius = new(0), HeaderActions = close };
         if (Application.Current?.TryFindResource("Icon.User") is Geometry userIcon) card.Icon = userIcon;
         // 헤더를 끌어 창을 옮긴다(제목줄이 없음); 템플릿의 헤더 배경 파트(HeaderBg)만 잡고 닫기 버튼은 뺀다.
@@ -156,12 +156,12 @@ public sealed class ServerLoginWindow : FlowWindow
         var p = _pw.Password ?? "";
         if (u.Length == 0 || p.Length == 0)
         {
-            Status(_s.Empty, true); return;
+            Status(_strings.Empty, true); return;
         }
         // Disabling the button during the await stops Enter or a second click from starting a
         // second check while one is running.
         _ok.IsEnabled = false;
-        Status(_s.Working, false);
+        Status(_strings.Working, false);
         string? err;
         // Any exception from the check becomes an inline message, so a network failure keeps the
         // dialog open and the user can retry instead of it closing.

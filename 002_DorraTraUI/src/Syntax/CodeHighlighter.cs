@@ -181,11 +181,11 @@ public static class CodeHighlighter
     /// <summary>Crude JSON-shape test: quotes and colons, no semicolons, closed or long enough.</summary>
     private static bool LooksLikeJson(string t)
     {
-        int quotes = 0, nokv = 0, semis = 0;
-        foreach (char c in t) if (c == '"') quotes++; else if (c == ':') nokv++; else if (c == ';') semis++;
+        int quotes = 0, colons = 0, semis = 0;
+        foreach (char c in t) if (c == '"') quotes++; else if (c == ':') colons++; else if (c == ';') semis++;
         // The input must have at least two quotes, one colon and no semicolon. It must also end in
         // '}' or ']', or be over 40 characters long, because the head may be cut mid-document.
-        return quotes >= 2 && nokv >= 1 && semis == 0 && (t.EndsWith('}') || t.EndsWith(']') || t.Length > 40);
+        return quotes >= 2 && colons >= 1 && semis == 0 && (t.EndsWith('}') || t.EndsWith(']') || t.Length > 40);
     }
 
     /// <summary>Lines near the top look like "key: value" / "- item" YAML rather than prose or code with braces/semicolons.</summary>

@@ -8,14 +8,14 @@ internal sealed class FlowBusLineReader {
     /// <summary>한도를 넘는 줄의 표지(정상 JSON 줄과 겹치지 않게 NUL 로 시작).</summary>
     public const string TooLong = "\0too-long";
 
-    private readonly Stream _s;
+    private readonly Stream _stream;
     private readonly int _max;
     private int _start;
     private int _end;
     private readonly byte[] _buf = new byte[4096];
 
     public FlowBusLineReader(Stream s, int maxBytes = 256 * 1024) {
-        _s = s;
+        _stream = s;
         _max = maxBytes;
     }
 
@@ -39,7 +39,7 @@ internal sealed class FlowBusLineReader {
             // The limit is checked only between reads, so a line can go up to one buffer (4096
             // bytes) past _max before TooLong is returned.
             if (acc.Length > _max) return TooLong;
-            var read = await _s.ReadAsync(_buf.AsMemory(0, _buf.Length), ct).ConfigureAwait(false);
+            var read = await _stream.ReadAsync(_buf.AsMemory(0, _buf.Length), ct).ConfigureAwait(false);
             // At end of stream a final line without a newline is still returned, and null only
             // when nothing is left.
             if (read == 0) return acc.Length == 0 ? null : Decode(acc);

@@ -116,8 +116,8 @@ public static class ElevatedOps
         var result = await RunCoreAsync(request, confirm, ct).ConfigureAwait(false);
         // 성공·거절은 정보 줄, 나머지는 경고 줄.
         bool info = result.Success || result.Outcome == ElevatedOpOutcome.Declined;
-        string _log = $"{request.Op} → {result.Outcome} ({result.Route}) exit={result.ExitCode?.ToString(CultureInfo.InvariantCulture) ?? "-"} {result.Message}";
-        if (info) DiagLog.Info("Elevation", _log); else DiagLog.Warn("Elevation", _log);
+        string summary = $"{request.Op} → {result.Outcome} ({result.Route}) exit={result.ExitCode?.ToString(CultureInfo.InvariantCulture) ?? "-"} {result.Message}";
+        if (info) DiagLog.Info("Elevation", summary); else DiagLog.Warn("Elevation", summary);
         // A throwing listener must not turn a finished op into a failure, so handler errors are
         // logged and the result is still returned.
         try { Completed?.Invoke(request, result); }

@@ -205,11 +205,11 @@ public static class CleanSweep
                     Dir("temp", d);
             }
             catch { }
-            var lad = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+            var localAppData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
             foreach (string old in OldNames)                     // pre-rename installs
             {
-                Dir("old_trace", Path.Combine(lad, old));
-                Dir("old_trace", Path.Combine(lad, "Programs", old));
+                Dir("old_trace", Path.Combine(localAppData, old));
+                Dir("old_trace", Path.Combine(localAppData, "Programs", old));
             }
         }
 

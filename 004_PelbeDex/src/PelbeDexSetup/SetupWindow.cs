@@ -17,13 +17,13 @@ namespace PelbeDexSetup;
 /// 완료·실패는 <c>ShowResult</c> 가 첫 화면 자리에 그린다.</summary>
 public sealed class SetupWindow
 {
-    readonly Payload _p;
-    readonly SetupChoices _c;
-    SetupLang _L;          // 언어 바꾸면 새 창이 새 것으로 갈아탄다
+    readonly Payload _payload;
+    readonly SetupChoices _choices;
+    SetupLang _lang;          // 언어 바꾸면 새 창이 새 것으로 갈아탄다
     readonly PcFacts _facts;
     readonly bool _demo;
-    InstallerWindow _w;     ///<summary>화면(창) — 유니버설 설치기의 골격을 받아 쓴다</summary>
-    public InstallerWindow Window => _w;
+    InstallerWindow _window;     ///<summary>화면(창) — 유니버설 설치기의 골격을 받아 쓴다</summary>
+    public InstallerWindow Window => _window;
     SetupRun? _run;
     /// <summary>서버별 온라인 결과</summary>
     List<(string Url, bool Ok, string What)>? _servers;
@@ -40,9 +40,9 @@ public sealed class SetupWindow
     public SetupWindow(Payload p, SetupChoices c, SetupLang L, bool demo = false, PcFacts? facts = null,
                        List<CleanItem>? demoFound = null)
     {
-        _p = p;
-        _c = c;
-        _L = L;
+        _payload = p;
+        _choices = c;
+        _lang = L;
         _demo = demo;
         _facts = facts ?? PcFacts.Read(c);
         DemoFound = demoFound;
@@ -53,146 +53,146 @@ public sealed class SetupWindow
     /// Built on each use, so texts follow the current language.
     /// </summary>
     InstallerStrings Strings => new(
-        _L.Code == "en" ? "Version " : "버전 ", _L["btn.install"], _L["btn.cancel"],
-        _L["btn.close"], _L["btn.retry"], _L["err.cancelled"],
-        _L["prog.log_show"], _L["prog.log_hide"], _L["prog.eta"], _L["prog.eta_unknown"],
-        _L["prog.eta_done"], _L["btn.cancel"], _L["confirm.cancel_install"]);
+        _lang.Code == "en" ? "Version " : "버전 ", _lang["btn.install"], _lang["btn.cancel"],
+        _lang["btn.close"], _lang["btn.retry"], _lang["err.cancelled"],
+        _lang["prog.log_show"], _lang["prog.log_hide"], _lang["prog.eta"], _lang["prog.eta_unknown"],
+        _lang["prog.eta_done"], _lang["btn.cancel"], _lang["confirm.cancel_install"]);
 
     /// <summary>화면을 그린다 — 언어를 바꾸면 새 창이 이 전체를 다시 거친다.
     /// 이전 창이 있으면 그 자리를 그대로 물려받는다.</summary>
     void Build()
     {
-        var old = _w;
-        _w = new InstallerWindow(
-                new InstallerBrand(_c.DisplayName, _p?.Info.Station.Version ?? "?", "Mirerio",
+        var old = _window;
+        _window = new InstallerWindow(
+                new InstallerBrand(_choices.DisplayName, _payload?.Info.Station.Version ?? "?", "Mirerio",
                                    (ImageSource?)null),
-                Strings) { Title = _L["title"] };
+                Strings) { Title = _lang["title"] };
         // A rebuilt window takes the old one's Left/Top. Manual startup location is needed, or WPF
         // would ignore those values.
         if (old is not null)
         {
-            _w.Left = old.Left;
-            _w.Top = old.Top;
-            _w.WindowStartupLocation = WindowStartupLocation.Manual;
+            _window.Left = old.Left;
+            _window.Top = old.Top;
+            _window.WindowStartupLocation = WindowStartupLocation.Manual;
         }
 
         // 언어 — 창 푸터에. 바꾸는 순간 새 창으로 갈아탄다
-        var lang = new ComboBox { Width = 130, ToolTip = _L["tip.lang"] };
+        var lang = new ComboBox { Width = 130, ToolTip = _lang["tip.lang"] };
         foreach (var (code, native) in SetupLang.Available())
-            lang.Items.Add(new ComboBoxItem { Content = native, Tag = code, IsSelected = code == _L.Code });
+            lang.Items.Add(new ComboBoxItem { Content = native, Tag = code, IsSelected = code == _lang.Code });
         lang.SelectionChanged += (_, _) =>
         {
             if (lang.SelectedItem is not ComboBoxItem it) return;
-            if (it.Tag is not string code || code == _L.Code) return;
-            _L = new SetupLang(code);
-            _c.Lang = code;
-            // Keep the current window, because Build replaces _w. The new one is shown before the
+            if (it.Tag is not string code || code == _lang.Code) return;
+            _lang = new SetupLang(code);
+            _choices.Lang = code;
+            // Keep the current window, because Build replaces _window. The new one is shown before the
             // old one is force-closed, so there is never a moment with no window open.
-            var cur = _w;
+            var cur = _window;
             Build();
-            _w.Show();
+            _window.Show();
             cur.ForceClose();
         };
-        _w.FooterLeft.Children.Add(new TextBlock { Text = _L["lang.label"] + "  ", VerticalAlignment = VerticalAlignment.Center });
-        _w.FooterLeft.Children.Add(lang);
+        _window.FooterLeft.Children.Add(new TextBlock { Text = _lang["lang.label"] + "  ", VerticalAlignment = VerticalAlignment.Center });
+        _window.FooterLeft.Children.Add(lang);
 
-        _w.InstallRequested += Install;
-        _w.CancelRequested += () => _run?.Cancel();
+        _window.InstallRequested += Install;
+        _window.CancelRequested += () => _run?.Cancel();
 
-        if (_p is null)
+        if (_payload is null)
         {
             NoPayload();
             return;
         }
-        _w.Intro = _L["w.text"];
+        _window.Intro = _lang["w.text"];
         Fill();
         // Preview mode never touches the network.
         if (!_demo)
-            _w.Loaded += (_, _) => CheckServers();
+            _window.Loaded += (_, _) => CheckServers();
     }
 
     /// <summary>설치할 것이 없을 때</summary>
     void NoPayload()
     {
-        _w.Intro = _L["nopay.what"];
-        _w.ShowResult(false, _L["nopay.title"], _L["nopay.text"], _L["nopay.next"],
-            (_L["btn.close"], () => _w.Close()));
+        _window.Intro = _lang["nopay.what"];
+        _window.ShowResult(false, _lang["nopay.title"], _lang["nopay.text"], _lang["nopay.next"],
+            (_lang["btn.close"], () => _window.Close()));
     }
 
     void Fill()
     {
-        var p = _p!;
+        var p = _payload!;
         SetupInfo info = p!.Info;
 
         // 설치된 게 있으면 맨 위에
         var registered = _facts.RegisteredVersion;
         if (registered is not null)
-            _w.Body.Children.Add(_w.Hint(_L.F("w.already", registered, info.Station.Version)));
+            _window.Body.Children.Add(_window.Hint(_lang.F("w.already", registered, info.Station.Version)));
 
-        _w.Body.Children.Add(_w.Hint(_L["w.k.token"] + ": " +
-            (info.HasToken ? _L.F("w.token", info.TokenUses, info.TokenExpiresAt.ToLocalTime().ToString("MM-dd HH:mm"))
-                           : _L["w.token_login"])));
+        _window.Body.Children.Add(_window.Hint(_lang["w.k.token"] + ": " +
+            (info.HasToken ? _lang.F("w.token", info.TokenUses, info.TokenExpiresAt.ToLocalTime().ToString("MM-dd HH:mm"))
+                           : _lang["w.token_login"])));
         if (info.HasToken && info.TokenExpired)
-            _w.Body.Children.Add(_w.Hint(
-                _L.F("w.token_expired", info.TokenExpiresAt.ToLocalTime().ToString("MM-dd HH:mm"))));
+            _window.Body.Children.Add(_window.Hint(
+                _lang.F("w.token_expired", info.TokenExpiresAt.ToLocalTime().ToString("MM-dd HH:mm"))));
 
-        _w.Section(_L["opt.server"], _L["opt.server_note"]);
+        _window.Section(_lang["opt.server"], _lang["opt.server_note"]);
         _serverBox = new StackPanel();
-        _w.Body.Children.Add(_serverBox);
+        _window.Body.Children.Add(_serverBox);
         ShowServers();
 
-        _w.Section(_L["role.title"], _L["role.what"]);
+        _window.Section(_lang["role.title"], _lang["role.what"]);
         var rootBox = new TextBox
         {
-            Text = _c.LocalRoot ?? Probe.GuessProjectRoot(AppContext.BaseDirectory) ?? "",
-            ToolTip = _L["tip.role_root"],
+            Text = _choices.LocalRoot ?? Probe.GuessProjectRoot(AppContext.BaseDirectory) ?? "",
+            ToolTip = _lang["tip.role_root"],
         };
-        var check = _w.Hint("");
-        var rootRow = InstallerWindow.PathRow(rootBox, _L["role.browse_title"], () =>
+        var check = _window.Hint("");
+        var rootRow = InstallerWindow.PathRow(rootBox, _lang["role.browse_title"], () =>
         {
-            var d = PickFolder(_L["role.browse_title"], rootBox.Text);
+            var d = PickFolder(_lang["role.browse_title"], rootBox.Text);
             if (d is not null) rootBox.Text = d;
         });
         void roleView()
         {
             // The project-root row and its check appear only for the main role. LocalRoot is only
             // written back then.
-            rootRow.Visibility = check.Visibility = _c.IsMain ? Visibility.Visible : Visibility.Collapsed;
-            if (!_c.IsMain) return;
-            _c.LocalRoot = rootBox.Text.Trim();
-            var bad = Probe.ProjectProblem(_c.LocalRoot);
-            check.Text = bad is not null ? "⚠ " + _L[bad] :
-                !Probe.HasProjectBlender(_c.LocalRoot) ? "⚠ " + _L["role.no_blender"] : _L["role.ok"];
+            rootRow.Visibility = check.Visibility = _choices.IsMain ? Visibility.Visible : Visibility.Collapsed;
+            if (!_choices.IsMain) return;
+            _choices.LocalRoot = rootBox.Text.Trim();
+            var bad = Probe.ProjectProblem(_choices.LocalRoot);
+            check.Text = bad is not null ? "⚠ " + _lang[bad] :
+                !Probe.HasProjectBlender(_choices.LocalRoot) ? "⚠ " + _lang["role.no_blender"] : _lang["role.ok"];
             check.SetResourceReference(TextBlock.ForegroundProperty,
                 bad is not null ? "StatusErrorBrush" :
-                !Probe.HasProjectBlender(_c.LocalRoot) ? "StatusWarningBrush" : "StatusSuccessBrush");
+                !Probe.HasProjectBlender(_choices.LocalRoot) ? "StatusWarningBrush" : "StatusSuccessBrush");
         }
-        _w.Body.Children.Add(InstallerWindow.Radio("role", _L["role.render"], _L["tip.role_render"],
-            !_c.IsMain, () => { _c.Role = "render"; roleView(); }));
-        _w.Body.Children.Add(InstallerWindow.Radio("role", _L["role.main"], _L["tip.role_main"],
-            _c.IsMain, () => { _c.Role = "main"; roleView(); }));
+        _window.Body.Children.Add(InstallerWindow.Radio("role", _lang["role.render"], _lang["tip.role_render"],
+            !_choices.IsMain, () => { _choices.Role = "render"; roleView(); }));
+        _window.Body.Children.Add(InstallerWindow.Radio("role", _lang["role.main"], _lang["tip.role_main"],
+            _choices.IsMain, () => { _choices.Role = "main"; roleView(); }));
         rootRow.Margin = new Thickness(22, 4, 0, 2);
         check.Margin = new Thickness(22, 0, 0, 6);
-        _w.Body.Children.Add(rootRow);
-        _w.Body.Children.Add(check);
+        _window.Body.Children.Add(rootRow);
+        _window.Body.Children.Add(check);
         rootBox.TextChanged += (_, _) => roleView();
         roleView();
 
-        _w.Section(_L["loc.label"], _L["loc.noadmin"]);
-        var dir = new TextBox { Text = _c.AppDir, ToolTip = _L["tip.dir"] };
-        var free = _w.Hint("");
+        _window.Section(_lang["loc.label"], _lang["loc.noadmin"]);
+        var dir = new TextBox { Text = _choices.AppDir, ToolTip = _lang["tip.dir"] };
+        var free = _window.Hint("");
         void locView()
         {
-            _c.AppDir = dir.Text.Trim();
-            var freeB = PcFacts.FreeBytes(_c.AppDir);
+            _choices.AppDir = dir.Text.Trim();
+            var freeB = PcFacts.FreeBytes(_choices.AppDir);
             // A negative free-space value means unknown, and that part of the line is left out.
-            free.Text = (freeB >= 0 ? _L.F("loc.free", SetupLang.Size(freeB)) + " · " : "") +
-                        _L.F("loc.app_size", SetupLang.Size(_demo ? 176_160_768L : p.Unpacked().Bytes));
+            free.Text = (freeB >= 0 ? _lang.F("loc.free", SetupLang.Size(freeB)) + " · " : "") +
+                        _lang.F("loc.app_size", SetupLang.Size(_demo ? 176_160_768L : p.Unpacked().Bytes));
         }
         dir.TextChanged += (_, _) => locView();
-        _w.Body.Children.Add(InstallerWindow.PathRow(dir, _L["tip.browse"], () =>
+        _window.Body.Children.Add(InstallerWindow.PathRow(dir, _lang["tip.browse"], () =>
         {
-            var d = PickFolder(_L["loc.browse_title"], _c.AppDir);
+            var d = PickFolder(_lang["loc.browse_title"], _choices.AppDir);
             if (d is null) return;
             // A picked folder that already has entries and is not itself named PelbeDex gets
             // a PelbeDex subfolder. For example, a non-empty D:\Tools becomes
@@ -202,63 +202,63 @@ public sealed class SetupWindow
                 d = Path.Combine(d, "PelbeDex");
             dir.Text = d;
         }));
-        _w.Body.Children.Add(free);
+        _window.Body.Children.Add(free);
         locView();
         // 이사 — 등록된 곳(레지스트리 InstallLocation)이 새 곳과 다르면 알려 준다
         var old = _facts.RegisteredDir;
         // The move notice is decided once, against the folder shown when the screen is built.
         if (old is not null && !string.Equals(Path.GetFullPath(old).TrimEnd('\\'),
-                Path.GetFullPath(_c.AppDir).TrimEnd('\\'), StringComparison.OrdinalIgnoreCase))
-            _w.Body.Children.Add(_w.Hint(_L.F("loc.moving", old)));
+                Path.GetFullPath(_choices.AppDir).TrimEnd('\\'), StringComparison.OrdinalIgnoreCase))
+            _window.Body.Children.Add(_window.Hint(_lang.F("loc.moving", old)));
 
-        _w.Section(_L["opt.options"]);
-        _w.Card(new UIElement[]
+        _window.Section(_lang["opt.options"]);
+        _window.Card(new UIElement[]
         {
-            InstallerWindow.Check(_L["opt.autostart"], _L["tip.autostart"], _c.AutoStart, v => _c.AutoStart = v),
-            InstallerWindow.Check(_L["opt.overlay"], _L["tip.overlay"], _c.Overlay, v => _c.Overlay = v),
-            InstallerWindow.Check(_L["opt.desktop"], _L["tip.desktop"], _c.Desktop, v => _c.Desktop = v),
+            InstallerWindow.Check(_lang["opt.autostart"], _lang["tip.autostart"], _choices.AutoStart, v => _choices.AutoStart = v),
+            InstallerWindow.Check(_lang["opt.overlay"], _lang["tip.overlay"], _choices.Overlay, v => _choices.Overlay = v),
+            InstallerWindow.Check(_lang["opt.desktop"], _lang["tip.desktop"], _choices.Desktop, v => _choices.Desktop = v),
         });
 
-        _w.Section(_L["clean.title"], _L["clean.note"]);
+        _window.Section(_lang["clean.title"], _lang["clean.note"]);
         _cleanBox = new StackPanel { Margin = new Thickness(22, 2, 0, 4) };
-        _cleanCheck = InstallerWindow.Check(_L["opt.clean"], _L["tip.clean"], _c.Clean, v => { _c.Clean = v; ShowClean(); });
-        _w.Body.Children.Add(_cleanCheck);
-        _w.Body.Children.Add(_cleanBox);
+        _cleanCheck = InstallerWindow.Check(_lang["opt.clean"], _lang["tip.clean"], _choices.Clean, v => { _choices.Clean = v; ShowClean(); });
+        _window.Body.Children.Add(_cleanCheck);
+        _window.Body.Children.Add(_cleanBox);
         ShowClean();
 
         // 슬롯 수 — 자동(이 PC 에 맞춘 값) 또는 손으로
-        _w.Section(_L["opt.slots"]);
-        var num = new TextBox { Width = 60, Text = (_c.MaxSlots > 0 ? _c.MaxSlots : _facts.Suggested).ToString(),
-            IsEnabled = _c.MaxSlots > 0, ToolTip = _L["tip.slots_manual"] };
+        _window.Section(_lang["opt.slots"]);
+        var num = new TextBox { Width = 60, Text = (_choices.MaxSlots > 0 ? _choices.MaxSlots : _facts.Suggested).ToString(),
+            IsEnabled = _choices.MaxSlots > 0, ToolTip = _lang["tip.slots_manual"] };
         void slotsSync()
         {
             // Written back only in manual mode (MaxSlots > 0) and only for 1..64. Text outside
             // that range or non-numeric text is ignored, and MaxSlots keeps its last valid value.
-            if (int.TryParse(num.Text, out int n) && n is >= 1 and <= 64 && _c.MaxSlots > 0) _c.MaxSlots = n;
+            if (int.TryParse(num.Text, out int n) && n is >= 1 and <= 64 && _choices.MaxSlots > 0) _choices.MaxSlots = n;
         }
         num.TextChanged += (_, _) => slotsSync();
-        _w.Body.Children.Add(InstallerWindow.Radio("slots",
-            _L.F("opt.slots_auto", _facts.Suggested, _facts.Cores, Math.Round(_facts.RamMb / 1024d)),
-            _L["tip.slots_auto"], _c.MaxSlots <= 0, () => { _c.MaxSlots = 0; num.IsEnabled = false; }));
+        _window.Body.Children.Add(InstallerWindow.Radio("slots",
+            _lang.F("opt.slots_auto", _facts.Suggested, _facts.Cores, Math.Round(_facts.RamMb / 1024d)),
+            _lang["tip.slots_auto"], _choices.MaxSlots <= 0, () => { _choices.MaxSlots = 0; num.IsEnabled = false; }));
         var manual = new StackPanel { Orientation = Orientation.Horizontal };
-        manual.Children.Add(InstallerWindow.Radio("slots", _L["opt.slots_manual"] + "  ", _L["tip.slots_manual"],
-            _c.MaxSlots > 0, () =>
+        manual.Children.Add(InstallerWindow.Radio("slots", _lang["opt.slots_manual"] + "  ", _lang["tip.slots_manual"],
+            _choices.MaxSlots > 0, () =>
             {
                 num.IsEnabled = true;
                 // Switching to manual clamps the typed value, for example "100" becomes 64 and "0"
                 // becomes 1. Non-numeric text falls back to the suggested count. MaxSlots 0 means
                 // automatic.
-                _c.MaxSlots = int.TryParse(num.Text, out int n) ? Math.Clamp(n, 1, 64) : _facts.Suggested;
+                _choices.MaxSlots = int.TryParse(num.Text, out int n) ? Math.Clamp(n, 1, 64) : _facts.Suggested;
             }));
         manual.Children.Add(num);
-        _w.Body.Children.Add(manual);
+        _window.Body.Children.Add(manual);
 
         // 요약 — 받는 것(인터넷)과 풀 곳(PC 디스크)은 따로다
         long download = 0;
         long size = _demo ? 176_160_768L : p.Unpacked().Bytes;
         // Render stations without Blender add download and disk estimates. A positive Blender size
         // from the payload replaces the fixed download figure.
-        if (!_c.IsMain && !_facts.Blender)
+        if (!_choices.IsMain && !_facts.Blender)
         {
             download += info.Blender?.Size > 0 ? info.Blender.Size : 361_758_720L;
             size += 1_153_433_600L;
@@ -270,106 +270,106 @@ public sealed class SetupWindow
         }
         // Free space is read for Home, not AppDir. A negative value means unknown and is shown as
         // "?".
-        long freeNow = PcFacts.FreeBytes(_c.Home);
-        _w.Section(_L["sum.title"]);
-        _w.Body.Children.Add(_w.Hint(_L.F("sum.total",
-            download > 0 ? SetupLang.Size(download) : _L["sum.none"],
+        long freeNow = PcFacts.FreeBytes(_choices.Home);
+        _window.Section(_lang["sum.title"]);
+        _window.Body.Children.Add(_window.Hint(_lang.F("sum.total",
+            download > 0 ? SetupLang.Size(download) : _lang["sum.none"],
             SetupLang.Size(size), freeNow >= 0 ? SetupLang.Size(freeNow) : "?")));
 
         // SmartScreen 안내
-        _w.Body.Children.Add(_w.Hint(_L["w.smartscreen"]));
+        _window.Body.Children.Add(_window.Hint(_lang["w.smartscreen"]));
     }
 
     // ---------------- 찾은 것 지우기 — 미리 고르고, 검증은 클릭 뒤 ----------------
     /// <summary>창을 화면 밖에 띄워 그린 뒤 지우기 칸이 보이게 스크롤한다.</summary>
     public void ScrollToClean()
     {
-        _w.WindowStartupLocation = WindowStartupLocation.Manual;
+        _window.WindowStartupLocation = WindowStartupLocation.Manual;
         // The window is shown at -32000 and kept off the taskbar so it can be laid out without
         // being seen. BringIntoView needs a realized layout, so UpdateLayout runs both before and
         // after it.
-        _w.Left = _w.Top = -32000;
-        _w.ShowInTaskbar = false;
-        _w.Show();
-        _w.UpdateLayout();
+        _window.Left = _window.Top = -32000;
+        _window.ShowInTaskbar = false;
+        _window.Show();
+        _window.UpdateLayout();
         _cleanBox?.BringIntoView();
-        _w.UpdateLayout();
+        _window.UpdateLayout();
     }
 
     void ShowClean()
     {
         if (_cleanBox is null) return;
         _cleanBox.Children.Clear();
-        _cleanBox.Visibility = _c.Clean ? Visibility.Visible : Visibility.Collapsed;
-        if (!_c.Clean) return;
-        _found = DemoFound ?? (_demo ? new List<CleanItem>() : CleanSweep.Scan(_c.Scope));
+        _cleanBox.Visibility = _choices.Clean ? Visibility.Visible : Visibility.Collapsed;
+        if (!_choices.Clean) return;
+        _found = DemoFound ?? (_demo ? new List<CleanItem>() : CleanSweep.Scan(_choices.Scope));
         // Choice items are data folders that get their own checkboxes. Only the rest are listed as
         // removable.
         var removable = _found.Where(i => !i.Choice).ToList();
         if (_found.Count == 0)
         {
-            _cleanBox.Children.Add(_w.Hint(_L["clean.none"]));
+            _cleanBox.Children.Add(_window.Hint(_lang["clean.none"]));
             return;
         }
-        _cleanBox.Children.Add(_w.Hint(_L.F("clean.found", removable.Count,
+        _cleanBox.Children.Add(_window.Hint(_lang.F("clean.found", removable.Count,
             SetupLang.Size(removable.Sum(i => Math.Max(0, i.Bytes))))));
         // At most 12 lines are listed, and the remainder is shown as a count.
         foreach (var item in removable.Take(12))
-            _cleanBox.Children.Add(_w.Hint("  · " + SetupRun.CleanLine(_L, item)));
+            _cleanBox.Children.Add(_window.Hint("  · " + SetupRun.CleanLine(_lang, item)));
         if (removable.Count > 12)
-            _cleanBox.Children.Add(_w.Hint("  " + _L.F("clean.more", removable.Count - 12)));
+            _cleanBox.Children.Add(_window.Hint("  " + _lang.F("clean.more", removable.Count - 12)));
         // 데이터 칸(선택) — 세팅·작업 폴더·로그를 따로 고르게 한다
         var dataBoxes = new List<UIElement>();
         foreach (var item in _found.Where(i => i.Choice))
         {
             // Any Choice kind other than data_settings or data_ws is treated as logs.
-            var (get, set, k) = item.Kind == "data_settings" ? (_c.CleanSettings, (Action<bool>)(v => _c.CleanSettings = v), "settings")
-                              : item.Kind == "data_ws" ? (_c.CleanWs, (Action<bool>)(v => _c.CleanWs = v), "ws")
-                              : (_c.CleanLogs, (Action<bool>)(v => _c.CleanLogs = v), "logs");
-            dataBoxes.Add(InstallerWindow.Check(_L.F("clean.c." + k, SetupLang.Size(Math.Max(0, item.Bytes))),
-                _L["clean.tip." + k], get, set));
+            var (get, set, k) = item.Kind == "data_settings" ? (_choices.CleanSettings, (Action<bool>)(v => _choices.CleanSettings = v), "settings")
+                              : item.Kind == "data_ws" ? (_choices.CleanWs, (Action<bool>)(v => _choices.CleanWs = v), "ws")
+                              : (_choices.CleanLogs, (Action<bool>)(v => _choices.CleanLogs = v), "logs");
+            dataBoxes.Add(InstallerWindow.Check(_lang.F("clean.c." + k, SetupLang.Size(Math.Max(0, item.Bytes))),
+                _lang["clean.tip." + k], get, set));
         }
         if (dataBoxes.Count > 0)
         {
-            _cleanBox.Children.Add(_w.Hint(_L["clean.data_title"]));
+            _cleanBox.Children.Add(_window.Hint(_lang["clean.data_title"]));
             foreach (var b in dataBoxes) _cleanBox.Children.Add(b);
         }
-        _cleanBox.Children.Add(_w.Hint(_L["clean.server_note"]));
+        _cleanBox.Children.Add(_window.Hint(_lang["clean.server_note"]));
     }
 
     bool ConfirmClean()
     {
         // 다시 훑어 지금 있는 것만 보여 준다
         // (data_* 항목은 마지막으로 고른 칸에 맞춘다)
-        var items = CleanSweep.Scan(_c.Scope);
+        var items = CleanSweep.Scan(_choices.Scope);
         // Data items take their On state from the last checkbox choice. Other items keep the state
         // the scan gave them.
         foreach (var i in items.Where(i => i.Choice))
-            i.On = i.Kind == "data_settings" ? _c.CleanSettings : i.Kind == "data_ws" ? _c.CleanWs : _c.CleanLogs;
+            i.On = i.Kind == "data_settings" ? _choices.CleanSettings : i.Kind == "data_ws" ? _choices.CleanWs : _choices.CleanLogs;
         var list = items.Where(i => i.On).ToList();
         var keep = items.Where(i => !i.On).ToList();
         // Nothing left to delete is not a reason to stop, so the install still goes ahead.
         if (list.Count == 0)
         {
-            FlowMessageBox.Show(_L["clean.none"], _L["clean.title"], owner: _w);
+            FlowMessageBox.Show(_lang["clean.none"], _lang["clean.title"], owner: _window);
             return true;
         }
         var text = new System.Text.StringBuilder();
-        text.AppendLine(_L.F("clean.confirm", list.Count, SetupLang.Size(list.Sum(i => Math.Max(0, i.Bytes)))));
+        text.AppendLine(_lang.F("clean.confirm", list.Count, SetupLang.Size(list.Sum(i => Math.Max(0, i.Bytes)))));
         text.AppendLine();
-        foreach (var item in list.Take(14)) text.AppendLine("· " + SetupRun.CleanLine(_L, item));
-        if (list.Count > 14) text.AppendLine(_L.F("clean.more", list.Count - 14));
+        foreach (var item in list.Take(14)) text.AppendLine("· " + SetupRun.CleanLine(_lang, item));
+        if (list.Count > 14) text.AppendLine(_lang.F("clean.more", list.Count - 14));
         if (keep.Count > 0)
         {
             text.AppendLine();
-            text.AppendLine(_L["clean.keep"]);
-            foreach (var item in keep) text.AppendLine("· " + SetupRun.CleanLine(_L, item));
+            text.AppendLine(_lang["clean.keep"]);
+            foreach (var item in keep) text.AppendLine("· " + SetupRun.CleanLine(_lang, item));
         }
         text.AppendLine();
-        text.AppendLine(_L["clean.confirm_note"]);
+        text.AppendLine(_lang["clean.confirm_note"]);
         // YesNo — 아니오면 설치하지 않고 선택 화면에 머문다
-        return FlowMessageBox.Show(text.ToString().TrimEnd(), _L["clean.title"], FlowDialogButtons.YesNo,
-                   FlowMessageBoxIcon.Warning, owner: _w) == FlowDialogResult.Yes;
+        return FlowMessageBox.Show(text.ToString().TrimEnd(), _lang["clean.title"], FlowDialogButtons.YesNo,
+                   FlowMessageBoxIcon.Warning, owner: _window) == FlowDialogResult.Yes;
     }
 
     /// <summary>폴더 고르기 — 시작 위치가 사라진 폴더여도 있는 상위 폴더에서 연다.</summary>
@@ -393,28 +393,28 @@ public sealed class SetupWindow
         {
             /* 선택사항 — 시작 위치 없이 연다 */
         }
-        return d.ShowDialog(_w) == true ? d.FolderName : null;
+        return d.ShowDialog(_window) == true ? d.FolderName : null;
     }
 
     // ---------------- 서버 판 — 점검·추가·파일 ----------------
-    IEnumerable<string> AllServers() => _c.ExtraServers.Concat(_p?.Info.Servers ?? [])
+    IEnumerable<string> AllServers() => _choices.ExtraServers.Concat(_payload?.Info.Servers ?? [])
         .Select(s => s.TrimEnd('/')).Distinct();
 
-    string Lf(string k, object[] a) => _L.F(k, a);
+    string Lf(string k, object[] a) => _lang.F(k, a);
 
     /// <summary>서버 점검 칸을 다시 짠다 — 비동기 점검이 끝날 때마다, 손으로 넣을 때마다</summary>
     void ShowServers()
     {
-        if (_serverBox is null || _p is null) return;
+        if (_serverBox is null || _payload is null) return;
         _serverBox.Children.Clear();
         foreach (var url in AllServers())
         {
             var r = _servers?.FirstOrDefault(x => x.Url == url);
-            var kind = PcFacts.IsLan(url) ? _L["lan"] : _L["wan"];
+            var kind = PcFacts.IsLan(url) ? _lang["lan"] : _lang["wan"];
             // r is null while no check has run. When the URL is not in the results yet, r is a
             // default tuple with Url null. Either case shows "checking".
-            var (msg, brush) = _servers is null || r?.Url is null ? (_L.F("opt.checking", kind), "TextSecondaryBrush") :
-                r.Value.Ok ? (_L.F("opt.ok", kind), "StatusSuccessBrush") : (_L.F("opt.fail", kind, r.Value.What), "StatusErrorBrush");
+            var (msg, brush) = _servers is null || r?.Url is null ? (_lang.F("opt.checking", kind), "TextSecondaryBrush") :
+                r.Value.Ok ? (_lang.F("opt.ok", kind), "StatusSuccessBrush") : (_lang.F("opt.fail", kind, r.Value.What), "StatusErrorBrush");
             var row = new DockPanel { Margin = new Thickness(0, 1, 0, 1) };
             var label = new TextBlock { Text = url, Width = 300 };
             label.SetResourceReference(TextBlock.FontFamilyProperty, "FontFamilyMono");
@@ -428,26 +428,26 @@ public sealed class SetupWindow
             var pr = _report?.Items.FirstOrDefault(x => x.Url == url);
             if (pr is not null && !pr.Ok && pr.Hint is { } hk)
             {
-                var h = _w.Hint("→ " + _L.F(hk, pr.HintArgs));
+                var h = _window.Hint("→ " + _lang.F(hk, pr.HintArgs));
                 h.Margin = new Thickness(16, 0, 0, 4);
                 _serverBox.Children.Add(h);
             }
         }
         // 시계 기울기 — 따로 짚어 준다
         if (_report?.ClockSkewMin is double skew && Math.Abs(skew) > 5)
-            _serverBox.Children.Add(_w.Hint("⚠ " + _L.F("conn.hint.clock",
+            _serverBox.Children.Add(_window.Hint("⚠ " + _lang.F("conn.hint.clock",
                 Math.Abs(skew) >= 90 ? $"{Math.Round(skew / 60, 1)}h" : $"{Math.Round(skew)}m")));
         // All() is true on an empty list. So a failed check (empty results) also shows the
         // no-server hint.
         if (_servers is not null && _servers.All(x => !x.Ok))
-            _serverBox.Children.Add(_w.Hint(_L["opt.none_ok"]));
+            _serverBox.Children.Add(_window.Hint(_lang["opt.none_ok"]));
 
         // 손으로 넣기 — 주소를 넣고 점검한다
         var addRow = new DockPanel { Margin = new Thickness(0, 6, 0, 0) };
         var box = new TextBox { Text = _typed, Width = 300, VerticalContentAlignment = VerticalAlignment.Center,
-            ToolTip = _L["conn.tip.custom"] };
+            ToolTip = _lang["conn.tip.custom"] };
         box.TextChanged += (_, _) => _typed = box.Text;
-        var test = new FlowButton { Content = _L["conn.btn.test"], ToolTip = _L["conn.tip.test"],
+        var test = new FlowButton { Content = _lang["conn.btn.test"], ToolTip = _lang["conn.tip.test"],
             IsEnabled = !_checking, Margin = new Thickness(6, 0, 0, 0) };
         test.Click += (_, _) =>
         {
@@ -457,13 +457,13 @@ public sealed class SetupWindow
                 if (!u.Contains("://")) u = "http://" + u;
                 if (!Uri.TryCreate(u, UriKind.Absolute, out var uri) || uri.Scheme is not ("http" or "https"))
                 {
-                    FlowMessageBox.Show(_L["conn.bad_url"], _L["title"], owner: _w, icon: FlowMessageBoxIcon.Warning);
+                    FlowMessageBox.Show(_lang["conn.bad_url"], _lang["title"], owner: _window, icon: FlowMessageBoxIcon.Warning);
                     return;
                 }
                 // Remove then Insert moves a re-entered address to the front without duplicating
                 // it. AllServers also de-duplicates after trimming '/'.
-                _c.ExtraServers.Remove(u);
-                _c.ExtraServers.Insert(0, u);
+                _choices.ExtraServers.Remove(u);
+                _choices.ExtraServers.Insert(0, u);
             }
             CheckServers();
         };
@@ -473,21 +473,21 @@ public sealed class SetupWindow
 
         // 아래 줄 — 다시 점검 · 결과를 파일로 저장
         var tools = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 4, 0, 0) };
-        var recheck = new FlowButton { Content = _L["btn.recheck"], Variant = FlowButtonVariant.Ghost, ToolTip = _L["tip.recheck"],
+        var recheck = new FlowButton { Content = _lang["btn.recheck"], Variant = FlowButtonVariant.Ghost, ToolTip = _lang["tip.recheck"],
             IsEnabled = !_checking };
         recheck.Click += (_, _) => CheckServers();
-        var sheet = new FlowButton { Content = _L["conn.btn.file"], Variant = FlowButtonVariant.Ghost, ToolTip = _L["conn.tip.file"],
+        var sheet = new FlowButton { Content = _lang["conn.btn.file"], Variant = FlowButtonVariant.Ghost, ToolTip = _lang["conn.tip.file"],
             IsEnabled = !_checking && _report is not null, Margin = new Thickness(12, 0, 0, 0) };
         sheet.Click += (_, _) =>
         {
             try
             {
-                var path = ConnProbe.WriteDesktopFile(_report!, Lf, _L["conn.file_name"]);
-                FlowMessageBox.Show(_L.F("conn.file_done", path), _L["title"], owner: _w);
+                var path = ConnProbe.WriteDesktopFile(_report!, Lf, _lang["conn.file_name"]);
+                FlowMessageBox.Show(_lang.F("conn.file_done", path), _lang["title"], owner: _window);
             }
             catch (Exception ex)
             {
-                FlowMessageBox.Show(ex.Message, _L["title"], owner: _w, icon: FlowMessageBoxIcon.Warning);
+                FlowMessageBox.Show(ex.Message, _lang["title"], owner: _window, icon: FlowMessageBoxIcon.Warning);
             }
         };
         tools.Children.Add(recheck);
@@ -499,7 +499,7 @@ public sealed class SetupWindow
     {
         // _checking blocks overlapping checks. ShowServers rebuilds the buttons disabled while it
         // is set.
-        if (_checking || _p is null) return;
+        if (_checking || _payload is null) return;
         _checking = true;
         _servers = null;
         ShowServers();
@@ -509,7 +509,7 @@ public sealed class SetupWindow
             // this async void method.
             _report = await ConnProbe.RunAsync(AllServers());
             ConnProbe.ApplyFix(_report);
-            _servers = _report.Items.Select(x => (x.Url, x.Ok, _L["conn.code." + x.Code])).ToList();
+            _servers = _report.Items.Select(x => (x.Url, x.Ok, _lang["conn.code." + x.Code])).ToList();
         }
         catch
         {
@@ -529,12 +529,12 @@ public sealed class SetupWindow
     /// <summary>풀 곳 점검 — 권한 없이 설치기가 바로 쓰는 곳이어야 한다</summary>
     bool ValidateLocation()
     {
-        var dir = _c.AppDir;
+        var dir = _choices.AppDir;
         string? bad = null;
         try
         {
             if (string.IsNullOrWhiteSpace(dir) || !Path.IsPathFullyQualified(dir))
-                bad = _L["loc.err.path"];
+                bad = _lang["loc.err.path"];
             else
             {
                 dir = Path.GetFullPath(dir).TrimEnd('\\');
@@ -542,17 +542,17 @@ public sealed class SetupWindow
                     .Select(Environment.GetFolderPath).Where(x => x.Length > 0);
                 // Drive roots are refused. For example, "C:\" normalizes and trims to "C:", which
                 // equals its trimmed root.
-                if (Path.GetPathRoot(dir).TrimEnd('\\') == dir) bad = _L["loc.err.root"];
-                else if (systems.Any(x => dir.StartsWith(x, StringComparison.OrdinalIgnoreCase))) bad = _L["loc.err.admin"];
-                else if (string.Equals(dir, Path.GetFullPath(_c.Home).TrimEnd('\\'), StringComparison.OrdinalIgnoreCase)) bad = _L["loc.err.home"];
+                if (Path.GetPathRoot(dir).TrimEnd('\\') == dir) bad = _lang["loc.err.root"];
+                else if (systems.Any(x => dir.StartsWith(x, StringComparison.OrdinalIgnoreCase))) bad = _lang["loc.err.admin"];
+                else if (string.Equals(dir, Path.GetFullPath(_choices.Home).TrimEnd('\\'), StringComparison.OrdinalIgnoreCase)) bad = _lang["loc.err.home"];
                 else if (Directory.Exists(dir) && Directory.EnumerateFileSystemEntries(dir).Any()
-                         && !File.Exists(Registration.MainExe(dir))) bad = _L["loc.err.notempty"];
+                         && !File.Exists(Registration.MainExe(dir))) bad = _lang["loc.err.notempty"];
                 else
                 {
                     // 아직 없는 폴더면 있는 상위 폴더에 써 본다
                     string? parent = dir;
                     while (parent is not null && !Directory.Exists(parent)) parent = Path.GetDirectoryName(parent);
-                    if (parent is null) bad = _L["loc.err.path"];
+                    if (parent is null) bad = _lang["loc.err.path"];
                     else
                     {
                         // Writing and deleting a randomly named empty file in the nearest existing
@@ -563,67 +563,67 @@ public sealed class SetupWindow
                         File.Delete(probe);
                         // AppDir is replaced with the normalized path only after every check has
                         // passed.
-                        _c.AppDir = dir;   // 다듬은 값으로
+                        _choices.AppDir = dir;   // 다듬은 값으로
                     }
                 }
             }
         }
         catch (UnauthorizedAccessException)
         {
-            bad = _L["loc.err.admin"];
+            bad = _lang["loc.err.admin"];
         }
         catch (Exception ex)
         {
-            bad = _L.F("loc.err.other", ex.Message);
+            bad = _lang.F("loc.err.other", ex.Message);
         }
         if (bad is null) return true;
-        FlowMessageBox.Show(bad, _L["title"], owner: _w, icon: FlowMessageBoxIcon.Warning);
+        FlowMessageBox.Show(bad, _lang["title"], owner: _window, icon: FlowMessageBoxIcon.Warning);
         return false;
     }
 
     /// <summary>설치 버튼 — 점검을 거쳐 설치를 시작한다</summary>
     async Task Install()
     {
-        if (_p is null) return; // 설치할 것이 없으면 이 버튼이 올 자리가 아니다
+        if (_payload is null) return; // 설치할 것이 없으면 이 버튼이 올 자리가 아니다
         // Order is project check, location, cleanup confirmation, then login. Stopping at any step
         // returns to the options screen without running.
-        if (_c.IsMain)
+        if (_choices.IsMain)
         {
-            var bad = Probe.ProjectProblem(_c.LocalRoot);
+            var bad = Probe.ProjectProblem(_choices.LocalRoot);
             if (bad is not null)
             {
-                FlowMessageBox.Show(_L[bad], _L["title"], owner: _w, icon: FlowMessageBoxIcon.Warning);
+                FlowMessageBox.Show(_lang[bad], _lang["title"], owner: _window, icon: FlowMessageBoxIcon.Warning);
                 return;
             }
         }
         if (!ValidateLocation()) return;
-        if (_c.Clean && !ConfirmClean()) return;
+        if (_choices.Clean && !ConfirmClean()) return;
         // Login is only asked for when no token is bundled and no credentials are held yet.
-        if (!_p!.Info.HasToken && (string.IsNullOrEmpty(_c.User) || string.IsNullOrEmpty(_c.Password)))
+        if (!_payload!.Info.HasToken && (string.IsNullOrEmpty(_choices.User) || string.IsNullOrEmpty(_choices.Password)))
         {
             // 토큰이 없으면 계정을 묻는다 — 닿는 서버가 있으면 그곳에
             var server = _servers?.FirstOrDefault(x => x.Ok).Url ?? AllServers().FirstOrDefault() ?? "";
             var dlg = LoginDialog(server);
-            dlg.Owner = _w;
+            dlg.Owner = _window;
             if (dlg.ShowDialog() != true) return;
-            _c.User = dlg.UserName;
-            _c.Password = dlg.Password;
+            _choices.User = dlg.UserName;
+            _choices.Password = dlg.Password;
         }
         Run();
     }
 
     /// <summary>로그인 창 — 고른 서버에서 계정을 확인한다.</summary>
     public ServerLoginWindow LoginDialog(string server) => new(
-        _c.DisplayName, server, _c.User, LoginTextOf(_L),
-        (u, pw) => CheckLoginAt(_L, server, u, pw));
+        _choices.DisplayName, server, _choices.User, LoginTextOf(_lang),
+        (u, pw) => CheckLoginAt(_lang, server, u, pw));
 
-    internal static LoginStrings LoginTextOf(SetupLang _L) => new(
-        _L["lg.title"], _L["lg.user"], _L["lg.pw"], _L["lg.login"], _L["btn.cancel"], _L["lg.working"],
-        _L["lg.need"], _L["lg.caps"], _L["lg.note"], _L["lg.server"], _L["lg.ime"]);
+    internal static LoginStrings LoginTextOf(SetupLang lang) => new(
+        lang["lg.title"], lang["lg.user"], lang["lg.pw"], lang["lg.login"], lang["btn.cancel"], lang["lg.working"],
+        lang["lg.need"], lang["lg.caps"], lang["lg.note"], lang["lg.server"], lang["lg.ime"]);
 
     /// <summary>계정 확인 — 맞으면 <see langword="null"/>, 아니면 보여 줄 오류 문장.
     /// 받은 세션은 바로 닫는다.</summary>
-    internal static async Task<string?> CheckLoginAt(SetupLang _L, string server, string user, string pw)
+    internal static async Task<string?> CheckLoginAt(SetupLang lang, string server, string user, string pw)
     {
         try
         {
@@ -672,37 +672,37 @@ public sealed class SetupWindow
             if (retry <= 0 && r.Headers.RetryAfter?.Delta is TimeSpan delta)
                 retry = (long)delta.TotalSeconds;
             if (code == "too_many_attempts" && retry > 0)
-                return _L.F("lg.err.too_many_until", DateTime.Now.AddSeconds(retry).ToString("HH:mm"), (retry + 59) / 60);
+                return lang.F("lg.err.too_many_until", DateTime.Now.AddSeconds(retry).ToString("HH:mm"), (retry + 59) / 60);
             // A code with no localized text falls back to status plus code, for example "500
             // http".
-            return _L.Has("lg.err." + code) ? _L["lg.err." + code] : _L.F("lg.err.other", $"{(int)r.StatusCode} {code}");
+            return lang.Has("lg.err." + code) ? lang["lg.err." + code] : lang.F("lg.err.other", $"{(int)r.StatusCode} {code}");
         }
         catch (Exception)
         {
             // Any exception, including the 15 s timeout or a malformed server address, is reported
             // as unreachable.
-            return _L["lg.err.unreachable"];
+            return lang["lg.err.unreachable"];
         }
     }
 
     void Run()
     {
-        _run = new SetupRun(_p, _c, _L);
+        _run = new SetupRun(_payload, _choices, _lang);
         var run = _run;
-        _w.BeginInstall(run.Labels, run.Tips, _L["prog.starting"]);
-        var ui = _w.Dispatcher;
+        _window.BeginInstall(run.Labels, run.Tips, _lang["prog.starting"]);
+        var ui = _window.Dispatcher;
         run.OnLabels += () => ui.BeginInvoke(() => { /* 라벨별 자리는 Labels 로 미리 짜 뒀다 */ });
         run.OnStep += (k, st, d) => ui.BeginInvoke(() =>
-            _w.SetStep(k, st, d, k < run.Labels.Length ? _L.F("prog.now", run.Labels[k], _L["st." + st] + (d is null ? "" : " — " + d)) : null));
-        run.OnProgress += (fr, left) => ui.BeginInvoke(() => _w.SetProgress(fr, left, s => _L.Dur(s)));
-        run.OnLog += s => ui.BeginInvoke(() => _w.Log(s));
+            _window.SetStep(k, st, d, k < run.Labels.Length ? _lang.F("prog.now", run.Labels[k], _lang["st." + st] + (d is null ? "" : " — " + d)) : null));
+        run.OnProgress += (fr, left) => ui.BeginInvoke(() => _window.SetProgress(fr, left, s => _lang.Dur(s)));
+        run.OnLog += s => ui.BeginInvoke(() => _window.Log(s));
         // The install runs off the UI thread. Every callback marshals back through the dispatcher
         // with BeginInvoke.
         _ = Task.Run(async () =>
         {
             bool ok = await run.RunAsync();
             // The password is dropped whether the run succeeded or failed.
-            _c.Password = null; // 끝낸 뒤엔 들고 있을 것이 없다
+            _choices.Password = null; // 끝낸 뒤엔 들고 있을 것이 없다
             await ui.BeginInvoke(() => Finish(ok));
         });
     }
@@ -713,31 +713,31 @@ public sealed class SetupWindow
         var run = _run;
         if (ok)
         {
-            bool whatif = _c.WhatIf;
-            string text = _L["done.text"] + "\n\n" + _L["done.tray"] + "\n\n" + _L["done.where"];
+            bool whatif = _choices.WhatIf;
+            string text = _lang["done.text"] + "\n\n" + _lang["done.tray"] + "\n\n" + _lang["done.where"];
             // An empty Summary gives no spec line. The clean summary is appended on its own line.
-            string? extra = string.IsNullOrEmpty(run!.Summary) ? null : _L.F("done.spec", run.Summary);
+            string? extra = string.IsNullOrEmpty(run!.Summary) ? null : _lang.F("done.spec", run.Summary);
             if (run.CleanSummary is not null) extra = (extra is null ? "" : extra + "\n") + run.CleanSummary;
             // A what-if run offers no run-now button.
             if (whatif)
-                _w.ShowResult(true, _L["done.big"], text, extra,
-                    (_L["btn.finish"], () => _w.ForceClose()));
+                _window.ShowResult(true, _lang["done.big"], text, extra,
+                    (_lang["btn.finish"], () => _window.ForceClose()));
             else
-                _w.ShowResult(true, _L["done.big"], text, extra,
-                    (_L["btn.finish"], () => _w.ForceClose()),
-                    (_L["btn.run_now"], RunNow));
+                _window.ShowResult(true, _lang["done.big"], text, extra,
+                    (_lang["btn.finish"], () => _window.ForceClose()),
+                    (_lang["btn.run_now"], RunNow));
         }
         else
         {
             bool cancelled = run!.Cancelled;
-            _w.ShowResult(false, cancelled ? _L["fail.big_cancel"] : _L["fail.big"],
-                _L["fail.k.why"] + ": " + (run.Error ?? "?") + "\n" +
-                _L["fail.k.next"] + ": " + (run.Hint ?? _L["hint.generic"]),
-                _L["fail.retry_note"] + "\n" + _L.F("fail.log_at", run.LogPath),
-                (_L["btn.open_log"], OpenLog),
-                (_L["btn.close"], () => _w.ForceClose()),
-                (_L["btn.clean_retry"], () => { _w.BackToOptions(); _c.Clean = true; if (_cleanCheck is not null) _cleanCheck.IsChecked = true; ShowClean(); Install(); }),
-                (_L["btn.retry"], () => { _w.BackToOptions(); Install(); }));
+            _window.ShowResult(false, cancelled ? _lang["fail.big_cancel"] : _lang["fail.big"],
+                _lang["fail.k.why"] + ": " + (run.Error ?? "?") + "\n" +
+                _lang["fail.k.next"] + ": " + (run.Hint ?? _lang["hint.generic"]),
+                _lang["fail.retry_note"] + "\n" + _lang.F("fail.log_at", run.LogPath),
+                (_lang["btn.open_log"], OpenLog),
+                (_lang["btn.close"], () => _window.ForceClose()),
+                (_lang["btn.clean_retry"], () => { _window.BackToOptions(); _choices.Clean = true; if (_cleanCheck is not null) _cleanCheck.IsChecked = true; ShowClean(); Install(); }),
+                (_lang["btn.retry"], () => { _window.BackToOptions(); Install(); }));
         }
     }
 
@@ -759,28 +759,28 @@ public sealed class SetupWindow
     {
         try
         {
-            var psi = new System.Diagnostics.ProcessStartInfo(Registration.TrayExe(_c.AppDir))
+            var psi = new System.Diagnostics.ProcessStartInfo(Registration.TrayExe(_choices.AppDir))
             {
                 UseShellExecute = false,
-                WorkingDirectory = _c.AppDir,
+                WorkingDirectory = _choices.AppDir,
             };
             psi.ArgumentList.Add("tray");
             psi.ArgumentList.Add("--show");
             // --home is passed only when Home differs from the default after normalizing. The
             // comparison ignores case.
-            if (!string.Equals(Path.GetFullPath(_c.Home).TrimEnd('\\'),
+            if (!string.Equals(Path.GetFullPath(_choices.Home).TrimEnd('\\'),
                                Path.GetFullPath(Registration.DefaultHome).TrimEnd('\\'), StringComparison.OrdinalIgnoreCase))
             {
                 psi.ArgumentList.Add("--home");
-                psi.ArgumentList.Add(_c.Home);
+                psi.ArgumentList.Add(_choices.Home);
             }
             System.Diagnostics.Process.Start(psi);
-            _w.ForceClose();
+            _window.ForceClose();
         }
         catch (Exception ex)
         {
-            FlowMessageBox.Show(_L.F("done.run_fail", ex.Message), _L["title"],
-                owner: _w, icon: FlowMessageBoxIcon.Warning);
+            FlowMessageBox.Show(_lang.F("done.run_fail", ex.Message), _lang["title"],
+                owner: _window, icon: FlowMessageBoxIcon.Warning);
         }
     }
 
@@ -790,11 +790,11 @@ public sealed class SetupWindow
                              IEnumerable<string> log)
     {
         _run = run;
-        _w.BeginInstall(run.Labels, run.Tips, _L["prog.starting"]);
+        _window.BeginInstall(run.Labels, run.Tips, _lang["prog.starting"]);
         for (int i = 0; i < rows.Length; i++)
-            _w.SetStep(i, rows[i].n, rows[i].d, rows[i].n == "run" ? _L.F("prog.now", run.Labels[i], _L["st.run"] + (rows[i].d is null ? "" : " — " + rows[i].d)) : null);
-        _w.SetProgress(frac, left, s => _L.Dur(s));
-        foreach (var l in log) _w.Log(l);
+            _window.SetStep(i, rows[i].n, rows[i].d, rows[i].n == "run" ? _lang.F("prog.now", run.Labels[i], _lang["st.run"] + (rows[i].d is null ? "" : " — " + rows[i].d)) : null);
+        _window.SetProgress(frac, left, s => _lang.Dur(s));
+        foreach (var l in log) _window.Log(l);
     }
 
     /// <summary>미리보기 전용 — 주어진 실행 결과로 마감 화면을 그린다.</summary>

@@ -58,38 +58,38 @@ static class Snapshots
         // other than "en" pairs with "en", so L itself is never rendered twice.
         foreach (var (lang, sfx) in new[] { (L, ""), (new SetupLang(L.Code == "en" ? "ko" : "en"), "-" + (L.Code == "en" ? "ko" : "en")) })
         {
-            var o = new SetupWindow(Payload.Fake(info), c, lang, true, facts, null);
-            o.DemoServers(demoSrv);
-            Shot(o.Window, "1-options" + sfx);
+            var optionsSetup = new SetupWindow(Payload.Fake(info), c, lang, true, facts, null);
+            optionsSetup.DemoServers(demoSrv);
+            Shot(optionsSetup.Window, "1-options" + sfx);
             // Each options window is closed before the next one is built, so at most one demo
             // window is open at a time.
-            o.Window.ForceClose();
+            optionsSetup.Window.ForceClose();
             // Only the L pass shows the login screens, so those files get no language suffix.
             if (sfx.Length == 0)
             {
                 // 토큰 없음 — 서버 로그인이 필요한 상태.
-                var o2 = new SetupWindow(Payload.Fake(noToken), c, lang, true, facts, null);
-                o2.DemoServers(new() { ("http://192.168.0.34:18090", true, "200"),
+                var loginSetup = new SetupWindow(Payload.Fake(noToken), c, lang, true, facts, null);
+                loginSetup.DemoServers(new() { ("http://192.168.0.34:18090", true, "200"),
                     ("https://station-host.example:15212", false, "timeout") });
-                Shot(o2.Window, "1b-options-login");
+                Shot(loginSetup.Window, "1b-options-login");
                 // 서버 로그인 창.
-                var lw = o2.LoginDialog("http://192.168.0.34:18090");
-                Shot(lw, "2-login");
-                lw.Close();
+                var loginDialog = loginSetup.LoginDialog("http://192.168.0.34:18090");
+                Shot(loginDialog, "2-login");
+                loginDialog.Close();
                 // A fresh dialog is used for the error state, so the earlier clean login shot
                 // carries no status text.
-                var lw2 = o2.LoginDialog("http://192.168.0.34:18090");   // 오류 표시 상태
-                lw2.DemoStatus(lang["lg.err.bad_login"], true);
-                Shot(lw2, "2b-login-error");
-                lw2.Close();
-                o2.Window.ForceClose();
+                var loginErrorDialog = loginSetup.LoginDialog("http://192.168.0.34:18090");   // 오류 표시 상태
+                loginErrorDialog.DemoStatus(lang["lg.err.bad_login"], true);
+                Shot(loginErrorDialog, "2b-login-error");
+                loginErrorDialog.Close();
+                loginSetup.Window.ForceClose();
             }
         }
 
         // 진행·결과는 토큰 있는 판으로.
         var payload = Payload.Fake(info);
-        var o3 = new SetupWindow(payload, c, L, true, facts, null);
-        var run = new SetupRun(payload, c, L);
+        var progressSetup = new SetupWindow(payload, c, L, true, facts, null);
+        var doneRun = new SetupRun(payload, c, L);
         var steps = new[]
         {
             ("ok", L.F("d.extracted", c.AppDir)),
@@ -111,29 +111,29 @@ static class Snapshots
         };
         // Shows the window at 41% with the elapsed value 205. The three null "wait" rows stand for
         // steps that have not started yet.
-        o3.DemoProgress(run, steps, 0.41, 205, logLines);
-        Shot(o3.Window, "3-progress");
-        // The results are drawn into the same window o3 in turn, so each shot must come before the
+        progressSetup.DemoProgress(doneRun, steps, 0.41, 205, logLines);
+        Shot(progressSetup.Window, "3-progress");
+        // The results are drawn into the same window progressSetup in turn, so each shot must come before the
         // next DemoResult.
-        run.DemoSet(true, null, null, L["demo.spec"]);
-        o3.DemoResult(run, true);
-        Shot(o3.Window, "4-done");
+        doneRun.DemoSet(true, null, null, L["demo.spec"]);
+        progressSetup.DemoResult(doneRun, true);
+        Shot(progressSetup.Window, "4-done");
         // Each outcome gets its own SetupRun, so state set by DemoSet on one run cannot carry into
         // the next result screen.
-        var run2 = new SetupRun(payload, c, L);
-        run2.DemoSet(false, L["demo.fail_err"], L["demo.fail_hint"], "");
-        o3.DemoResult(run2, false);
-        Shot(o3.Window, "5-failed");
-        var run3 = new SetupRun(payload, c, L);
-        run3.DemoSet(false, L["err.cancelled"], L["hint.cancelled"], "", cancelled: true);
-        o3.DemoResult(run3, false);   // 취소 상태
-        Shot(o3.Window, "5b-cancelled");
-        o3.Window.ForceClose();
+        var failedRun = new SetupRun(payload, c, L);
+        failedRun.DemoSet(false, L["demo.fail_err"], L["demo.fail_hint"], "");
+        progressSetup.DemoResult(failedRun, false);
+        Shot(progressSetup.Window, "5-failed");
+        var cancelledRun = new SetupRun(payload, c, L);
+        cancelledRun.DemoSet(false, L["err.cancelled"], L["hint.cancelled"], "", cancelled: true);
+        progressSetup.DemoResult(cancelledRun, false);   // 취소 상태
+        Shot(progressSetup.Window, "5b-cancelled");
+        progressSetup.Window.ForceClose();
 
         // Payload 없음 — 독립 실행 상태.
-        var o4 = new SetupWindow(null, c, L, true, facts, null);
-        Shot(o4.Window, "0-nopayload");
-        o4.Window.ForceClose();
+        var noPayloadSetup = new SetupWindow(null, c, L, true, facts, null);
+        Shot(noPayloadSetup.Window, "0-nopayload");
+        noPayloadSetup.Window.ForceClose();
 
         // 정리 on — 기존 설치의 정리 항목.
         var home = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
@@ -159,13 +159,13 @@ static class Snapshots
             // Clean = true and the lang code are the only values that differ from c, so this copy
             // turns on the clean section.
             var ch = new SetupChoices { AppDir = c.AppDir, Home = c.Home, RegId = c.RegId, Lang = lang.Code, Clean = true };
-            var o5 = new SetupWindow(Payload.Fake(noToken), ch, lang, true, facts, cleanItems);
-            o5.DemoServers(demoSrv);
+            var cleanSetup = new SetupWindow(Payload.Fake(noToken), ch, lang, true, facts, cleanItems);
+            cleanSetup.DemoServers(demoSrv);
             // The window must be scrolled before the shot, or the clean list may fall outside the
             // captured area.
-            o5.ScrollToClean();   // 정리 항목까지 스크롤
-            Shot(o5.Window, "6-clean" + sfx);
-            o5.Window.ForceClose();
+            cleanSetup.ScrollToClean();   // 정리 항목까지 스크롤
+            Shot(cleanSetup.Window, "6-clean" + sfx);
+            cleanSetup.Window.ForceClose();
         }
         // Writes one image path per line, in the order the images were made.
         File.WriteAllLines(Path.Combine(outDir, "snapshots.txt"), shots);

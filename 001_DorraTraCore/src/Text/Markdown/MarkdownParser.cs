@@ -128,8 +128,8 @@ public static class MarkdownParser
                     sub.Add(lines[i]);
                     i++;
                 }
-                var salines = sub.ToArray();
-                blocks.Add(new MdQuote(ParseBlocks(salines, 0, salines.Length, depth + 1)) { Source = Join(lines, startI, i) });
+                var quoteLines = sub.ToArray();
+                blocks.Add(new MdQuote(ParseBlocks(quoteLines, 0, quoteLines.Length, depth + 1)) { Source = Join(lines, startI, i) });
                 continue;
             }
 

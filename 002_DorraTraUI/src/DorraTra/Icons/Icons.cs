@@ -16,7 +16,7 @@ public sealed record MirerioIconData(string Id, string NameKo, string NameEn, st
     /// Each field caches the parsed geometry for its path. It stays null until the matching
     /// property is first read, so icons that are never drawn are never parsed.
     /// </summary>
-    private Geometry? _s, _f;
+    private Geometry? _strokeGeometry, _fillGeometry;
     private MirerioIconData(MirerioIconData original)
     {
         Id = original.Id; NameKo = original.NameKo; NameEn = original.NameEn; Stroke = original.Stroke; Fill = original.Fill;
@@ -30,13 +30,13 @@ public sealed record MirerioIconData(string Id, string NameKo, string NameEn, st
     /// first access, not at startup. Two threads reading at once may each parse and one result
     /// wins; the two are equal, so this does no harm.
     /// </summary>
-    public Geometry StrokeGeometry => _s ??= Stroke.Length == 0 ? Geometry.Empty : Freeze(Geometry.Parse(Stroke));
+    public Geometry StrokeGeometry => _strokeGeometry ??= Stroke.Length == 0 ? Geometry.Empty : Freeze(Geometry.Parse(Stroke));
     /// <summary>
     /// Null Fill stays null. Because ??= tests for null, an icon with no fill re-checks Fill on
     /// every read instead of caching anything, which is cheap. Callers must test FillGeometry for
     /// null before drawing it.
     /// </summary>
-    public Geometry? FillGeometry => _f ??= Fill is null ? null : Freeze(Geometry.Parse(Fill));
+    public Geometry? FillGeometry => _fillGeometry ??= Fill is null ? null : Freeze(Geometry.Parse(Fill));
     /// <summary>
     /// A frozen Geometry is read-only and can be shared across threads and across every control
     /// that shows the icon. Freezing also lets WPF skip change tracking on it.
