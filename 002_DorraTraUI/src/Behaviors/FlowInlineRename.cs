@@ -161,7 +161,7 @@ public static class FlowInlineRename
         private readonly string _original;
         private readonly Action<string> _commit;
         private readonly Func<string, string?>? _validate;
-        private readonly FlowInlineRenameOptions _o;
+        private readonly FlowInlineRenameOptions _options;
         private readonly FlowTextBox _box;
 
         // THE ownership gate, consulted by the outer handlers: flipped by every resolution (commit/no-op, cancel)
@@ -177,7 +177,7 @@ public static class FlowInlineRename
             _original = original;
             _commit = commit;
             _validate = validate;
-            _o = o;
+            _options = o;
             _box = new FlowTextBox { Text = original, MinWidth = o.MinWidth };
             if (anchor is TextBlock tb)
             {
@@ -225,7 +225,7 @@ public static class FlowInlineRename
                 }
 
                 _box.Focus();
-                _box.Select(0, StemLength(_original, _o.IsFileName));
+                _box.Select(0, StemLength(_original, _options.IsFileName));
             }), System.Windows.Threading.DispatcherPriority.Input);
         }
 
@@ -322,7 +322,7 @@ public static class FlowInlineRename
 
             // Ended reports committed only for a real rename; unchanged, invalid and cancelled all
             // report false.
-            _o.Ended?.Invoke(committed);
+            _options.Ended?.Invoke(committed);
         }
     }
 

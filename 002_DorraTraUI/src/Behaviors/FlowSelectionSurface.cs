@@ -48,7 +48,7 @@ public sealed class FlowSelectionSurface {
     internal static Func<MouseEventArgs, IInputElement, Point> GetPosition = (e, el) => e.GetPosition(el);
     internal static Func<MouseEventArgs, MouseButtonState> LeftButton = e => e.LeftButton;
     internal static Func<ModifierKeys> Modifiers = () => Keyboard.Modifiers;
-    private readonly FlowSelectionSurfaceOptions _o;
+    private readonly FlowSelectionSurfaceOptions _options;
     private readonly HashSet<FrameworkElement> _selected = new();
     private FrameworkElement? _anchor, _focus;
     private bool _pending, _active;
@@ -67,7 +67,7 @@ public sealed class FlowSelectionSurface {
     /// Construction is private; Attach is the only way to get a surface, which keeps one surface
     /// per host.
     /// </summary>
-    private FlowSelectionSurface(Panel host, FlowSelectionSurfaceOptions o) { Host = host; _o = o; }
+    private FlowSelectionSurface(Panel host, FlowSelectionSurfaceOptions o) { Host = host; _options = o; }
     public static bool GetIsSelected(DependencyObject d) => (bool)d.GetValue(IsSelectedProperty);
     private static void SetIsSelected(DependencyObject d, bool v) => d.SetValue(IsSelectedProperty, v);
     /// <summary>Detaches all handlers and clears adorners/materialized selection visuals.</summary>
@@ -84,7 +84,7 @@ public sealed class FlowSelectionSurface {
     public Panel Host { get; }
     /// <summary>Visible <c>Flow.Item</c> children (ContentControls), or the configured <c>Items</c> delegate.
     /// Does not visit off-screen virtualized items.</summary>
-    public IReadOnlyList<FrameworkElement> Items => _o.Items?.Invoke()
+    public IReadOnlyList<FrameworkElement> Items => _options.Items?.Invoke()
         ?? Host.Children.OfType<FrameworkElement>().Where(c => c.Visibility == Visibility.Visible).ToList();
     /// <summary>
     /// Ordered by current Items, not by insertion into the set, and items no longer present are
@@ -127,7 +127,7 @@ public sealed class FlowSelectionSurface {
             // Blocking is recorded but the walk continues, so a button inside an item still finds
             // the item and the caller can refuse it.
             if (v is ButtonBase or TextBoxBase or PasswordBox or ScrollBar or Thumb or ComboBox
-                || _o.IsBlocked?.Invoke(v) == true) blocked = true;
+                || _options.IsBlocked?.Invoke(v) == true) blocked = true;
             // Returns the innermost visual that is an item; the walk stops at the host so elements
             // outside it are never matched.
             if (v is FrameworkElement f && items.Contains(f)) return f;
@@ -139,7 +139,7 @@ public sealed class FlowSelectionSurface {
         var hit = Hit(e.OriginalSource as DependencyObject, out var blocked);
         if (blocked) return;
         var mods = Modifiers();
-        if (hit != null) { if (!_o.SelectOnClick) return;
+        if (hit != null) { if (!_options.SelectOnClick) return;
             _pressPoint = GetPosition(e, Host);
             // A plain press on an item already in a multi-selection is deferred to mouse-up, so
             // dragging a group does not collapse it first.
@@ -152,7 +152,7 @@ public sealed class FlowSelectionSurface {
             if (!Host.IsKeyboardFocusWithin) Host.Focus();
             // Without marquee or clear-on-empty-click there is nothing to track for a press on
             // empty space.
-            if (!_o.Marquee && !_o.ClearOnEmptyClick) return;
+            if (!_options.Marquee && !_options.ClearOnEmptyClick) return;
             _pending = true; _startMods = mods; _origin = _last = GetPosition(e, Host);
         }
     }
@@ -167,7 +167,7 @@ public sealed class FlowSelectionSurface {
         if (LeftButton(e) != MouseButtonState.Pressed) { EndMarquee(); return; }
         _last = GetPosition(e, Host);
         // The marquee starts only after 4 units of movement, so a plain empty click stays a click.
-        if (_pending) { if (!_o.Marquee || !FlowReorderMath.PassedThreshold(_origin, _last, 4)) return; BeginMarquee(); }
+        if (_pending) { if (!_options.Marquee || !FlowReorderMath.PassedThreshold(_origin, _last, 4)) return; BeginMarquee(); }
         UpdateMarquee();
         e.Handled = true;
     }
@@ -176,7 +176,7 @@ public sealed class FlowSelectionSurface {
         // item.
         if (_collapseTo != null) { var toCollapse = _collapseTo; _collapseTo = null; Click(toCollapse); }
         if (_active) e.Handled = true;
-        else if (_pending && _o.ClearOnEmptyClick && (Modifiers() & (ModifierKeys.Control | ModifierKeys.Shift)) == ModifierKeys.None)
+        else if (_pending && _options.ClearOnEmptyClick && (Modifiers() & (ModifierKeys.Control | ModifierKeys.Shift)) == ModifierKeys.None)
             Clear();
         EndMarquee();
     }
@@ -256,7 +256,7 @@ public sealed class FlowSelectionSurface {
     }
     private void OnKey(object sender, KeyEventArgs e) {
         // Keys already handled or typed into text inputs are left to their target.
-        if (!_o.Keyboard || e.Handled || IsTextInput(e.OriginalSource as DependencyObject)) return;
+        if (!_options.Keyboard || e.Handled || IsTextInput(e.OriginalSource as DependencyObject)) return;
         e.Handled = HandleKey(FlowItemKeyRouter.Resolve(e), Keyboard.Modifiers);
     }
     /// <summary>Public key entry. Returns false for keys this surface does not own.</summary>
@@ -306,8 +306,8 @@ public sealed class FlowSelectionSurface {
         var w = new HashSet<FrameworkElement>(want); bool ch = false;
         // Removals run before additions, and each change updates IsSelected and the option
         // callback per item.
-        foreach (var x in _selected.Where(x => !w.Contains(x)).ToList()) { _selected.Remove(x); SetIsSelected(x, false); _o.OnItemSelectedChanged?.Invoke(x, false); ch = true; }
-        foreach (var x in w.Where(x => !_selected.Contains(x))) { _selected.Add(x); SetIsSelected(x, true); _o.OnItemSelectedChanged?.Invoke(x, true); ch = true; }
+        foreach (var x in _selected.Where(x => !w.Contains(x)).ToList()) { _selected.Remove(x); SetIsSelected(x, false); _options.OnItemSelectedChanged?.Invoke(x, false); ch = true; }
+        foreach (var x in w.Where(x => !_selected.Contains(x))) { _selected.Add(x); SetIsSelected(x, true); _options.OnItemSelectedChanged?.Invoke(x, true); ch = true; }
         // Non-short-circuit & is fine here; SelectionChanged fires only when membership actually
         // changed and raising is on.
         if (ch & raise) SelectionChanged?.Invoke(this, EventArgs.Empty);

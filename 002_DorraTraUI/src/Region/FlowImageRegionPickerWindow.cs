@@ -20,8 +20,8 @@ public class FlowImageRegionPickerWindow : FlowWindow
 {
     private readonly BitmapSource _image;
     private readonly FlowImagePickMode _mode;
-    private readonly FlowImagePickOptions _o;
-    private readonly int _w, _h;
+    private readonly FlowImagePickOptions _options;
+    private readonly int _pixelWidth, _pixelHeight;
     private Canvas _canvas = null!;
     private Border _selRect = null!;
     private TextBlock _coordTb = null!;
@@ -48,7 +48,7 @@ public class FlowImageRegionPickerWindow : FlowWindow
     /// <summary>화면 좌표계로 환산한 확정 사각형.</summary>
     public Int32Rect ScreenRect
         => FlowRegionMath.ToBasis(ResultRect, FlowCoordinateBasis.Screen,
-                                  _o.OffsetX, _o.OffsetY);
+                                  _options.OffsetX, _options.OffsetY);
 
     /// <summary>
     /// Result values stay 0 and IsConfirmed stays false unless Commit runs; Escape or the close
@@ -62,14 +62,14 @@ public class FlowImageRegionPickerWindow : FlowWindow
         _mode = mode;
         // With no options, display and result both use the defaults of a fresh
         // FlowImagePickOptions, including its offsets and minimum range size.
-        _o = options ?? new FlowImagePickOptions();
-        _w = image.PixelWidth;
-        _h = image.PixelHeight;
+        _options = options ?? new FlowImagePickOptions();
+        _pixelWidth = image.PixelWidth;
+        _pixelHeight = image.PixelHeight;
 
-        string baseTitle = string.IsNullOrWhiteSpace(_o.Title)
+        string baseTitle = string.IsNullOrWhiteSpace(_options.Title)
             ? mode == FlowImagePickMode.Point ? RegionStrings.PickPointTitle : RegionStrings.PickRangeTitle
-            : _o.Title!;
-        Title = $"{baseTitle}  —  {_w} × {_h}";
+            : _options.Title!;
+        Title = $"{baseTitle}  —  {_pixelWidth} × {_pixelHeight}";
         ResizeMode = ResizeMode.CanResize;
         Topmost = true;
         ShowInTaskbar = false;
@@ -81,8 +81,8 @@ public class FlowImageRegionPickerWindow : FlowWindow
         // Width keeps 20 and height 110 extra pixels for chrome and the top bar; e.g. a 1920×1080
         // image on a 1920×1040 work area gives 1824×988, and a 100×50 image gives the 380×220
         // minimum.
-        Width = Math.Max(MinWidth, Math.Min(_w + 20, wa.Width * 0.95));
-        Height = Math.Max(MinHeight, Math.Min(_h + 110, wa.Height * 0.95));
+        Width = Math.Max(MinWidth, Math.Min(_pixelWidth + 20, wa.Width * 0.95));
+        Height = Math.Max(MinHeight, Math.Min(_pixelHeight + 110, wa.Height * 0.95));
         WindowStartupLocation = WindowStartupLocation.Manual;
         // Manual placement centres on the work area, so the taskbar side is accounted for;
         // CenterScreen would centre on the whole screen.
@@ -139,9 +139,9 @@ public class FlowImageRegionPickerWindow : FlowWindow
         bar.ColumnDefinitions.Add(new ColumnDefinition());
         bar.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         bar.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-        string hint = string.IsNullOrWhiteSpace(_o.Hint)
+        string hint = string.IsNullOrWhiteSpace(_options.Hint)
             ? (_mode == FlowImagePickMode.Point ? RegionStrings.PickPointHint : RegionStrings.PickRangeHint)
-            : _o.Hint!;
+            : _options.Hint!;
         var hintTb = new TextBlock
         {
             Text = hint,
@@ -169,7 +169,7 @@ public class FlowImageRegionPickerWindow : FlowWindow
         };
         _coordTb.SetResourceReference(TextBlock.FontFamilyProperty, "FontFamilyMono");
         _coordTb.SetResourceReference(TextBlock.ForegroundProperty, "TextSecondaryBrush");
-        _coordTb.ToolTip = _o.DisplayBasis == FlowCoordinateBasis.Screen
+        _coordTb.ToolTip = _options.DisplayBasis == FlowCoordinateBasis.Screen
             ? RegionStrings.BasisScreen : RegionStrings.BasisImage;
         Grid.SetColumn(_coordTb, 2);
         bar.Children.Add(_coordTb);
@@ -186,7 +186,7 @@ public class FlowImageRegionPickerWindow : FlowWindow
 
         _canvas = new Canvas
         {
-            Width = _w, Height = _h,
+            Width = _pixelWidth, Height = _pixelHeight,
             Cursor = Cursors.Cross,
             Background = Brushes.Transparent,
             HorizontalAlignment = HorizontalAlignment.Center,
@@ -195,7 +195,7 @@ public class FlowImageRegionPickerWindow : FlowWindow
 
         // Stretch.None at natural size keeps one canvas unit equal to one image pixel, which every
         // coordinate conversion below relies on.
-        _canvas.Children.Add(new Image { Source = _image, Width = _w, Height = _h, Stretch = Stretch.None });
+        _canvas.Children.Add(new Image { Source = _image, Width = _pixelWidth, Height = _pixelHeight, Stretch = Stretch.None });
 
         // 강조색에서 안내선·선택 사각형 색을 뽑는다(없으면 시스템 강조색)
         var accentColor = (TryFindResource("AccentBrush") as SolidColorBrush)?.Color ?? SystemColors.HighlightColor;
@@ -204,11 +204,11 @@ public class FlowImageRegionPickerWindow : FlowWindow
 
         var crossH = new Line
         {
-            Stroke = guideBrush, StrokeThickness = 1, IsHitTestVisible = false, X1 = 0, X2 = _w, Visibility = Visibility.Collapsed,
+            Stroke = guideBrush, StrokeThickness = 1, IsHitTestVisible = false, X1 = 0, X2 = _pixelWidth, Visibility = Visibility.Collapsed,
         };
         var crossV = new Line
         {
-            Stroke = guideBrush, StrokeThickness = 1, IsHitTestVisible = false, Y1 = 0, Y2 = _h, Visibility = Visibility.Collapsed,
+            Stroke = guideBrush, StrokeThickness = 1, IsHitTestVisible = false, Y1 = 0, Y2 = _pixelHeight, Visibility = Visibility.Collapsed,
         };
         // Guides are added after the image and before the selection, so they draw over the picture
         // and under the selection rectangle.
@@ -224,7 +224,7 @@ public class FlowImageRegionPickerWindow : FlowWindow
         _canvas.Children.Add(_selRect);
 
         // A zero or negative initial width or height means no initial selection is shown.
-        if (_o.Initial is { Width: > 0, Height: > 0 } ini)
+        if (_options.Initial is { Width: > 0, Height: > 0 } ini)
         {
             PlaceSel(ini.X, ini.Y, ini.Width, ini.Height);
             _coordTb.Text = RangeText(ini.X, ini.Y, ini.Width, ini.Height);
@@ -235,7 +235,7 @@ public class FlowImageRegionPickerWindow : FlowWindow
             var p = e.GetPosition(_canvas);
             // The guides stay hidden until the first move, so none appear before the cursor enters
             // the canvas.
-            if (_o.ShowCrosshair)
+            if (_options.ShowCrosshair)
             {
                 crossH.Y1 = crossH.Y2 = p.Y;
                 crossV.X1 = crossV.X2 = p.X;
@@ -250,8 +250,8 @@ public class FlowImageRegionPickerWindow : FlowWindow
             }
 
             // 표시 기준 좌표, 색은 원본 픽셀에서 읽는다
-            var (cx, cy) = FlowRegionMath.DisplayPoint(p, _w, _h, _o.DisplayBasis,
-                                                       _o.OffsetX, _o.OffsetY);
+            var (cx, cy) = FlowRegionMath.DisplayPoint(p, _pixelWidth, _pixelHeight, _options.DisplayBasis,
+                                                       _options.OffsetX, _options.OffsetY);
             _coordTb.Text = $"X: {cx}  Y: {cy}";
 
             // The canvas position is cut to an integer pixel; ReadPixel clamps it again, so an
@@ -281,8 +281,8 @@ public class FlowImageRegionPickerWindow : FlowWindow
 
     private string RangeText(int x, int y, int w, int h)
     {
-        var (rx, ry) = _o.DisplayBasis == FlowCoordinateBasis.Screen
-            ? (x + _o.OffsetX, y + _o.OffsetY) : (x, y);
+        var (rx, ry) = _options.DisplayBasis == FlowCoordinateBasis.Screen
+            ? (x + _options.OffsetX, y + _options.OffsetY) : (x, y);
         return $"X:{rx}  Y:{ry}  W:{w}  H:{h}";
     }
 
@@ -328,7 +328,7 @@ public class FlowImageRegionPickerWindow : FlowWindow
         PlaceSel(x, y, w, h);
         // The label clamps only the origin; width and height are the raw drag size and may reach
         // past the image edge.
-        _coordTb.Text = RangeText((int)Math.Clamp(x, 0, _w - 1), (int)Math.Clamp(y, 0, _h - 1),
+        _coordTb.Text = RangeText((int)Math.Clamp(x, 0, _pixelWidth - 1), (int)Math.Clamp(y, 0, _pixelHeight - 1),
                                   (int)w, (int)h);
     }
 
@@ -346,8 +346,8 @@ public class FlowImageRegionPickerWindow : FlowWindow
     {
         // Point mode passes minSize 0, so a point always commits as a 1×1 rectangle.
         if (FlowRegionMath.CommitRange(
-                p1, p2, _w, _h,
-                _mode == FlowImagePickMode.Range ? _o.MinRangeSize : 0) is not { } r)
+                p1, p2, _pixelWidth, _pixelHeight,
+                _mode == FlowImagePickMode.Range ? _options.MinRangeSize : 0) is not { } r)
         {
             // 영역 모드 최소 크기 미달 — 오선택 방지
             _selRect.Visibility = Visibility.Collapsed;
@@ -367,9 +367,9 @@ public class FlowImageRegionPickerWindow : FlowWindow
     private Color? ReadPixel(int x, int y)
     {
         // An empty image has no pixel to clamp into; Math.Clamp would throw with max -1.
-        if (_w <= 0 || _h <= 0) return null;
-        x = Math.Clamp(x, 0, _w - 1);
-        y = Math.Clamp(y, 0, _h - 1);
+        if (_pixelWidth <= 0 || _pixelHeight <= 0) return null;
+        x = Math.Clamp(x, 0, _pixelWidth - 1);
+        y = Math.Clamp(y, 0, _pixelHeight - 1);
         try
         {
             // Bgra32가 아니면 변환해서 한 픽셀(4바이트)을 읽는다
