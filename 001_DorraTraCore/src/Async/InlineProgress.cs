@@ -1,7 +1,7 @@
 namespace DorraTra.Core.Async;
 
 /// <summary>
-/// 호출 스레드에서 동기 실행하는 <see cref="IProgress{T}"/> (TASK-093).
+/// 호출 스레드에서 동기 실행하는 <see cref="IProgress{T}"/>.
 ///
 /// <para><see cref="System.Progress{T}"/> 는 생성 시 캡처한 SynchronizationContext(없으면
 /// ThreadPool)로 핸들러를 Post 한다 — WinForms 에서 UI 스레드 Control.BeginInvoke 로 돌기 때문에
@@ -9,7 +9,7 @@ namespace DorraTra.Core.Async;
 ///
 /// <para>ViewerSearch 의 보고 핸들러는 그 자체로 스레드 안전(토글 상태 잠금 + UI 브리지 BeginInvoke)
 /// 이므로 호출 스레드 진행이 계약과 일치한다. onError 가 null 이면 예외는 호출 스레드로 전파된다
-/// — 호출부가 보고 핸들러 측 예외 격리(try/catch → Warn)를 이미 갖는 구조(W1·W3)에서는 지정한다.</para>
+/// — 호출부가 보고 핸들러 측 예외 격리(try/catch → Warn)를 이미 갖는 구조에서는 지정한다.</para>
 /// </summary>
 public sealed class InlineProgress<T> : IProgress<T>
 {

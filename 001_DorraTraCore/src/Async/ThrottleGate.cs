@@ -1,10 +1,10 @@
 namespace DorraTra.Core.Async;
 
 /// <summary>
-/// 작동 중 최대 1회/interval 의 시간창 진입 게이트 (TASK-073).
+/// 작동 중 최대 1회/interval 의 시간창 진입 게이트.
 ///
 /// <para>WinForms 의 Control.BeginInvoke 연타는 윈도우 메시지를 폭주시킨다. 폭주 경로
-/// (NET-05 진행률 매 청크 Invoke 등)에 이 게이트를 둔다 — 진행률 같은 코얼레싱 가능한
+/// (진행률 매 청크 Invoke 등)에 이 게이트를 둔다 — 진행률 같은 코얼레싱 가능한
 /// 보고는 한 화면에서 interval 당 최대 1건으로 제한되고, 중간 상태는 폐기된다(10Hz 로 충분).
 /// </para>
 ///

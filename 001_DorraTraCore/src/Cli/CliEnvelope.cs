@@ -5,9 +5,9 @@ using System.Text.Json.Nodes;
 namespace DorraTra.Core.Cli;
 
 /// <summary>
-/// rs-* stdout 한 줄을 서브프로세스 경계에서 파싱하는 유일한 관문 (ADR-0015).
+/// rs-* stdout 한 줄을 서브프로세스 경계에서 파싱하는 유일한 관문.
 ///
-/// JSONL 1줄 = flow-contract §5 envelope. 진단 출력이 섞여도 envelope 을 찾아내고,
+/// JSONL 1줄 = flow-contract envelope. 진단 출력이 섞여도 envelope 을 찾아내고,
 /// 찾지 못하면 예외 대신 null 을 돌려준다.
 /// </summary>
 public static class CliEnvelope
@@ -30,7 +30,7 @@ public static class CliEnvelope
     //
     // flow-contract 는 `reason` 을 "항상 채운다. <code> 와 1:1 매핑된
     // 짧은 영어 식별자"로 규정한다. exe 별로 무엇을 채우고 무엇을 비우는지가
-    // 갈라지지 않게 표 하나로 정한다 (contracts.ipc.jsonl.flow.md §2.2).
+    // 갈라지지 않게 표 하나로 정한다.
     // 추가 금지 — Contracts/FlowReasons.cs 하나만 공유한다 (프로젝트 참조 순환 회피).
 
     /// <summary>종료 코드에 대응하는 canonical reason. 알 수 없으면 "unknown".</summary>
@@ -72,7 +72,7 @@ public static class CliEnvelope
         Serialize(code == 0, code, reason, message, data, dataOptions);
 
     /// <summary>
-    /// 도메인 payload 를 flow-contract §5 의 envelope 으로 감싼다 (ADR-0015).
+    /// 도메인 payload 를 flow-contract 의 envelope 으로 감싼다.
     /// pk-* 부류(-Json 플래그가 생산물만 내던 곳)는 이걸로 envelope 을 실제
     /// 방출하도록 바꾼다 — rs-* 는 install-app.exe 의 RsEnvelopeObserver 가
     /// 재작성해 주지만 pk-* 는 관찰 대상이 아니라서 여기서 직접 감싼다.
@@ -166,8 +166,8 @@ public static class CliEnvelope
     /// 행동(StageException 던질지, 구형 경로) 은 호출부가 정한다.
     /// rs-* 는 `-Cli -Json` 에서 단 한 줄만 내므로 대개 첫 줄이면 끝나지만,
     /// probe-*.exe 는 출력 경계가 typed IPC 계약(contracts.*.md)에 묶여
-    /// envelope 을 낼 수 없고(ADR-0003), wizard 의 -Json 쿼리는 진단 블록을
-    /// 함께 찍는다 (ADR-0015, flow-contract §5.5). 둘 다 뒤에서 멀티라인을
+    /// envelope 을 낼 수 없고, wizard 의 -Json 쿼리는 진단 블록을
+    /// 함께 찍는다. 둘 다 뒤에서 멀티라인을
     /// 스캔해 가장 마지막 envelope 을 채택한다 — 진단 선행의 안전 장치.
     /// </summary>
     public static CliResult? Parse(string? stdout, int? exitCode = null)
@@ -413,7 +413,7 @@ public static class CliEnvelope
 /// <summary>
 /// 서브프로세스 하나의 결과.
 ///
-/// Ok/Code/Reason/Message 는 flow-ui.md §D 의 exit_code 계약이 고정한 4원 조합
+/// Ok/Code/Reason/Message 는 exit_code 계약이 고정한 4원 조합
 /// (ok / no_found / nothing_to_do / fail) 에 대응한다. UI 가 바이너리마다 다른
 /// 0/1 컨벤션을 각자 해석하던 구조 대신 이 레코드를 표준 입력으로 둔다.
 /// </summary>

@@ -21,7 +21,7 @@ namespace DorraTra.Core.IO;
 /// 맺고, 파일 이름은 표시용으로 부른다. 열쇠 없는 항목은 파일 이름으로 열쇠를 붙이고,
 /// 같은 폴더에 열쇠가 둘 이상이면 한쪽에 갈래를 붙여 구분한다.</para>
 ///
-/// <para><b>카탈로그를 두지 않는다(01-04 §6)</b>: "어떤 파일이 이 폴더에 속하나"는
+/// <para><b>카탈로그를 두지 않는다</b>: "어떤 파일이 이 폴더에 속하나"는
 /// 항상 디스크에서 다시 읽은 답이다. 항목↔경로의 짝은 불러온 <b>항목 개체</b>에만 붙는다
 /// (<see cref="ConditionalWeakTable{TKey,TValue}"/>). 짝은 불러오기와
 /// <see cref="Remember(T, string)"/> 가 적고, <see cref="Forget"/>·<see cref="Delete"/> 가 지운다.</para>
@@ -127,7 +127,7 @@ public sealed class FolderItemStore<T> where T : class
         }
 
         // 파일 이름이 열쇠와 맞는 항목이 먼저 자리를 잡고, 맞지 않는 항목은 뒤로 민다 —
-        // 그래야 중복일 때 갈래가 붙는 쪽이 이름과 어긋난 항목이 된다(01-04 §6: 식별은 안 바뀐다).
+        // 그래야 중복일 때 갈래가 붙는 쪽이 이름과 어긋난 항목이 된다(식별은 안 바뀐다).
         var taken = new HashSet<string>(_o.KeyComparer);
         // Reference equality is used so two items that compare equal by value still get their own
         // key entry.
@@ -142,7 +142,7 @@ public sealed class FolderItemStore<T> where T : class
             // both items are remembered under the same key.
             if (!string.IsNullOrEmpty(key) && !taken.Add(key) && _o.SetKey is not null)
             {
-                // 같은 열쇠가 둘 — 한쪽은 갈래를 따서 구분한다(01-04 §6).
+                // 같은 열쇠가 둘 — 한쪽은 갈래를 따서 구분한다.
                 var unique = _o.MakeUniqueKey is { } makeUnique
                     ? makeUnique(r.item, key, taken.Contains)
                     : UniqueKey(key, taken.Contains);

@@ -11,7 +11,7 @@ namespace DorraTra.Core.IO;
 /// <remarks>
 /// <para><b>가지</b>:
 /// <list type="number">
-///   <item><c>Load</c> — 없는 파일·읽기 실패·깨진 내용을 가른다. <b>읽기는 잠그지 않는다</b>(01-04 §7):
+///   <item><c>Load</c> — 없는 파일·읽기 실패·깨진 내용을 가른다. <b>읽기는 잠그지 않는다</b>:
 ///   <see cref="AtomicFile"/> 의 제자리 대치가 완전한 내용만 남기기 때문이다. 읽기가 막히면
 ///   잠시 기다려 다시 읽고, 그래도 막히면 기본값을 돌려주며 이 경로의 통째 저장을 막는다.
 ///   내용이 깨진 경우에 한해 <b>잠금을 잡고 다시 읽는다</b> — 다른 쪽이 아직 쓰는 중일
@@ -51,7 +51,7 @@ public sealed class JsonFileStore<T> where T : class, new()
     /// 내용이 깨져 있으면 다시 읽어 보고(그때는 잠금을 잡는다) 그래도 깨졌으면 곁다리로 옮긴 뒤 기본값
     /// (이유는 로그에 남는다). 읽기가 막히면(잠김·권한) 다시 읽어 보기를 거친 뒤
     /// 기본값 + <see cref="JsonStoreHealth"/>의 이름 올림 + 이 상태에서의 <see cref="Save"/>
-    /// 막힘 — 읽지도 못한 파일은 옮기지 않는다: 다시 읽히면 정상 읽기가 돌아오고 저장도 풀린다(02 §2).
+    /// 막힘 — 읽지도 못한 파일은 옮기지 않는다: 다시 읽히면 정상 읽기가 돌아오고 저장도 풀린다.
     /// </summary>
     public T Load()
     {
@@ -67,7 +67,7 @@ public sealed class JsonFileStore<T> where T : class, new()
     }
 
     /// <summary>
-    /// 읽기 — 결과 가짓수를 알린다(02 §2: 「실패한 읽기」와 「파일이 없어 기본값」은
+    /// 읽기 — 결과 가짓수를 알린다(「실패한 읽기」와 「파일이 없어 기본값」은
     /// 다르다). JsonStoreHealth 의 이름 올림도 같이 한다.
     /// </summary>
     public T Load(out JsonLoadStatus status)
@@ -84,12 +84,12 @@ public sealed class JsonFileStore<T> where T : class, new()
     /// <summary>마지막 <see cref="Load()"/>가 알린 결과 가짓수.</summary>
     public JsonLoadStatus LastLoadStatus { get; private set; }
 
-    /// <summary>이 파일 칸이 읽지 못한 칸으로 이름 올라 있나(통째 저장을 막는 칸 — 02 §2).</summary>
+    /// <summary>이 파일 칸이 읽지 못한 칸으로 이름 올라 있나(통째 저장을 막는 칸).</summary>
     public bool IsReadBlocked => JsonStoreHealth.IsUnreadable(FilePath);
 
     private T LoadCore(out JsonLoadStatus status)
     {
-        // 읽기 실패는 다시 읽어 보기(200→1000ms)를 거친 뒤에야 기본값으로 물러난다(02 §2).
+        // 읽기 실패는 다시 읽어 보기(200→1000ms)를 거친 뒤에야 기본값으로 물러난다.
         var read = SharedFile.TryReadAllText(FilePath, out var text);
         // Only Failed is retried: with delays {200, 1000} a locked file is read up to three times
         // and blocks the caller for about 1.2 s before giving up.
@@ -118,7 +118,7 @@ public sealed class JsonFileStore<T> where T : class, new()
                 }
 
                 // 내용이 깨짐 — 곧장 곁다리로 옮기지 않는다: 다른 쪽이 마저 쓰는 중인
-                // 파일일 수 있다(ADR 0003·02 §2). 잠금을 잡고 다시 읽어 정말 깨진 것임을
+                // 파일일 수 있다. 잠금을 잡고 다시 읽어 정말 깨진 것임을
                 // 확인한 뒤에만 옮긴다.
                 using (var _ = FileLock.Acquire(FilePath, DefaultLockTimeout, LockTimeoutPolicy.ReturnNull))
                 {
@@ -137,10 +137,10 @@ public sealed class JsonFileStore<T> where T : class, new()
     }
 
     /// <summary>
-    /// 저장 — 잠금을 잡고 통째 대치(01-04 §7.1). 읽기가 막힌 경로에서는
-    /// 덮어쓰지 않는다(<see cref="JsonStoreReadFailedException"/> — 02 §2).
+    /// 저장 — 잠금을 잡고 통째 대치. 읽기가 막힌 경로에서는
+    /// 덮어쓰지 않는다(<see cref="JsonStoreReadFailedException"/>).
     /// </summary>
-    /// <exception cref="JsonStoreReadFailedException">이 경로가 읽지 못한 칸으로 이름 올라 있을 때(02 §2).</exception>
+    /// <exception cref="JsonStoreReadFailedException">이 경로가 읽지 못한 칸으로 이름 올라 있을 때.</exception>
     public void Save(T value)
     {
         ArgumentNullException.ThrowIfNull(value);
@@ -154,7 +154,7 @@ public sealed class JsonFileStore<T> where T : class, new()
     }
 
     // ── 묶어 내리기 ──────────────────────────────────────────────────────
-    // 잇따라 들어온 값 중 마지막 값만 남기고, 지연이 비면 한 번 내린다(02 §4).
+    // 잇따라 들어온 값 중 마지막 값만 남기고, 지연이 비면 한 번 내린다.
     /// <summary>묶어 내림의 기본 지연 — 500ms 가 비면 한 번 내린다.</summary>
     public static readonly TimeSpan DefaultSaveDelay = TimeSpan.FromMilliseconds(500);
 
@@ -258,7 +258,7 @@ public sealed class JsonFileStore<T> where T : class, new()
 
     /// <summary>
     /// 저장할 글월을 만든다. 기본 서식이면 유한하지 않은 숫자 칸을 표시한 뒤
-    /// 빼고 쓴다(ADR 0005 — NaN 이 쓰기 도중에 저장을 막던 일).
+    /// 빼고 쓴다(NaN 이 쓰기 도중에 저장을 막던 일).
     /// </summary>
     private string SerializeForDisk(T value)
     {
@@ -397,7 +397,7 @@ public sealed class JsonFileStore<T> where T : class, new()
 
     // ── 격리(곁다리 파일로 옮김) ───────────────────────────
 
-    /// <summary>깨진 파일을 이웃 이름(<c>.corrupted-&lt;시각&gt;.bak</c>)으로 옮긴다(ADR 0003).
+    /// <summary>깨진 파일을 이웃 이름(<c>.corrupted-&lt;시각&gt;.bak</c>)으로 옮긴다.
     /// 옮기지 못하면 원본을 지키고 기본값으로 진행한다.</summary>
     private void Quarantine(string reason)
     {

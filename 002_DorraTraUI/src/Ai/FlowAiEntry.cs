@@ -62,7 +62,7 @@ namespace DorraTra.UI.Ai
             public void Execute(object parameter) => run();
         }
 
-        /// <summary>이미 부착돼 있으면 가장 강한 주체만 남긴다 — 제품 주체가 고리를 만들기 전에 진입을 선점해도 단축키가 그쪽으로 새지 않게(U1 경로).</summary>
+        /// <summary>이미 부착돼 있으면 가장 강한 주체만 남긴다 — 제품 주체가 고리를 만들기 전에 진입을 선점해도 단축키가 그쪽으로 새지 않게.</summary>
         public static Button Attach(FlowWindow window, int priority, Action open, string tooltip = null)
         {
             ArgumentNullException.ThrowIfNull(window);

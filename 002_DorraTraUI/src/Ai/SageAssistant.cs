@@ -108,7 +108,7 @@ namespace DorraTra.UI.Ai
             };
         }
 
-        /// <summary>FlowContextMenuBuilder 메뉴의 Ask 갈래. 아이콘은 PNG가 아니라 FlowIcon의 벡터다(E6).</summary>
+        /// <summary>FlowContextMenuBuilder 메뉴의 Ask 갈래. 아이콘은 PNG가 아니라 FlowIcon의 벡터다.</summary>
         public static void AddToMenu(FlowContextMenuBuilder builder, Window owner, ISageContextProvider provider, SageScope scope,
             FlowMenuGroup group = FlowMenuGroup.Actions, Action<SageScope, string> beforeShow = null)
         {

@@ -1,9 +1,9 @@
-// 一级设计 §2.13 拖拽换序行为。
+// 拖拽换序行为。
 // 接入：XAML 附加属性 Enabled（ItemsControl），或代码 AttachPanel/SetHandler（显式命令序列）。
 // 统一手势协议 — 三种手势（同级换序/跨容器转移/外部注入）共用一组
 // DataObject 格式/DragOver/插入线逻辑；插入线由 AdornerLayer 绘制，拖拽时边缘自动滚动。
 //
-// 行为层无业务状态；Reorder 回调由 VM 执行 (§2.3)。
+// 行为层无业务状态；Reorder 回调由 VM 执行。
 // PanelHost 以 items getter 每事件读活集合，天然覆盖动态增删。
 // 对同一 host 重复 AttachPanel 只替换 Handler，防双 Attach。
 

@@ -3,11 +3,11 @@ using System.Windows.Input;
 
 namespace DorraTra.UI.Behaviors;
 
-/// <summary>P-B08 Layer 2 — pure per-item shortcut routing (no control types).</summary>
+/// <summary>Pure per-item shortcut routing (no control types).</summary>
 public static class FlowItemKeyRouter
 {
     /// <summary>
-    /// Map a keydown to the desktop per-item action (§4.3.5). Keys without a
+    /// Map a keydown to the desktop per-item action. Keys without a
     /// mapping return <see cref="FlowItemAction.None"/>. While text input has
     /// focus only refresh and find are routed.
     /// </summary>

@@ -12,7 +12,7 @@ namespace DorraTra.UI.Behaviors;
 /// </summary>
 public readonly record struct FlowInsertionPoint(int Index, Rect Line);
 
-/// <summary>P-B08 L2 — pure drag-insertion math (no control types).</summary>
+/// <summary>Pure drag-insertion math (no control types).</summary>
 public static class FlowReorderMath
 {
     public const double LineThickness = 2d;
@@ -20,14 +20,14 @@ public static class FlowReorderMath
 
     /// <summary>
     /// 拖拽阈值判定：<paramref name="now"/> 相对 <paramref name="start"/> 任一轴
-    /// 差绝对值 ≥ <paramref name="threshold"/> 视为越过阈值（P2.4.6 须从
+    /// 差绝对值 ≥ <paramref name="threshold"/> 视为越过阈值（须从
     /// MouseDown 点记录算起）。
     /// </summary>
     public static bool PassedThreshold(Point start, Point now, double threshold = DragThreshold)
         => Math.Abs(now.X - start.X) >= threshold || Math.Abs(now.Y - start.Y) >= threshold;
 
     /// <summary>
-    /// 指针坐标 → 插入点（L2）。算法：取视觉最近项（包含 <paramref name="p"/> 的项
+    /// 指针坐标 → 插入点。算法：取视觉最近项（包含 <paramref name="p"/> 的项
     /// 距离为 0，距离相同取靠前者），按主轴半段定侧：Horizontal 行用 X（前 50% 取
     /// Index = i、后 50% 取 i+1），Vertical 列用 Y；Auto 时由 <see cref="IsRowLayout"/>
     /// 决定。完全无 in-bounds 项（bounds 全空）→ Index=0、Line=Rect.Empty。

@@ -7,17 +7,17 @@ using System.Windows.Input;
 namespace DorraTra.UI.Behaviors;
 
 /// <summary>
-/// P-B08 Layer 2 — pure selection/hit-test math (no control types).
-/// Design §4.3.1 click/marquee semantics + §4.3.4 keyboard navigation.
+/// Pure selection/hit-test math (no control types).
+/// Click/marquee semantics + keyboard navigation.
 /// </summary>
 public static class FlowSelectionMath
 {
-    /// <summary>Result value for <see cref="Click"/> (design §4.3.1 table).</summary>
+    /// <summary>Result value for <see cref="Click"/>.</summary>
     public readonly record struct ClickResult(
         IReadOnlyList<int> Selected, int Anchor, int Focus);
 
     /// <summary>
-    /// Pure click state evaluator (§4.3.1). <paramref name="clicked"/> = -1
+    /// Pure click state evaluator. <paramref name="clicked"/> = -1
     /// is an empty-canvas click: the selection and anchor are kept and the
     /// focus is cleared. Output list is item-order sorted; callers treat it as a set.
     /// </summary>
@@ -90,7 +90,7 @@ public static class FlowSelectionMath
 
     /// <summary>
     /// Indices whose bounds intersect the marquee (rect INTERSECTION — any
-    /// partial overlap counts, §4.3.1). Result is ascending.
+    /// partial overlap counts). Result is ascending.
     /// </summary>
     public static IReadOnlyList<int> MarqueeHits(
         IReadOnlyList<Rect> bounds,
@@ -116,7 +116,7 @@ public static class FlowSelectionMath
     }
 
     /// <summary>
-    /// Marquee resolution against the pre-drag selection (§4.3.1):
+    /// Marquee resolution against the pre-drag selection:
     /// replace (none) / toggle hits (ctrl) / union (shift).
     /// </summary>
     public static IReadOnlyList<int> CombineMarquee(
@@ -145,7 +145,7 @@ public static class FlowSelectionMath
     }
 
     /// <summary>
-    /// Arrow-key focus navigation (§4.3.4): nearest item in the pressed
+    /// Arrow-key focus navigation: nearest item in the pressed
     /// direction, cost = primary distance + 2·orthogonal distance, minimum
     /// primary 1px (genuinely same-line siblings still win). Home/End jump
     /// to index 0 / last. Returns <paramref name="current"/> when in-

@@ -47,7 +47,7 @@ public static class FlowResetActions
 
     /// <summary>
     /// 기능 설정을 기본값으로 되돌린다. 전부 되돌리기도 한 페이지만 되돌리기도
-    /// 이 한 곳을 거쳐 같은 문안으로 확인받는다 (영구 규약 §5.2, §5.2.1).
+    /// 이 한 곳을 거쳐 같은 문안으로 확인받는다.
     /// </summary>
     public static FlowResetOutcome ResetSettings(
         Func<FlowResetOutcome> reset,
@@ -74,8 +74,8 @@ public static class FlowResetActions
         }
         catch (Exception ex)
         {
-            // 사유·종류는 로그에만 (영구 규약 §5.2). 경로·예외 원문은 사용자 화면에 쓰지
-            // 않는다 (영구 규약 §21.9).
+            // 사유·종류는 로그에만. 경로·예외 원문은 사용자 화면에 쓰지
+            // 않는다.
             DiagLog.Warn("FlowReset", $"설정 초기화 실패: {ex}");
             FlowMessageBox.Error(ResetStrings.F(ResetStrings.RD_FailedFormat,
                 FriendlyExceptionMessage.Describe(ex)), owner: owner);
@@ -126,10 +126,10 @@ public static class FlowResetActions
         return ResetStrings.F(ResetStrings.RD_SettingsConfirmFormat, scope, extra);
     }
 
-    /// <summary>앱을 다시 켠다 (규약 §5.2).</summary>
+    /// <summary>앱을 다시 켠다.</summary>
     public static bool RestartApp()
     {
-        // 닫기를 취소했으면(외부 종료의 창별 프롬프트 등) 예약하지 않는다 — 규약 §22.7.3.
+        // 닫기를 취소했으면(외부 종료의 창별 프롬프트 등) 예약하지 않는다.
         if (!AppShutdown.TryCloseWindowsForExit())
         {
             // Returns true without exiting, so Finish sees "returned but not exiting" and reports
@@ -137,7 +137,7 @@ public static class FlowResetActions
             return true;
         }
 
-        // 예약 실패가 초기화 흐름에서 조용해지지 않게 알린다 (§13.3).
+        // 예약 실패가 초기화 흐름에서 조용해지지 않게 알린다.
         if (!SelfRestart.TryScheduleWithFallback(true, null, null, 40,
                 ex => DiagLog.Warn("FlowReset", "다시 시작 예약 실패: " + ex.Message)))
         {

@@ -4,7 +4,7 @@ using DorraTra.UI.Resources;
 namespace DorraTra.UI.Controls;
 
 /// <summary>
-/// 기능 설정에 붙는 "되돌리기" 카드 (영구 규약 §5.2). 누르면 확인을 한 번 거친 뒤
+/// 기능 설정에 붙는 "되돌리기" 카드. 누르면 확인을 한 번 거친 뒤
 /// 화면 구성이나 설정을 되돌린다. 회색 영역을 쓴다.
 /// </summary>
 public class FlowResetCard : FlowAreaCard

@@ -7,7 +7,7 @@ using DorraTra.UI.Services;
 
 namespace DorraTra.UI.Controls;
 
-/// <summary>누르면 확인을 한 번 거쳐 바꾸는 행을 모은 공용 본문 (규약 §5.2).</summary>
+/// <summary>누르면 확인을 한 번 거쳐 바꾸는 행을 모은 공용 본문.</summary>
 public class FlowResetSection : UserControl
 {
     private readonly FlowButton _layoutButton;

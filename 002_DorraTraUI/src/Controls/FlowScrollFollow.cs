@@ -8,14 +8,13 @@ using WpfHost = System.Windows.Controls.Control;
 namespace DorraTra.UI.Controls;
 
 /// <summary>
-/// 흐름 계열(Live 스트림·실행 로그) 공용 "자동 스크롤 후속"(G5).
+/// 흐름 계열(Live 스트림·실행 로그) 공용 "자동 스크롤 후속".
 ///  - 사용자가 <b>위로 올리면</b> 후속 해제(8세션 5/8/9의 방해 감소),
 ///    끝까지 내리면(또는 끝에 도달한 직후의 스크롤) <b>재개</b>.
-///  - PatternEditor의 _syncingScroll 재진입 가드 철학(성공 근거 B1)을 이식.
+///  - PatternEditor의 _syncingScroll 재진입 가드 철학을 이식.
 ///    토큰을 직접 대입하는 Custom 템플릿도 뷰포트 변화가 끝을 밀어내면 끝에 "도달"하도록
-///    허용 범위(DeltaY)를 둔다 — 그러면 이후 토큰 스트리밍에 자연스럽게 후속 재개(설계안 Fail Mode).
+///    허용 범위(DeltaY)를 둔다 — 그러면 이후 토큰 스트리밍에 자연스럽게 후속 재개.
 ///  - Ctrl+End(OnPreviewKeyDown의 End) → 재개 + 끝으로 이동.
-///  설계 계약: docs/settings/G5-flow-scroll-follow-decisions.md, design/cross/008_264_G5-flow-scroll-follow_cross.md
 /// </summary>
 public sealed class FlowScrollFollow
 {

@@ -8,10 +8,10 @@ namespace DorraTra.UI.Controls;
 
 /// <summary>
 /// Drawing surface for electronic signatures ‚Äî a free-draw <see cref="InkCanvas"/>
-/// with a constrained pen and a stroke-presence indicator (#371). Replaces the raw
-/// stylus bitmap in ChequeForm and the sticky/drop dialogs (#324). Bind <see cref="HasInk"/>
+/// with a constrained pen and a stroke-presence indicator. Replaces the raw
+/// stylus bitmap in ChequeForm and the sticky/drop dialogs. Bind <see cref="HasInk"/>
 /// to gate the Accept action.
-/// Theme (#371): with no explicit <see cref="PenColor"/>, strokes draw in the live
+/// Theme: with no explicit <see cref="PenColor"/>, strokes draw in the live
 /// <c>TextPrimaryColor</c> and re-ink when the theme flips.
 /// </summary>
 public class FlowSignaturePad : Control
@@ -90,7 +90,7 @@ public class FlowSignaturePad : Control
 
     private Color EffectivePenColor(out bool fromTheme)
     {
-        // #371: an explicit PenColor (any non-Default base-value source) wins and
+        // An explicit PenColor (any non-Default base-value source) wins and
         // is preserved across theme flips; the theme default tracks the theme.
         fromTheme = DependencyPropertyHelper
             .GetValueSource(this, PenColorProperty).BaseValueSource == BaseValueSource.Default;

@@ -4,7 +4,7 @@ using System.Windows.Controls;
 namespace DorraTra.UI.Controls;
 
 /// <summary>
-/// Shimmering loading placeholder (#324). The FULL shimmer animation lives in the
+/// Shimmering loading placeholder. The FULL shimmer animation lives in the
 /// component theme (FlowSkeleton.xaml), gated on <c>AnimationMode=Full</c> ‚Äî when
 /// motion is off it renders as a static placeholder block (no infinite animation).
 /// Shape selects the skeleton silhouette.

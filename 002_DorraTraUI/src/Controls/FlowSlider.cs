@@ -7,9 +7,9 @@ using System.Windows.Input;
 namespace DorraTra.UI.Controls;
 
 /// <summary>
-/// Slider over the core <see cref="Slider"/> engine (#324) ‚Äî track + pill thumb
+/// Slider over the core <see cref="Slider"/> engine ‚Äî track + pill thumb
 /// themed in FlowSlider.xaml. The theme adapter also exposes the screened
-/// <c>Min</c>/<c>Max</c>/<c>Value</c> DPs flat so MQL can drive it (ISD-11).
+/// <c>Min</c>/<c>Max</c>/<c>Value</c> DPs flat so MQL can drive it.
 /// </summary>
 public class FlowSlider : Slider
 {

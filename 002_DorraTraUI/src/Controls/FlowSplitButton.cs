@@ -10,7 +10,7 @@ using DorraTra.UI.Resources;
 namespace DorraTra.UI.Controls;
 
 /// <summary>
-/// Button with a secondary dropdown segment (#320) ‚Äî two segments: a Button-API
+/// Button with a secondary dropdown segment ‚Äî two segments: a Button-API
 /// primary action and a dropdown attached to its right, raising a split button's
 /// <c>HasDropDown</c> signal from button-kit styled pieces without reusing its
 /// native template part. Icon holds the 16.7px Bootstrap Icons path that decorates
@@ -72,8 +72,7 @@ public class FlowSplitButton : Button
         // splitter. The dropdown's override (FlowSplitButtonDropdown) does the same for its own
         // static call. Without this, the dropdown toggle inherits ShowOnDisabled=false and the
         // shared misc.tooltip's OnIsEnabledChanged clears ToolTip whenever the cursor crosses the
-        // splitter's two segments ‚Äî observed live as a blank tooltip flicker. See
-        // tasks/2026-07-03-fluent-gallery-tooltip-error.md (H-Œ±).
+        // splitter's two segments ‚Äî observed live as a blank tooltip flicker.
         System.Windows.Controls.ToolTipService.ShowOnDisabledProperty.OverrideMetadata(
             typeof(FlowSplitButton), new FrameworkPropertyMetadata(true));
     }
@@ -90,7 +89,7 @@ public class FlowSplitButton : Button
     public string? DropdownLabel { get => (string?)GetValue(DropdownLabelProperty); set => SetValue(DropdownLabelProperty, value); }
 
     /// <summary>
-    /// The accessible name for the dropdown segment's ToggleButton (#332, Flow <c>0748c9c</c>):
+    /// The accessible name for the dropdown segment's ToggleButton:
     /// an explicit <see cref="DropdownLabel"/> wins; else the primary segment's label (its
     /// <c>Content</c>) + " more options"; else "More options". A string <c>Content</c> is always
     /// the action label ‚Äî <see cref="Icon"/> holds only the decorative primary glyph.
@@ -150,7 +149,7 @@ public class FlowSplitButton : Button
 
     protected override void OnKeyDown(KeyEventArgs e)
     {
-        // WPF reports Alt+Down as Key.System + SystemKey=Down (ISD-3 fix) ‚Äî unwrap
+        // WPF reports Alt+Down as Key.System + SystemKey=Down ‚Äî unwrap
         // before comparing so the Alt chord actually reaches the branch below.
         // Bare Down/Up keep flowing to the core engine as-is.
         var key = e.Key == Key.System ? e.SystemKey : e.Key;

@@ -4,7 +4,7 @@ using System.Windows.Controls;
 namespace DorraTra.UI.Controls;
 
 /// <summary>
-/// Two resizable panes with a themed drag gutter (#324). Orientation is the
+/// Two resizable panes with a themed drag gutter. Orientation is the
 /// direction of the SPLIT: Horizontal = side-by-side panes (the editor page's
 /// query|results split), Vertical = stacked panes (sheet|console). Hosts can
 /// bind <see cref="FirstSize"/> both ways to persist the split.

@@ -73,7 +73,7 @@ public partial class FlowUpdatePanel : UserControl
     /// </summary>
     private void OnLanguageChanged(object? sender, string code)
     {
-        // [1.0.6 BZ-A1] LanguageService.LanguageChanged는 UI 메시지 펌프 보장 계약 아님 →
+        // LanguageService.LanguageChanged는 UI 메시지 펌프 보장 계약 아님 →
         // 핸들러 앞단 디스패처 가드(UI 스레드 접근).
         if (!Dispatcher.CheckAccess())
         {

@@ -1,6 +1,6 @@
 namespace DorraTra.UI.Services;
 
-/// <summary>창 복귀 API <c>WindowExtensions.BringToFront</c>의 복귀 정책 옵션(UX/UI 재개편 §8.5 / checklist A-7).
+/// <summary>창 복귀 API <c>WindowExtensions.BringToFront</c>의 복귀 정책 옵션.
 /// 창마다 따로 있던 복귀 조건들을 한 곳으로 모은 것이다.</summary>
 public sealed class RevealOptions
 {

@@ -135,7 +135,7 @@ public static class ShellIconService
     }
 
     /// <summary>
-    /// 파일의 셸 아이콘을 돌려준다(D8). PerFileIconExtensions
+    /// 파일의 셸 아이콘을 돌려준다. PerFileIconExtensions
     /// 확장자(.exe/.lnk/.ico/…)는 경로별 추출이라 per-file 캐시에 저장(클라우드 전용
     /// 경로는 스킵 — 실물화 방지). 그 외 확장자는 확장자 키 경로(GetIcon
     /// (path, false, size)) 그대로.
@@ -159,7 +159,7 @@ public static class ShellIconService
         // Cloud-only paths are never stored, so a cache hit can only come from a path that was
         // local when it was read.
         if (FileCache.TryGetValue(fkey, out var hit)) return hit;
-        // D8-c: 클라우드 전용 파일은 per-file 셸 아이콘 추출을 스킵(실물화 방지)
+        // 클라우드 전용 파일은 per-file 셸 아이콘 추출을 스킵(실물화 방지)
         if (FilePreviewClassifier.IsCloudOnlyPath(full)) return GetIcon(path, false, size);
 
         var icon = LoadIconUncached(full, false, size, useFileAttributes: false);
@@ -167,7 +167,7 @@ public static class ShellIconService
         // of null.
         if (icon == null) return GetIcon(path, false, size);
 
-        // D8-b: 명시 상한 — 꽉 차면 비우고 재시작(LRU 아님)
+        // 명시 상한 — 꽉 차면 비우고 재시작(LRU 아님)
         if (FileCache.Count >= MaxFileCacheEntries) FileCache.Clear();
         FileCache[fkey] = icon;
         return icon;
@@ -203,7 +203,7 @@ public static class ShellIconService
     public static void ClearCache()
     {
         Cache.Clear();
-        // D8-b: per-file(경로별) 아이콘 캐시도 함께 비움.
+        // per-file(경로별) 아이콘 캐시도 함께 비움.
         FileCache.Clear();
     }
 
@@ -337,12 +337,12 @@ public static class ShellIconService
         }
     }
 
-    // D8-b: explicit ceiling for the per-file cache; beyond this it is cleared (not LRU-evicted — simpler, and an
+    // Explicit ceiling for the per-file cache; beyond this it is cleared (not LRU-evicted — simpler, and an
     // evicted desktop/folder icon line gets re-extracted on next view anyway).
     public static int MaxFileCacheEntries { get; set; } = 256;
 
     /// <summary>
-    /// 경로별 셸 아이콘 대상 확장자(D8). 이들은 SHGetFileInfo 의 경로별 추출이 필요해
+    /// 경로별 셸 아이콘 대상 확장자. 이들은 SHGetFileInfo 의 경로별 추출이 필요해
     /// 확장자 캐시 키를 쓸 수 없음 — per-file 캐시 경로. 그 외 확장자는
     /// <see cref="GetIcon"/>(path, false, …) 캐시 그대로.
     /// </summary>
@@ -352,7 +352,7 @@ public static class ShellIconService
     /// <summary>
     /// 경로별 셸 아이콘 캐시 — 키는 "전체경로::크기". 클라우드 전용
     /// 파일은 추출 시 실물화(hydration)를 유발하므로 <see cref="FilePreviewClassifier.IsCloudOnlyPath"/>
-    /// 면 캐시 없이 확장자 아이콘으로 폴백(D8-c). LRU 제거는 하지 않는다 — 한도 초과 시
+    /// 면 캐시 없이 확장자 아이콘으로 폴백. LRU 제거는 하지 않는다 — 한도 초과 시
     /// 전체 비움 후 재시작.
     /// </summary>
     private static readonly ConcurrentDictionary<string, BitmapSource> FileCache

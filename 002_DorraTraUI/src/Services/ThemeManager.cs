@@ -16,7 +16,7 @@ namespace DorraTra.UI.Services;
 public sealed class ThemeManager
 {
     // 액센트 파생 농도 — Colors.*.xaml의 AccentHover/Pressed/Subtle 기본값과 맞춘다.
-    // 문자열 키 다운튜닝과 함께 이동 이유가 같아 명명 상수로 선언(H5).
+    // 문자열 키 다운튜닝과 함께 이동 이유가 같아 명명 상수로 선언.
     /// <summary>배경 블렌드 비율 — hover (다크/라이트).</summary>
     private const double HoverBlendDark = 0.12, HoverBlendLight = 0.15;
     /// <summary>배경 블렌드 비율 — pressed.</summary>
@@ -58,15 +58,15 @@ public sealed class ThemeManager
 
     public AppTheme ActualTheme { get; private set; } = AppTheme.Light;
     public AppTheme CurrentPreference { get; private set; }
-    // Flow.UX — 고대비(High Contrast) 분리 트랙(§3.10 / W-11·W-7). 다크·라이트 축과 독립인
+    // Flow.UX — 고대비(High Contrast) 분리 트랙. 다크·라이트 축과 독립인
     // '제3의 축'. 켜지면 색만 HC 반전판으로 자유롭게 바뀌고 다크/라이트 설정은 내부적으로 보존한다.
     // ※ 단순 토글이 아니라 별도 시스템 자원 트랙 — WCAG 대비 불변식을 시각 디자인 토큰과 분리.
     /// <summary>고대비(High Contrast) 분리 트랙 사용자 설정. 다크/라이트 축과 독립이며, 내부 다크·라이트
     /// 설정은 그대로 보존된다. <see cref="FollowSystemHighContrast"/>·시스템 고대비와 OR 합성은
-    /// <see cref="IsHighContrastEffective"/>가 담당한다(W-11).</summary>
+    /// <see cref="IsHighContrastEffective"/>가 담당한다.</summary>
     public bool HighContrast { get; private set; }
 
-    /// <summary>시스템 고대비를 따를지 여부(W-11). true면 <c>SystemParameters.HighContrast</c>(OR
+    /// <summary>시스템 고대비를 따를지 여부. true면 <c>SystemParameters.HighContrast</c>(OR
     /// <see cref="HighContrast"/>)로 활성, 이때만 <c>UserPreferenceChanged</c>를 구독해 토글 즉시
     /// 재팔레트한다</summary>
     public bool FollowSystemHighContrast { get; set; }
@@ -74,17 +74,17 @@ public sealed class ThemeManager
     /// <summary>마지막으로 적용한 HC 상태 — 시스템 고대비 변화 재팔레트에서 비교용.</summary>
     public bool IsHighContrastApplied { get; private set; }
 
-    /// <summary>현재 유효한 고대비 상태(☆W-11). HC 설정과 FollowSystemHighContrast+시스템 고대비의
+    /// <summary>현재 유효한 고대비 상태. HC 설정과 FollowSystemHighContrast+시스템 고대비의
     /// OR. 핫키 사이클 등은 raw <see cref="HighContrast"/>만 보지 말고 이것으로 판단해야 시스템 고대비도
     /// 반영된다.</summary>
     public bool IsHighContrastEffective => ResolveHighContrast(HighContrast, FollowSystemHighContrast, ReadSystemHighContrast());
 
-    /// <summary>HC 유효 상태 합성 — 사용자 설정 OR (OS 추종 AND 시스템 고대비)(W-11). 시스템 추종이 OFF면
+    /// <summary>HC 유효 상태 합성 — 사용자 설정 OR (OS 추종 AND 시스템 고대비). 시스템 추종이 OFF면
     /// 시스템 값은 무시한다.</summary>
     public static bool ResolveHighContrast(bool userSetting, bool followSystem, bool systemHighContrast)
         => userSetting || (followSystem && systemHighContrast);
 
-    /// <summary>고대비 트랙 켜기/끄기(W-11). <paramref name="enabled"/>면 시스템 고대비(HC 트랙)로
+    /// <summary>고대비 트랙 켜기/끄기. <paramref name="enabled"/>면 시스템 고대비(HC 트랙)로
     /// 보내고 꺼지면 원래 브랜드 테마 선택으로 복귀한다(raw <see cref="CurrentPreference"/>는 유지).
     /// 사용자 설정 변경이므로 PreferenceChanged를 쏘지 않고 즉시 재팔레트한다.</summary>
     public void SetHighContrast(bool enabled)
@@ -96,7 +96,7 @@ public sealed class ThemeManager
         ApplyTheme(CurrentPreference);
     }
 
-    /// <summary>시스템 고대비 감지(W-11). WPF SystemParameters.HighContrast. 읽기 예외는 삼키고 false로
+    /// <summary>시스템 고대비 감지. WPF SystemParameters.HighContrast. 읽기 예외는 삼키고 false로
     /// 폴백한다(조기 시작·원격 세션 등 환경별 실패 방어).</summary>
     private static bool ReadSystemHighContrast()
     {
@@ -113,7 +113,7 @@ public sealed class ThemeManager
         }
     }
 
-    /// <summary>설정창이 승인한 시스템 고대비 추종이 처음 켜질 때 WM_SETTINGCHANGE 리스너를 1회 건다(W-11).</summary>
+    /// <summary>설정창이 승인한 시스템 고대비 추종이 처음 켜질 때 WM_SETTINGCHANGE 리스너를 1회 건다.</summary>
     private bool _hcHooked;
 
     private void EnsureHighContrastHooked()
@@ -127,14 +127,14 @@ public sealed class ThemeManager
             // Only accessibility changes can flip system high contrast; other categories are
             // ignored here.
             if (!FollowSystemHighContrast || e.Category != UserPreferenceCategory.Accessibility) return;
-            // 눈 편한 모드(오버레이)가 유효값을 이미 넘기므로 여기선 시스템 HC 변화분만 재평가한다(☆W-11 —
-            // 아니면 시스템 재평가가 오버레이 틴트를 덮어써 곰보·재가입이 난다).
+            // 눈 편한 모드(오버레이)가 유효값을 이미 넘기므로 여기선 시스템 HC 변화분만 재평가한다 —
+            // 아니면 시스템 재평가가 오버레이 틴트를 덮어써 곰보·재가입이 난다.
             if (IsHighContrastEffective != IsHighContrastApplied)
                 ApplyTheme(CurrentPreference);
         };
     }
 
-    /// <summary>밀도 트랙 위치(W-7) — Comfortable/Compact. 앱별 독립 설치(Host CompositionRoot) 시 Default.xaml의
+    /// <summary>밀도 트랙 위치 — Comfortable/Compact. 앱별 독립 설치(Host CompositionRoot) 시 Default.xaml의
     /// Metrics.*에 compact 덮어쓰기로 적용. 다크/라이트 축과 독립인 제3 트랙.</summary>
     public Density CurrentDensity { get; private set; }
 
@@ -143,11 +143,10 @@ public sealed class ThemeManager
 
     /// <summary>밀도가 실제 적용(자원 반영)될 때 — 단일 진입점 <see cref="ApplyDensity"/> 경유은 <see cref="DensityChanged"/> 도
     /// 발행하지만, Host CompositionRoot 의 부트스트랩 경로(별도 진입점)은 <see cref="DensityChanged"/> 없이 밀도를 직접
-    /// 진입하므로, 이 정적 이벤트로 그 경우도 모든 앱 인스턴스에 통지한다(CommandLaunch 라이프타임 하이드레이션 1차
-    /// 조사 시연에서 드러난 트랙 통합 갭 정리).</summary>
+    /// 진입하므로, 이 정적 이벤트로 그 경우도 모든 앱 인스턴스에 통지한다.</summary>
     public static event EventHandler<Density>? DensityApplied;
 
-    /// <summary>밀도 설정 변경 신호(정책 4) — 정적 훅(부트스트랩·TrayMenu 경로가 DensityChanged 이벤트 없이/다른 프로세스 위치에서
+    /// <summary>밀도 설정 변경 신호 — 정적 훅(부트스트랩·TrayMenu 경로가 DensityChanged 이벤트 없이/다른 프로세스 위치에서
     /// 바꿀 수 있어 이벤트 대신 정적 훅으로 통지할 때 등). <see cref="CycleDensity"/> 성공 경로만 호출한다 — 외부에서 밀도가
     /// 바뀌는 경로(부트스트랩·TrayMenu·Host CompositionRoot)는 외부 호출자가 직접 <see cref="DensityApplied"/>/<see cref="DensityChanged"/>
     /// 를 통해 발행한다(이 훅은 "사용자가 방금 설정한 값을 저장하라"는 신호로만 쓴다).</summary>
@@ -183,12 +182,12 @@ public sealed class ThemeManager
 
     /// <summary>사용자가 F9로 팔레트(다크/라이트)를 바꾼 직후 호출되는 이벤트. <see cref="AppTheme"/>은 바뀐 선택.
     /// 호스트 앱(DorraTra.Host / ClipboardLauncher)이 이 이벤트를 구독해 자기네 설정 파일/레지스트리에 저장한다 —
-    /// ThemeManager는 앱별 설정 저장 위치를 모르므로 저장 자체는 호출자가 맡는다(R4 verified#5).</summary>
+    /// ThemeManager는 앱별 설정 저장 위치를 모르므로 저장 자체는 호출자가 맡는다.</summary>
     public static event Action<AppTheme>? PreferenceChanged;
 
     /// <summary>눈 편한 모드(silent) F9가 단독 사이클로 쓰는 팔레트 전용 토글 — 다크↔라이트. 방금 적용한 선택을
     /// <see cref="PreferenceChanged"/>로 통지해 호스트가 저장하게 한다. 단일 경로 originals 송신이 ThemeChanged로
-    /// 자동 오버레이를 리프레시하므로 여기서 오버레이를 따로 갱신할 필요는 없다(설계서 §8-1/§14-3 — silent 다크의
+    /// 자동 오버레이를 리프레시하므로 여기서 오버레이를 따로 갱신할 필요는 없다(silent 다크의
     /// 팔레트는 순수 다크와 동치).</summary>
     public static void CycleDarkLight()
     {
@@ -198,7 +197,7 @@ public sealed class ThemeManager
         // Light.
         var next = mgr.ActualTheme == AppTheme.Dark ? AppTheme.Light : AppTheme.Dark;
         mgr.ApplyTheme(next);
-        // 정책 1 — PreferenceChanged 구독자가 0명이면 사용자 선택이 저장되지 않아 다음 기동에서
+        // PreferenceChanged 구독자가 0명이면 사용자 선택이 저장되지 않아 다음 기동에서
         // 다시 시스템 테마로 폴백된다. 경고를 남겨 구독 누락을 진단 가능하게 한다.
         if (PreferenceChanged is null)
             DorraTra.Core.Logging.DiagLog.Warn(
@@ -277,10 +276,10 @@ public sealed class ThemeManager
     }
 
     #region Density
-    // Density 트랙 — ThemeManager가 단일 진실(CompositionRoot·TrayMenu 전부 위임, W-3/W-1).
+    // Density 트랙 — ThemeManager가 단일 진실(CompositionRoot·TrayMenu 전부 위임).
     // ApplyDensity: Dictionary 여부와 무관하게 설치 앱(부트스트랩·메뉴) 모두 명시 로드한다(재팔레트
     // 시 페이로드 제거로 base(Default.xaml Metrics)로 리셋되는 본래 의도를 유지하려면 "설치 앱"
-    // 판정에 의존하면 안 된다 — CommandLaunch 라이프타임 하이드레이션 시연에서 드러난 트랙 통합 갭 정리).
+    // 판정에 의존하면 안 된다).
     private bool _densityLoaded;
 
     /// <summary>밀도 전용 영속 파일 경로(☆밀도 트랙 통합).</summary>
@@ -356,7 +355,7 @@ public sealed class ThemeManager
         DensityApplied?.Invoke(this, density); // Host CompositionRoot 등 부트스트랩 경로 통지(갭 정리)
     }
 
-    /// <summary>밀도 전용 핫키에서 호출 — Comfortable ↔ Compact 토글(설계 §12-3 / ☆밀도 트랙 통합).</summary>
+    /// <summary>밀도 전용 핫키에서 호출 — Comfortable ↔ Compact 토글(☆밀도 트랙 통합).</summary>
     public static void CycleDensity()
     {
         if (_instance is not { } mgr) return;
@@ -369,7 +368,7 @@ public sealed class ThemeManager
     #endregion
 
     /// <summary>사용자 지정 브랜드 액센트 직접 적용(우상단 시스템명 길게누름 설정창). 저장된 hex를 받아
-    /// AccentColor를 즉시 교체하고 AccentHover/Pressed/Subtle 변주를 다크/라이트에 맞춰 파생한다(설계 §6 Decision 3).
+    /// AccentColor를 즉시 교체하고 AccentHover/Pressed/Subtle 변주를 다크/라이트에 맞춰 파생한다.
     /// 사용자 지정 액센트는 팔레트 재적용 후에도 유지(<see cref="ApplyTheme"/>이 <see cref="_currentAccentHex"/>로 재적용).
     /// 어두운 액센트 위엔 밝은 전경을, 밝은 액센트 위엔 어두운 전경을 자동 선택(WCAG AA 대조 근사).</summary>
     public void ApplyAccentColor(string hex)
@@ -394,7 +393,7 @@ public sealed class ThemeManager
         // returns.
         _currentAccentHex = hex; // 팔레트 재적용 후에도 이 액센트 유지
 
-        if (IsHighContrastApplied) return; // HC 고정 흑/황/노, 자유 액센트 금지(Decision 3)
+        if (IsHighContrastApplied) return; // HC 고정 흑/황/노, 자유 액센트 금지
 
         // Dark themes lighten toward white and light themes darken toward black; for example a
         // Dark hover blend of 0.12 turns R=100 into 100+155*0.12, truncated to 118.
@@ -411,7 +410,7 @@ public sealed class ThemeManager
         // tracking.
         r["AccentBrush"] = Frozen(accent); r["AccentHoverBrush"] = Frozen(hover); r["AccentPressedBrush"] = Frozen(pressed);
         r["AccentSubtleBrush"] = Frozen(subtle); r["AccentOnBrush"] = Frozen(fg); r["FocusRingBrush"] = Frozen(accent);
-        // 액센트 텍스트 — 표면(element fill)과 분리(기획안 §14). 사용 표면(Subtle/App/Surface/Hover) 위에서
+        // 액센트 텍스트 — 표면(element fill)과 분리. 사용 표면(Subtle/App/Surface/Hover) 위에서
         // AA 통과하는 가장 가까운 스윕값. 색 자원으로 찾히는 표면만 후보에 넣는다.
         var backgrounds = new List<Color>(5) { subtle };
         // Keys that are missing or not a Color are skipped; the subtle fill is always a candidate.
@@ -561,13 +560,13 @@ public static class ThemePreferenceStore
         var root = string.IsNullOrEmpty(rootDirectory) ? FlowFolders.RoamingRoot : rootDirectory;
         var key = string.IsNullOrWhiteSpace(appKey) ? "Default" : appKey.Trim();
         // 앱키 안전화(☆). 예약 디바이스명은 GetInvalidFileNameChars에 없어 이름 단계에서는 못 막으므로
-        // 부트스트랩의 FlowFolders.ValidateAppKey가 Action 실행 *전에* 검사한다(설계 Rev10 §3.10 — 한 곳 진입점).
+        // 부트스트랩의 FlowFolders.ValidateAppKey가 Action 실행 *전에* 검사한다(한 곳 진입점).
         foreach (var c in Path.GetInvalidFileNameChars()) key = key.Replace(c, '_');
         return Path.Combine(root, "DorraTra", key, "theme_pref.txt");
     }
 
     /// <summary>현재 경로에서 읽습니다. 없으면 <paramref name="legacyReader"/>로 옛 경로를 시도해 성공 시 새 경로에 보존합니다.
-    /// 파일/읽기 실패는 조용히 삼키고 null(=기본값)로 떨어집니다 — 읽기 실패는 둘 다 없는 것처럼 보이지만 진단(W-2/W-7).</summary>
+    /// 파일/읽기 실패는 조용히 삼키고 null(=기본값)로 떨어집니다 — 읽기 실패는 둘 다 없는 것처럼 보이지만 진단.</summary>
     public static AppTheme? Load(string appKey, Func<AppTheme?>? legacyReader = null, string? rootDirectory = null)
     {
         var path = GetPath(appKey, rootDirectory);
@@ -579,7 +578,7 @@ public static class ThemePreferenceStore
                 // Unknown text does not return here; it continues to the legacy reader and then to
                 // null.
                 if (TryParse(text, out var t)) return t;
-                // 값은 읽었지만 해석 불가 — 손상·옛 포맷. 아래에서 옛 경로/기본값으로 넘어가되 근거를 남긴다(W-7).
+                // 값은 읽었지만 해석 불가 — 손상·옛 포맷. 아래에서 옛 경로/기본값으로 넘어가되 근거를 남긴다.
                 DiagLog.Info("ThemePreferenceStore", $"{path}: 알 수 없는 값 '{text}' — 옛 위치·기본값으로");
             }
         }
@@ -597,7 +596,7 @@ public static class ThemePreferenceStore
             }
             catch (Exception ex)
             {
-                // 옛 위치 읽기 실패도 근거를 남겨, 테마가 갑자기 기본값으로 돌아간 흔적을 잡는다(W-7).
+                // 옛 위치 읽기 실패도 근거를 남겨, 테마가 갑자기 기본값으로 돌아간 흔적을 잡는다.
                 DiagLog.Warn("ThemePreferenceStore.Legacy", $"{appKey}: {ex.GetType().Name}: {ex.Message}");
             }
             if (legacy is { } theme)
@@ -613,8 +612,8 @@ public static class ThemePreferenceStore
     }
 
     /// <summary>선택을 지정된 앱 키로 저장합니다 — <c>%APPDATA%\DorraTra\&lt;appKey&gt;\theme_pref.txt</c>.
-    /// 원자 쓰기(<c>AtomicFile.WriteAllText</c>)라 크래시에도 반쯤 쓰인 파일을 남기지 않는다(W-5).
-    /// 실패는 삼키고 false를 돌리되 진단에 근거를 남긴다(W-7).</summary>
+    /// 원자 쓰기(<c>AtomicFile.WriteAllText</c>)라 크래시에도 반쯤 쓰인 파일을 남기지 않는다.
+    /// 실패는 삼키고 false를 돌리되 진단에 근거를 남긴다.</summary>
     public static bool Save(string appKey, AppTheme theme, string? rootDirectory = null)
     {
         var path = GetPath(appKey, rootDirectory);

@@ -15,7 +15,7 @@ namespace DorraTra.UI.Services;
 /// 쓰이는 런타임 파일 시스템 복사본을 제공한다. (어셈블리 + 자원 이름)별로 공유되는 단일 인스턴스다.
 /// </summary>
 /// <remarks>
-/// UX/UI 재개편 계획 §8.10 / checklist A-16. 앱별로 다른 것은 오직 '어느 자원 이름을 엮을 것인가'(식별자)
+/// 앱별로 다른 것은 오직 '어느 자원 이름을 엮을 것인가'(식별자)
 /// 뿐이며, 해석·캡처·생성 코드는 그대로 두고 자원 이름만 호출자에서 받는다.
 ///
 /// 서비스별로 (조립 어셈블리 + 자원 이름)당 정확히 한 번 복원 — 문자열 캐시는 내보내기·보기·배너 세 호출자가
@@ -23,7 +23,7 @@ namespace DorraTra.UI.Services;
 /// </remarks>
 public sealed class ThirdPartyNotices
 {
-    /// <summary>디스크의 고지 사이드카 파일 이름(§8.10).</summary>
+    /// <summary>디스크의 고지 사이드카 파일 이름.</summary>
     public const string FileName = "THIRD-PARTY-NOTICES.txt";
 
     /// <summary>

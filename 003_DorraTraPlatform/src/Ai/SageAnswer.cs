@@ -21,7 +21,7 @@ public static class SageAnswer
     /// </summary>
     public const int MaxJsonDepth = 32;
 
-    /// <summary>본문 추출(spec §5.1) + 최종 응답 제한. &lt;think&gt; 안의 JSON을 답으로 오인하지 않도록 먼저 벗긴다.</summary>
+    /// <summary>본문 추출 + 최종 응답 제한. &lt;think&gt; 안의 JSON을 답으로 오인하지 않도록 먼저 벗긴다.</summary>
     public static string Normalize(string s)
     {
         if (string.IsNullOrEmpty(s)) return "";
@@ -35,7 +35,7 @@ public static class SageAnswer
     }
 
     /// <summary>
-    /// 선택지 매칭(spec §5.2): 전체 일치 → 유일한 부분 일치(더 긴 다른 선택지에
+    /// 선택지 매칭: 전체 일치 → 유일한 부분 일치(더 긴 다른 선택지에
     /// 포함됐으면 무시 — "Esc"→"Escape") → null(사용자 선택).
     /// </summary>
     public static string? MatchChoice(string answer, IReadOnlyList<string> choices)
@@ -64,7 +64,7 @@ public static class SageAnswer
     { "아니오", "아니요", "아니", "아닙니다", "아니에요", "no", "n", "false", "거짓", "x" };
 
     /// <summary>
-    /// YES/NO 제약의 첫 단어 판정(spec §5.4) — "예."·"네!"는 참, "No."는 거짓,
+    /// YES/NO 제약의 첫 단어 판정 — "예."·"네!"는 참, "No."는 거짓,
     /// "maybe"는 null(호출자가 무효 처리). 앞뒤 장식은 벗긴다.
     /// </summary>
     public static bool? ParseYesNo(string answer)
@@ -82,7 +82,7 @@ public static class SageAnswer
     }
 
     /// <summary>
-    /// 숫자 추출(spec §5.4). 첫 숫자 덩어리 — "3,000원"→3000(천단위 구분),
+    /// 숫자 추출. 첫 숫자 덩어리 — "3,000원"→3000(천단위 구분),
     /// "-2.5"→-2.5. 어디에도 없으면 null. InvariantCulture로 해석한다.
     /// </summary>
     public static double? ExtractNumber(string answer)
@@ -111,7 +111,7 @@ public static class SageAnswer
     static readonly char[] LineBreaks = { '\r', '\n' };
 
     /// <summary>
-    /// JSON 추출(spec §5.3). 펜스가 있으면 펜스 안만 본다. 전체 파싱에 실패하면
+    /// JSON 추출. 펜스가 있으면 펜스 안만 본다. 전체 파싱에 실패하면
     /// 앞에서부터 최대 20개의 오프너에 대해 짝이 맞는 조각을 파싱해 본다.
     /// </summary>
     public static JsonNode? ExtractJson(string answer)
@@ -199,11 +199,11 @@ public static class SageAnswer
         catch (JsonException) { return null; }
     }
 
-    // ---- %type 해석(spec §5.3) ----
+    // ---- %type 해석 ----
 
     /// <summary>
     /// 형태에 맞게 해석. 성공 (해석된 값 | null+이유).
-    /// 호출자(Sage)는 이유가 있을 때의 동작을 결정한다(§5.7 재시도 체계).
+    /// 호출자(Sage)는 이유가 있을 때의 동작을 결정한다(재시도 체계).
     /// </summary>
     public static (JsonNode? Value, string? Invalid) Interpret(string answer, SageShape shape)
     {
@@ -329,7 +329,7 @@ public static class SageAnswer
         _ => true,
     };
 
-    /// <summary>이미지를 지원하지 않는 모델에 이미지를 보냈을 때의 거부 감지(spec §5.6).</summary>
+    /// <summary>이미지를 지원하지 않는 모델에 이미지를 보냈을 때의 거부 감지.</summary>
     public static bool LooksLikeImageRejection(string body)
     {
         if (string.IsNullOrEmpty(body)) return false;
@@ -341,7 +341,7 @@ public static class SageAnswer
     }
 
     /// <summary>
-    /// 백엔드 응답 형식(response_format)용 스키마(spec §5.3).
+    /// 백엔드 응답 형식(response_format)용 스키마.
     /// 선택지 → answer enum 객체, 숫자 → answer number 객체, 스키마 → 그대로, 나머지 null.
     /// </summary>
     public static string? ResponseSchemaJson(SageShape shape)

@@ -13,7 +13,7 @@ namespace DorraTra.Platform.Audio;
 /// MSIX/사이닝·배포 경로에 외부 바이너리가 안 생기는 게 이유다. Windows 10/11
 /// 에는 컨테이너·코덱이 OS 에 들어 있어 추가 설치가 없다.
 ///
-/// 실패하면 PCM 을 그대로 둔다 — 안 쓰느니 큰 파일이 낫다(원칙 5). 압축한 파일은 임시 공간에서
+/// 실패하면 PCM 을 그대로 둔다 — 안 쓰느니 큰 파일이 낫다. 압축한 파일은 임시 공간에서
 /// 다 만든 뒤 호출측이 원자 배치하므로(FileAtomic), 여기서는 스트림만 다룬다.
 /// </summary>
 public static class AudioCompress

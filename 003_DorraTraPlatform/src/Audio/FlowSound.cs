@@ -63,7 +63,7 @@ public static class FlowSound
             }
             catch (Exception ex)
             {
-                // 원칙 5: 신호가 실패해 없어도 본 기능은 돌아가야 한다 — 설정을 못 읽으면 신호는 켜 둔다.
+                // 신호가 실패해 없어도 본 기능은 돌아가야 한다 — 설정을 못 읽으면 신호는 켜 둔다.
                 DiagLog.Warn("FlowSound", $"설정 읽기 실패: {ex.Message}");
                 // A settings read failure turns sound on, even though the default in settings is
                 // off.
@@ -245,7 +245,7 @@ public static class FlowSound
         }
         catch (Exception ex)
         {
-            // 소리 실패는 원칙 5 — 대기·알림과 본 기능은 멈추지 않는다.
+            // 소리 실패 — 대기·알림과 본 기능은 멈추지 않는다.
             DiagLog.Warn("FlowSound", $"시스템 소리 실패({kind}): {ex.Message}");
             return false;
         }

@@ -19,7 +19,7 @@ public sealed class GpuMonitor : IDisposable
     /// <summary>이 PC에서 GPU 사용량을 읽을 수 있는지(측정 결과 캐시). UI가 미지원 상태를 보여 줄 때 쓴다.</summary>
     public bool IsAvailable => _available.Value;
 
-    /// <summary>PDH 프로브 예외(경로 없음·권한 등) 경고 출력. 세션 로그(DiagLog)에 남길 때 연결한다(LLD-01 §6.3).</summary>
+    /// <summary>PDH 프로브 예외(경로 없음·권한 등) 경고 출력. 세션 로그(DiagLog)에 남길 때 연결한다.</summary>
     public Action<string>? WarnLogger { get; set; }
 
     public GpuMonitor()
@@ -75,7 +75,7 @@ public sealed class GpuMonitor : IDisposable
         }
         catch (Exception ex)
         {
-            // PDH 프로브 I/O·API 실패는 값 하나를 비우는 데만 쓴다(LLD-01 §4.3). 이 보호가 없으면
+            // PDH 프로브 I/O·API 실패는 값 하나를 비우는 데만 쓴다. 이 보호가 없으면
             // 타이머 스레드에서 예외가 전파돼 앱이 종료된다.
             WarnLogger?.Invoke($"GPU 읽기 실패(무시): {ex.Message}");
             return null;

@@ -22,7 +22,7 @@ public sealed class GlobalHotkeyManager : IDisposable
 
     private const int WM_HOTKEY = 0x0312;
 
-    /// <summary>RegisterHotKey id 발급 시작값(LLD-01 §4.3). 앱 내 다른 hotkey id(확장 API 등)와의 충돌을 방지한다.</summary>
+    /// <summary>RegisterHotKey id 발급 시작값. 앱 내 다른 hotkey id(확장 API 등)와의 충돌을 방지한다.</summary>
     private const int HotkeyIdBase = 9000;
 
     private readonly System.Windows.Window _owner;

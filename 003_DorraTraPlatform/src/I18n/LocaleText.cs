@@ -41,7 +41,7 @@ public sealed class LocalizedStrings : INotifyPropertyChanged
 
     /// <summary>
     /// 라이브러리(plugin) 자체 resource manager 를 등록한다.
-    /// app RM 다음 순서로 폴백 체인에 추가한다. TP-HTRESW-017.
+    /// app RM 다음 순서로 폴백 체인에 추가한다.
     /// </summary>
     public static void RegisterLibraryResourceManager(ResourceManager rm)
     {
@@ -108,7 +108,7 @@ public sealed class LocalizedStrings : INotifyPropertyChanged
             }
             catch { }
 
-            // 라이브러리(plugin) manager 들 — 첫 매치 반환. TP-HTRESW-017.
+            // 라이브러리(plugin) manager 들 — 첫 매치 반환.
             foreach (var lib in _libraryResourceManagers)
             {
                 try

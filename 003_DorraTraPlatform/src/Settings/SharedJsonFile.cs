@@ -12,7 +12,7 @@ namespace DorraTra.Platform.Settings;
 /// 인스톨러 데스크톱과 MirerioIME.exe 가 같은 파일(sound-feedback.json)을 동시에 저장했을 때
 /// 서로의 값을 되돌리지 않도록, 프로세스 간 잠금(이름 있는 Mutex) 아래에서
 /// *읽은 JSON 트리에 자기 키만* 넣고 *그 트리를 그대로* 저장한다.
-/// (기존 SoundFeedbackSettings 의 read→변경→write 패턴이 다른 키를 0으로 덮던 문제 차단 — AC-003)
+/// (기존 SoundFeedbackSettings 의 read→변경→write 패턴이 다른 키를 0으로 덮던 문제 차단)
 /// UI 에서 부르는 법:
 ///   await Task.Run(() => SharedJsonFile.Update(path, root => { root["key"] = value; return true; }));
 /// ⚠ UI 스레드에서 직접 부르지 말 것(잠금 경합 시 최대 3초 대기).
@@ -157,7 +157,7 @@ public static class SharedJsonFile
 
     /// <summary>
     /// 설정 파일별 잠금 핸들을 잡아준다.
-    /// 시간 초과·생성 거부(AC-004: ACL/경로/디스크 문제까지 IO 예외 대신 잠금 없는 진행으로 다룸)는 null 로
+    /// 시간 초과·생성 거부(ACL/경로/디스크 문제까지 IO 예외 대신 잠금 없는 진행으로 다룸)는 null 로
     /// 돌려주어 잠금 없이 진행하게 하고, DiagLog.Warn 으로 원인을 남긴다.
     /// </summary>
     public static IDisposable? AcquireSettingsLock(string path, TimeSpan? timeout = null)

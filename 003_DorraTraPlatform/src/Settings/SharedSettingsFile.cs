@@ -7,7 +7,7 @@ namespace DorraTra.Platform.Settings;
 
 /// <summary>
 /// 설정 JSON 파일을 *공유 허용*으로 읽고, DorraTra 전용 명명 Mutex 로 감싸는 공용 도우미.
-/// 다른 앱과 DorraTra 이 같은 폴더를 보지만, Mutex 이름은 우리 것이다(P2-1/AC-003·004).
+/// 다른 앱과 DorraTra 이 같은 폴더를 보지만, Mutex 이름은 우리 것이다.
 ///
 /// 잠금 범위는 "상태 1개의 갱신"까지다 — 외부 부작용(네트워크, 로컬 서버)은 Mutex 밖에서.
 /// </summary>

@@ -71,7 +71,7 @@ public readonly record struct TimedConfirmPolicy(
 }
 
 /// <summary>
-/// 통합 카운트다운의 설정 저장소(시간·기본 선택·켜짐을 한 벌). AC-130 PDF 4.1~4.3.
+/// 통합 카운트다운의 설정 저장소(시간·기본 선택·켜짐을 한 벌).
 ///
 /// 파일: %AppData%\DorraTra\timed-confirm.json (DorraTra 전용 — 다른 앱과 같은
 /// 폴더를 공유하지만 파일 이름이 달라 부딪히지 않는다).

@@ -57,7 +57,7 @@ public static class Registration
     public static string DefaultHome => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), DefaultId);
 
     static string Q(string s) => "\"" + s + "\"";
-    /// 제거 문자열은 시작프로그램 Run 키·재설치로 굳으므로 Home 지정을 보존(§2.6).
+    /// 제거 문자열은 시작프로그램 Run 키·재설치로 굳으므로 Home 지정을 보존.
     static string HomeArg(InstallManifest m) =>
         string.Equals(Path.GetFullPath(m.Home).TrimEnd('\\'), Path.GetFullPath(DefaultHome).TrimEnd('\\'), StringComparison.OrdinalIgnoreCase)
             ? "" : " --home " + Q(m.Home);
