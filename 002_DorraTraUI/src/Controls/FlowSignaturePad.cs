@@ -7,7 +7,7 @@ using DorraTra.UI.Services;
 namespace DorraTra.UI.Controls;
 
 /// <summary>
-/// Drawing surface for electronic signatures ‚Äî a free-draw <see cref="InkCanvas"/>
+/// Drawing surface for electronic signatures — a free-draw <see cref="InkCanvas"/>
 /// with a constrained pen and a stroke-presence indicator. Replaces the raw
 /// stylus bitmap in ChequeForm and the sticky/drop dialogs. Bind <see cref="HasInk"/>
 /// to gate the Accept action.
@@ -107,7 +107,7 @@ public class FlowSignaturePad : Control
         if (_canvas == null) return;
         var c = EffectivePenColor(out var fromTheme);
 
-        // Re-ink only strokes that were drawn in the pen we last applied ‚Äî never a
+        // Re-ink only strokes that were drawn in the pen we last applied — never a
         // caller's explicit color, even if it happens to match a theme color.
         if (fromTheme && _appliedThemeInk is { } previous && previous != c)
             foreach (var s in _canvas.Strokes)

@@ -5,7 +5,7 @@ namespace DorraTra.UI.Controls;
 
 /// <summary>
 /// Shimmering loading placeholder. The FULL shimmer animation lives in the
-/// component theme (FlowSkeleton.xaml), gated on <c>AnimationMode=Full</c> ‚Äî when
+/// component theme (FlowSkeleton.xaml), gated on <c>AnimationMode=Full</c> — when
 /// motion is off it renders as a static placeholder block (no infinite animation).
 /// Shape selects the skeleton silhouette.
 /// </summary>

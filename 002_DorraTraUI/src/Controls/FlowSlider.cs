@@ -7,7 +7,7 @@ using System.Windows.Input;
 namespace DorraTra.UI.Controls;
 
 /// <summary>
-/// Slider over the core <see cref="Slider"/> engine ‚Äî track + pill thumb
+/// Slider over the core <see cref="Slider"/> engine — track + pill thumb
 /// themed in FlowSlider.xaml. The theme adapter also exposes the screened
 /// <c>Min</c>/<c>Max</c>/<c>Value</c> DPs flat so MQL can drive it.
 /// </summary>
@@ -25,7 +25,7 @@ public class FlowSlider : Slider
 
     public CornerRadius CornerRadius { get => (CornerRadius)GetValue(CornerRadiusProperty); set => SetValue(CornerRadiusProperty, value); }
 
-    /// <summary>Half the pill-thumb width ‚Äî the track is inset by this so the value
+    /// <summary>Half the pill-thumb width — the track is inset by this so the value
     /// math maps exactly to where the thumb centre can sit.</summary>
     public double TrackInset
     {
@@ -64,7 +64,7 @@ public class FlowSlider : Slider
 
     /// <summary>Mouse wheel over the slider is CAPTURED by its ScrollViewer parent
     /// (it scrolls the page, value unchanged). WPF tunnels the wheel from the top, so
-    /// a PreviewMouseWheel override here ‚Äî no handler registration needed ‚Äî runs before
+    /// a PreviewMouseWheel override here — no handler registration needed — runs before
     /// the ScrollViewer. While the slider holds keyboard focus the wheel steps the value
     /// instead (Ctrl = LargeChange); otherwise it falls through to page scrolling.</summary>
     protected override void OnPreviewMouseWheel(MouseWheelEventArgs e)

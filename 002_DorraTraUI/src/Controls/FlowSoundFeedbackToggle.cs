@@ -5,11 +5,11 @@ using DorraTra.Platform.Settings;
 namespace DorraTra.UI.Controls;
 
 /// <summary>
-/// The "üîî ‚Ä¶ Notification sound" hairline run ‚Äî a toggle over
-/// <see cref="SoundFeedbackSettings"/> ("üéµ Sound feedback" on macOS, which never owned a
-/// "Notification sound" toggle ‚Äî same key, same 1/0 storage). Drop in a settings card.
+/// The "🔔 … Notification sound" hairline run — a toggle over
+/// <see cref="SoundFeedbackSettings"/> ("🎵 Sound feedback" on macOS, which never owned a
+/// "Notification sound" toggle — same key, same 1/0 storage). Drop in a settings card.
 /// Plain sound toggles flip immediately; <see cref="Deferred"/> hosts (the 2026 Today group
-/// ‚Äî its app-reload summary waits for Apply/OK) raise <see cref="Changed"/> instead and let
+/// — its app-reload summary waits for Apply/OK) raise <see cref="Changed"/> instead and let
 /// the host persist on commit.
 /// </summary>
 public class FlowSoundFeedbackToggle : System.Windows.Controls.UserControl
@@ -55,7 +55,7 @@ public class FlowSoundFeedbackToggle : System.Windows.Controls.UserControl
     }
 
     /// <summary>Host-owned mode: the toggle raises <see cref="Changed"/> (the host persists
-    /// on Save/Apply/OK) instead of writing <see cref="SoundFeedbackSettings"/> on flip ‚Äî
+    /// on Save/Apply/OK) instead of writing <see cref="SoundFeedbackSettings"/> on flip —
     /// 2026 Today pairs it with its app-reload summary.</summary>
     public bool Deferred { get; set; }
 

@@ -5,7 +5,7 @@ using System.Windows.Media;
 namespace DorraTra.UI.Controls;
 
 /// <summary>
-/// Loading indicator ‚Äî a styled 2px ring whose 270¬∞ sweep tracks
+/// Loading indicator — a styled 2px ring whose 270° sweep tracks
 /// ThemeTextSecondaryColor and rotates continuously, mirroring Flow's
 /// <c>.flow-spinner</c>. The rotation wrapper carries the sweep; the arc is a
 /// StreamGeometry WPF rasterizes into an offscreen layer, so the visible edge must

@@ -10,12 +10,12 @@ using DorraTra.UI.Resources;
 namespace DorraTra.UI.Controls;
 
 /// <summary>
-/// Button with a secondary dropdown segment ‚Äî two segments: a Button-API
+/// Button with a secondary dropdown segment — two segments: a Button-API
 /// primary action and a dropdown attached to its right, raising a split button's
 /// <c>HasDropDown</c> signal from button-kit styled pieces without reusing its
 /// native template part. Icon holds the 16.7px Bootstrap Icons path that decorates
 /// the PRIMARY segment (Content stays the action label); the dropdown segment
-/// owns its own seam-flattened chrome, also when disabled ‚Äî only the toggle arrow
+/// owns its own seam-flattened chrome, also when disabled — only the toggle arrow
 /// glyph dims, primary and secondary alike.
 /// </summary>
 public class FlowSplitButton : Button
@@ -41,7 +41,7 @@ public class FlowSplitButton : Button
         DependencyProperty.Register(nameof(IsDropDownOpen), typeof(bool), typeof(FlowSplitButton),
             new FrameworkPropertyMetadata(false, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault,
                 (d, e) => FlowPropertyAlias.Mirror(d, IsDropdownOpenProperty, e.NewValue)));
-    /// <summary>Manual alias of <see cref="IsDropDownOpenProperty"/> ‚Äî the canonical
+    /// <summary>Manual alias of <see cref="IsDropDownOpenProperty"/> — the canonical
     /// split-button spelling comes from Flow's split-dropdown.js; MQL also uses the
     /// non-standard lowercase spelling, both aliases must keep working simultaneously.
     /// Setting this also writes IsDropDownOpenProperty, after which IsDropDownOpenProperty
@@ -67,12 +67,12 @@ public class FlowSplitButton : Button
             new FrameworkPropertyMetadata(typeof(FlowSplitButton)));
         // ToolTipService.ShowOnDisabled only propagates from the container that owns the
         // ATTACHED ToolTipService.ShowOnDisabled property (Button, inherited static default=false)
-        // to a tooltip's OWN check of the same static call ‚Äî overriding metadata here sets the
+        // to a tooltip's OWN check of the same static call — overriding metadata here sets the
         // OwnerType (FlowSplitButton) IsEnabled default for the static call WPF makes for THIS
         // splitter. The dropdown's override (FlowSplitButtonDropdown) does the same for its own
         // static call. Without this, the dropdown toggle inherits ShowOnDisabled=false and the
         // shared misc.tooltip's OnIsEnabledChanged clears ToolTip whenever the cursor crosses the
-        // splitter's two segments ‚Äî observed live as a blank tooltip flicker.
+        // splitter's two segments — observed live as a blank tooltip flicker.
         System.Windows.Controls.ToolTipService.ShowOnDisabledProperty.OverrideMetadata(
             typeof(FlowSplitButton), new FrameworkPropertyMetadata(true));
     }
@@ -82,7 +82,7 @@ public class FlowSplitButton : Button
     public Geometry? Icon { get => (Geometry?)GetValue(IconProperty); set => SetValue(IconProperty, value); }
     public object? DropdownContent { get => GetValue(DropdownContentProperty); set => SetValue(DropdownContentProperty, value); }
     public bool IsDropDownOpen { get => (bool)GetValue(IsDropDownOpenProperty); set => SetValue(IsDropDownOpenProperty, value); }
-    /// <summary>See <see cref="IsDropdownOpenProperty"/> ‚Äî lowercase alias of
+    /// <summary>See <see cref="IsDropdownOpenProperty"/> — lowercase alias of
     /// <see cref="IsDropDownOpen"/>.</summary>
     [EditorBrowsable(EditorBrowsableState.Never)]
     public bool IsDropdownOpen { get => (bool)GetValue(IsDropdownOpenProperty); set => SetValue(IsDropdownOpenProperty, value); }
@@ -92,7 +92,7 @@ public class FlowSplitButton : Button
     /// The accessible name for the dropdown segment's ToggleButton:
     /// an explicit <see cref="DropdownLabel"/> wins; else the primary segment's label (its
     /// <c>Content</c>) + " more options"; else "More options". A string <c>Content</c> is always
-    /// the action label ‚Äî <see cref="Icon"/> holds only the decorative primary glyph.
+    /// the action label — <see cref="Icon"/> holds only the decorative primary glyph.
     /// </summary>
     public string EffectiveDropdownLabel =>
         !string.IsNullOrWhiteSpace(DropdownLabel) ? DropdownLabel!
@@ -149,7 +149,7 @@ public class FlowSplitButton : Button
 
     protected override void OnKeyDown(KeyEventArgs e)
     {
-        // WPF reports Alt+Down as Key.System + SystemKey=Down ‚Äî unwrap
+        // WPF reports Alt+Down as Key.System + SystemKey=Down — unwrap
         // before comparing so the Alt chord actually reaches the branch below.
         // Bare Down/Up keep flowing to the core engine as-is.
         var key = e.Key == Key.System ? e.SystemKey : e.Key;
