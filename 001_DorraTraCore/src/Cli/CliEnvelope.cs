@@ -395,8 +395,8 @@ public static class CliEnvelope
         JsonNode n => n.DeepClone(),
         JsonElement e => e.ValueKind == JsonValueKind.Undefined
             ? null
-            : (JsonNode?)JsonNode.Parse(e.GetRawText())!,
-        _ => (JsonNode?)JsonSerializer.SerializeToNode(data, data.GetType(), options ?? WriteOptions),
+            : JsonNode.Parse(e.GetRawText())!,
+        _ => JsonSerializer.SerializeToNode(data, data.GetType(), options ?? WriteOptions),
     };
 
     /// <summary>

@@ -42,7 +42,7 @@ public sealed record FlowResult
     {
         if (value is null) return null;
         if (value is JsonElement element)
-            return element.ValueKind is not JsonValueKind.Undefined ? element.Clone() : (JsonElement?)null;
+            return element.ValueKind is not JsonValueKind.Undefined ? element.Clone() : null;
         // Serializing with the runtime type includes properties of derived types.
         return JsonSerializer.SerializeToElement(value, value.GetType(), options);
     }

@@ -366,7 +366,7 @@ public class FlowBusyOverlay : ContentControl
             // Notifications may come from worker threads; dependency properties can only be set on
             // the dispatcher thread, so other threads post the update.
             if (Dispatcher.CheckAccess()) SetCurrentValue(IsBusyProperty, busy);
-            else Dispatcher.BeginInvoke((Action)(() => SetCurrentValue(IsBusyProperty, busy)));
+            else Dispatcher.BeginInvoke(() => SetCurrentValue(IsBusyProperty, busy));
         };
         FlowAsyncGuard.SubscribeBusy(_busyListener);
         if (IsBusy != FlowAsyncGuard.IsBusy) SetCurrentValue(IsBusyProperty, FlowAsyncGuard.IsBusy);
@@ -473,7 +473,7 @@ public class FlowBusyOverlay : ContentControl
         if (target is null) return;
         // Only act if focus is unset or still on the overlay surface, and the
         // target can still take focus.
-        Dispatcher.BeginInvoke((Action)(() =>
+        Dispatcher.BeginInvoke(() =>
         {
             var focused = System.Windows.Input.Keyboard.FocusedElement;
             if (focused is not null)
@@ -486,6 +486,6 @@ public class FlowBusyOverlay : ContentControl
             // taking focus it cannot hold.
             if (target is UIElement ui && (!ui.IsVisible || !ui.IsEnabled || !ui.Focusable)) return;
             System.Windows.Input.Keyboard.Focus(target);
-        }), System.Windows.Threading.DispatcherPriority.Input);
+        }, System.Windows.Threading.DispatcherPriority.Input);
     }
 }

@@ -93,7 +93,7 @@ public static class FlowClipboard
 
     /// <summary>Raw IDataObject read. Returns null on failure.</summary>
     public static IDataObject? TryGetDataObject(int retries = DefaultRetries)
-        => Retry("데이터 읽기", () => Clipboard.GetDataObject(), (IDataObject?)null, retries);
+        => Retry("데이터 읽기", () => Clipboard.GetDataObject(), null, retries);
 
     // --- Snapshot/restore ---
 

@@ -45,7 +45,7 @@ public class FlowCodeViewer : RichTextBox
             nameof(LanguageId),
             typeof(string),
             typeof(FlowCodeViewer),
-            new PropertyMetadata((string?)null, OnLanguageChanged));
+            new PropertyMetadata(null, OnLanguageChanged));
 
     /// <summary>When true, a line-number gutter (1..n of the current document) renders beside the text.</summary>
     public static readonly DependencyProperty ShowLineNumbersProperty =

@@ -452,7 +452,7 @@ public class FlowDialog : ContentControl
             // Checked again at Input priority: if something outside the dialog took focus
             // meanwhile, it is not stolen back.
             if (Core_Keyboard.FocusedElement is DependencyObject current
-                && !((Visual)this).IsAncestorOf(current)
+                && !this.IsAncestorOf(current)
                 && !ReferenceEquals(current, this))
             {
                 return;

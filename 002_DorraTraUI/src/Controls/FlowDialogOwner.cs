@@ -60,7 +60,7 @@ public static class FlowDialogOwner
             var handle = new WindowInteropHelper(w).Handle;
             // WS_EX_NOACTIVATE windows never take focus, so a modal dialog owned by one could not
             // be reached or raised properly.
-            if (handle != nint.Zero && (NativeWindowing.GetExStyle(handle) & (long)NativeWindowing.WS_EX_NOACTIVATE) != 0)
+            if (handle != nint.Zero && (NativeWindowing.GetExStyle(handle) & NativeWindowing.WS_EX_NOACTIVATE) != 0)
                 return false;
         }
         catch (Exception ex) when (ex is InvalidOperationException or Win32Exception)

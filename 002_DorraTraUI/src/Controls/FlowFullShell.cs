@@ -312,7 +312,7 @@ public class FlowFileLogView : System.Windows.Controls.UserControl, IFlowDockCon
     {
         // _liveTasks is bound to the panel, so removal must happen on the UI thread.
         if (Dispatcher.CheckAccess()) _liveTasks.Remove(entry);
-        else Dispatcher.BeginInvoke((Func<bool>)(() => _liveTasks.Remove(entry)), System.Array.Empty<object>());
+        else Dispatcher.BeginInvoke(() => _liveTasks.Remove(entry), System.Array.Empty<object>());
     }
 
     /// <summary>建日志上方的工具行：最低级别下拉框挂到面板筛选栏的最前面，打开文件按钮放在这一行。</summary>

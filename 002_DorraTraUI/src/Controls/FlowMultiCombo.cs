@@ -255,7 +255,7 @@ public class FlowMultiCombo : Control
 	private void RaiseSelectionChanged(List<object> removed, List<object> added)
 	{
 		if (removed.Count == 0 && added.Count == 0) return;
-		RaiseEvent(new SelectionChangedEventArgs(SelectionChangedEvent, removed as IList, added as IList));
+		RaiseEvent(new SelectionChangedEventArgs(SelectionChangedEvent, removed, added));
 	}
 
 	/// <summary>항목 표시 텍스트(<see cref="DisplayMemberPath"/> 지정 시 해당 속성, 아니면 ToString)</summary>

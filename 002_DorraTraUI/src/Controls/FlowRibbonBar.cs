@@ -164,13 +164,13 @@ public class FlowRibbonGroupPanel : Panel
         _replanQueued = true;
         // Changing IsSummarized inside measure would re-enter layout, so it is deferred; groups
         // and keep are captured from this pass.
-        Dispatcher.BeginInvoke(DispatcherPriority.Render, (Action)(() =>
+        Dispatcher.BeginInvoke(DispatcherPriority.Render, () =>
         {
             _replanQueued = false;
             for (int i = 0; i < groups.Count; i++) groups[i].IsSummarized = i >= keep;
             // New states change the groups' desired sizes, so the panel must measure again, which
             // may queue one more pass.
             InvalidateMeasure();
-        }));
+        });
     }
 }

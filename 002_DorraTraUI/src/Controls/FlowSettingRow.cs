@@ -20,7 +20,7 @@ namespace DorraTra.UI.Controls
 
         public static readonly DependencyProperty IconProperty =
             DependencyProperty.Register(nameof(Icon), typeof(Geometry), typeof(FlowSettingRow),
-                new PropertyMetadata((PropertyChangedCallback?)null));
+                new PropertyMetadata(null));
 
         public static readonly DependencyProperty IsDestructiveProperty =
             DependencyProperty.Register(nameof(IsDestructive), typeof(bool), typeof(FlowSettingRow),

@@ -7,7 +7,7 @@ namespace DorraTra.UI.Controls
     {
         public static readonly DependencyProperty IconProperty =
             DependencyProperty.Register(nameof(Icon), typeof(Geometry), typeof(FlowSettingsSection),
-                new PropertyMetadata((PropertyChangedCallback?)null));
+                new PropertyMetadata(null));
 
         public Geometry? Icon
         {

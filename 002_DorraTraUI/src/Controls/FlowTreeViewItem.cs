@@ -102,17 +102,17 @@ public class FlowTreeViewItem : TreeViewItem
         int num = owner.ItemContainerGenerator.IndexFromContainer(flowTreeViewItem);
         if (num < 0)
         {
-            num = ((CollectionView)owner.Items).IndexOf(item);
+            num = owner.Items.IndexOf(item);
         }
         // With 3 items only index 2 is last; an index that cannot be found (-1) never counts as
         // last.
-        flowTreeViewItem.SetValue(IsLastSiblingPropertyKey, num >= 0 && num == ((CollectionView)owner.Items).Count - 1);
+        flowTreeViewItem.SetValue(IsLastSiblingPropertyKey, num >= 0 && num == owner.Items.Count - 1);
     }
 
 
     internal static void RefreshLastFlags(ItemsControl owner)
     {
-        int last = ((CollectionView)owner.Items).Count - 1;
+        int last = owner.Items.Count - 1;
         for (int num = 0; num <= last; num++)
         {
             // Items that have no container yet are skipped; they get their flag in PrepareChild

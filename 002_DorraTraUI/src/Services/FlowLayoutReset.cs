@@ -187,8 +187,8 @@ public static class FlowLayoutReset
             {
                 // The window's authored Width/Height — not ActualWidth/ActualHeight, which are
                 // still 0 before the first layout.
-                Width = ((FrameworkElement)window).Width,
-                Height = ((FrameworkElement)window).Height,
+                Width = window.Width,
+                Height = window.Height,
                 State = window.WindowState == WindowState.Maximized ? WindowState.Maximized : WindowState.Normal,
             });
 
@@ -265,8 +265,8 @@ public static class FlowLayoutReset
             if (w.SizeToContent == SizeToContent.Manual)
             {
                 // Only positive, finite authored dimensions are restored.
-                if (double.IsFinite(d.Width) && d.Width > 0) ((FrameworkElement)w).Width = d.Width;
-                if (double.IsFinite(d.Height) && d.Height > 0) ((FrameworkElement)w).Height = d.Height;
+                if (double.IsFinite(d.Width) && d.Width > 0) w.Width = d.Width;
+                if (double.IsFinite(d.Height) && d.Height > 0) w.Height = d.Height;
             }
 
             System.Windows.Rect work = MonitorGeometry.GetWorkAreaFor(w);

@@ -392,7 +392,7 @@ public sealed class FlowListPickManyDialogWindow : FlowWindow
             // yet, so the list itself takes focus instead.
             ItemsList.SelectedIndex = Math.Max(0, ItemsList.SelectedIndex);
             (ItemsList.ItemContainerGenerator.ContainerFromIndex(ItemsList.SelectedIndex) as UIElement
-                ?? (UIElement)ItemsList).Focus();
+                ?? ItemsList).Focus();
             e.Handled = true;
         }
     }

@@ -64,7 +64,7 @@ public sealed class MicRecorder : IDisposable
             nChannels = 1,
             nSamplesPerSec = SampleRate,
             wBitsPerSample = 16,
-            nBlockAlign = (short)(1 * 2),
+            nBlockAlign = 1 * 2,
             nAvgBytesPerSec = SampleRate * 2,
             cbSize = 0,
         };
@@ -131,7 +131,7 @@ public sealed class MicRecorder : IDisposable
                     any = true;
                     // The byte count is capped at the buffer size so Marshal.Copy cannot read past
                     // the allocated block.
-                    var n = (int)Math.Min(hdr.dwBytesRecorded, (uint)BytesPerBuffer);
+                    var n = (int)Math.Min(hdr.dwBytesRecorded, BytesPerBuffer);
                     if (n > 0)
                     {
                         Marshal.Copy(_data[i], buf, 0, n);
@@ -207,7 +207,7 @@ public sealed class MicRecorder : IDisposable
                     continue;
                 }
                 var hdr = Marshal.PtrToStructure<WaveHdr>(_headers[i]);
-                var n = (int)Math.Min(hdr.dwBytesRecorded, (uint)BytesPerBuffer);
+                var n = (int)Math.Min(hdr.dwBytesRecorded, BytesPerBuffer);
                 if (n > 0)
                 {
                     var tail = new byte[n];

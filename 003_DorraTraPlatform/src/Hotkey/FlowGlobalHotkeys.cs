@@ -136,7 +136,7 @@ public sealed class FlowGlobalHotkeys : IDisposable
 			if (dispatcher.CheckAccess())
 				created.DiscardUnused();
 			else
-				dispatcher.BeginInvoke((Action)created.DiscardUnused);
+				dispatcher.BeginInvoke(created.DiscardUnused);
 			return raced;
 		}
 	}

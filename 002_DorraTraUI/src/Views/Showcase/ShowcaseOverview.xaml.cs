@@ -44,12 +44,12 @@ public partial class ShowcaseOverview : UserControl
 
         // 라벨은 핸들러에서 직접 Text를 갱신하고, 앱 리소스(CornerRadius)를 겨냥값으로 교체한다 —
         // 같은 <DynamicResource>를 쓰는 컨트롤이 바로 반영된다.
-        ((RangeBase)XsSlider).ValueChanged += (_, e) => ApplyGlobal("RadiusXS", XsValue, e.NewValue);
-        ((RangeBase)SmSlider).ValueChanged += (_, e) => ApplyGlobal("RadiusSM", SmValue, e.NewValue);
-        ((RangeBase)BaseSlider).ValueChanged += (_, e) => ApplyGlobal("RadiusBase", BaseValue, e.NewValue);
-        ((RangeBase)MdSlider).ValueChanged += (_, e) => ApplyGlobal("RadiusMD", MdValue, e.NewValue);
-        ((RangeBase)LgSlider).ValueChanged += (_, e) => ApplyGlobal("RadiusLG", LgValue, e.NewValue);
-        ((RangeBase)PillSlider).ValueChanged += (_, e) => ApplyGlobal("RadiusPill", PillValue, e.NewValue);
+        XsSlider.ValueChanged += (_, e) => ApplyGlobal("RadiusXS", XsValue, e.NewValue);
+        SmSlider.ValueChanged += (_, e) => ApplyGlobal("RadiusSM", SmValue, e.NewValue);
+        BaseSlider.ValueChanged += (_, e) => ApplyGlobal("RadiusBase", BaseValue, e.NewValue);
+        MdSlider.ValueChanged += (_, e) => ApplyGlobal("RadiusMD", MdValue, e.NewValue);
+        LgSlider.ValueChanged += (_, e) => ApplyGlobal("RadiusLG", LgValue, e.NewValue);
+        PillSlider.ValueChanged += (_, e) => ApplyGlobal("RadiusPill", PillValue, e.NewValue);
 
         // 마스터 스위치는 현재 설정값으로 초기화하고, 이벤트는 사용자 토글 시에만 설정에 반영한다.
         MasterAnim.IsChecked = FlowAnimations.Default.MotionEnabled;
