@@ -23,43 +23,43 @@ public static class FlowReasons
     /// <summary>코드에서 사유를 짓는다 — 표에 없는 코드는 <see cref="Error"/>.</summary>
     public static string For(int code) => code switch
     {
-        0 => Ok,
-        2 => Usage,
-        3 => Password,
-        4 => Engine,
-        5 => Timeout,
-        6 => LoginRequired,
-        7 => NotRunning,
-        11 => Partial,
-        12 => Canceled,
-        13 => Busy,
-        14 => Unsupported,
-        15 => Refused,
-        16 => NotFound,
-        17 => Forbidden,
-        18 => Offline,
+        FlowCodes.Ok => Ok,
+        FlowCodes.Usage => Usage,
+        FlowCodes.Password => Password,
+        FlowCodes.Engine => Engine,
+        FlowCodes.Timeout => Timeout,
+        FlowCodes.LoginRequired => LoginRequired,
+        FlowCodes.NotRunning => NotRunning,
+        FlowCodes.Partial => Partial,
+        FlowCodes.Canceled => Canceled,
+        FlowCodes.Busy => Busy,
+        FlowCodes.Unsupported => Unsupported,
+        FlowCodes.Refused => Refused,
+        FlowCodes.NotFound => NotFound,
+        FlowCodes.Forbidden => Forbidden,
+        FlowCodes.Offline => Offline,
         _ => Error,
     };
 
     /// <summary>사유에서 코드를 짓는다 — 모르는 사유·<c>null</c> 은 <paramref name="fallback"/>(보통 <c>1</c> 실패).</summary>
-    public static int CodeFor(string? reason, int fallback = 1) =>
+    public static int CodeFor(string? reason, int fallback = FlowCodes.Failed) =>
         (reason ?? "").Trim().ToLowerInvariant() switch
         {
-            Ok => 0,
-            Usage => 2,
-            Password => 3,
-            Engine => 4,
-            Timeout => 5,
-            LoginRequired => 6,
-            NotRunning => 7,
-            Partial => 11,
-            Canceled or "cancelled" => 12,   // 영국식 철자도 받는다
-            Busy => 13,
-            Unsupported => 14,
-            Refused => 15,
-            NotFound => 16,
-            Forbidden => 17,
-            Offline => 18,
+            Ok => FlowCodes.Ok,
+            Usage => FlowCodes.Usage,
+            Password => FlowCodes.Password,
+            Engine => FlowCodes.Engine,
+            Timeout => FlowCodes.Timeout,
+            LoginRequired => FlowCodes.LoginRequired,
+            NotRunning => FlowCodes.NotRunning,
+            Partial => FlowCodes.Partial,
+            Canceled or "cancelled" => FlowCodes.Canceled,   // 영국식 철자도 받는다
+            Busy => FlowCodes.Busy,
+            Unsupported => FlowCodes.Unsupported,
+            Refused => FlowCodes.Refused,
+            NotFound => FlowCodes.NotFound,
+            Forbidden => FlowCodes.Forbidden,
+            Offline => FlowCodes.Offline,
             _ => fallback,
         };
 }

@@ -143,8 +143,8 @@ public sealed class GitHubReleaseChecker {
                     return req;
                 },
                 ct,
-                maxRetries: 3,
-                baseDelayMs: 200,
+                maxRetries: NetworkRetry.DefaultMaxRetries,
+                baseDelayMs: NetworkRetry.DefaultBaseDelayMs,
                 context: "GitHub " + Repository
             ).ConfigureAwait(false);
 
