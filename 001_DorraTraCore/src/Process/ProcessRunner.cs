@@ -127,16 +127,14 @@ public static class ProcessRunner
                 // The timed-out result always carries exit code -1 with the TimedOut flag set. The
                 // output read before the kill is still returned when both pipes close within the
                 // drain window.
-                ProcessResult timedOutResult = new(true, -1, stdoutTask.GetAwaiter().GetResult(), stderrTask.GetAwaiter().GetResult());
-                return timedOutResult;
+                return new ProcessResult(true, -1, stdoutTask.GetAwaiter().GetResult(), stderrTask.GetAwaiter().GetResult());
             }
 
             DiagLog.Warn("ProcessRunner",
                 $"타임아웃 후 출력 배수 실패 ({fileName}, kill={killed}) — {DrainTimeoutMs}ms 안에 파이프가 닫히지 않아 출력을 버립니다.");
             // Both reads are still pending, so nothing they hold can be returned. The caller gets
             // a timed-out result with empty output instead of a hang.
-            ProcessResult abandonedPipe = new(true, -1, string.Empty, string.Empty);
-            return abandonedPipe;
+            return new ProcessResult(true, -1, string.Empty, string.Empty);
         }
         catch (System.ComponentModel.Win32Exception ex)
         {

@@ -25,8 +25,7 @@ public static class FileVersionReader
             // argument errors.
             var info = FileVersionInfo.GetVersionInfo(path);
             // ProductVersion 이 없을 때만 FileVersion.
-            var raw = FlowVersion.StripMetadata(info.ProductVersion) ?? FlowVersion.StripMetadata(info.FileVersion);
-            return raw;
+            return FlowVersion.StripMetadata(info.ProductVersion) ?? FlowVersion.StripMetadata(info.FileVersion);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException)
         {

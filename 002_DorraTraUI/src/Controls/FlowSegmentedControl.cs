@@ -261,7 +261,7 @@ public class FlowSegmentedControl : ItemsControl
             }
         }
 
-        int next = cur;
+        int next;
         // In right-to-left layout the arrow keys swap, so "left" still means the previous item
         // visually.
         var isLeft = FlowDirection == FlowDirection.RightToLeft ? Key.Right : Key.Left;

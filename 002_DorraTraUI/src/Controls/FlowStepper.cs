@@ -165,7 +165,7 @@ public class FlowStepper : ItemsControl
         // With no items, Items.Count - 1 would be -1 and the clamp bounds would be invalid.
         if (e.Handled || Items.Count == 0) return;
 
-        int delta = 0;
+        int delta;
         switch (e.Key)
         {
             case Key.Left:
