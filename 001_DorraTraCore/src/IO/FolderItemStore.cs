@@ -32,7 +32,7 @@ namespace DorraTra.Core.IO;
 public sealed class FolderItemStore<T> where T : class
 {
     private static readonly TimeSpan LockTimeout = TimeSpan.FromSeconds(10);
-    private readonly FolderItemStoreOptions<T> _o;
+    private readonly FolderItemStoreOptions<T> _options;
     // 표는 "어느 자리에 저장돼 있나"만 담는다 — 그 자리에 지금 있나는 적을 수 없다.
     private readonly ConditionalWeakTable<T, Entry> _paths              // 항목 → 경로·열쇠
         = new();
@@ -45,7 +45,7 @@ public sealed class FolderItemStore<T> where T : class
         ArgumentNullException.ThrowIfNull(options);
         ArgumentNullException.ThrowIfNull(options.KeyOf);    // 식별 짝 — 쓰는 쪽이 알리는 결
         Folder = Path.GetFullPath(folder);
-        _o = options;
+        _options = options;
     }
 
     /// <summary>이 상자가 바라보는 폴더(절대 경로).</summary>
@@ -72,7 +72,7 @@ public sealed class FolderItemStore<T> where T : class
             catch (Exception ex) when (ex is (IOException and not FileNotFoundException and not DirectoryNotFoundException)
                                     or UnauthorizedAccessException or System.Security.SecurityException)
             {
-                DiagLog.Warn(_o.LogArea, $"폴더에 닿지 못함 — 빈 목록(저장으로 덮지 말 것): {Folder}: {ex.Message}");
+                DiagLog.Warn(_options.LogArea, $"폴더에 닿지 못함 — 빈 목록(저장으로 덮지 말 것): {Folder}: {ex.Message}");
                 return new FolderItemLoadResult<T>(items, failed, quarantined, true);
             }
             catch (Exception ex) when (ex is FileNotFoundException or DirectoryNotFoundException)
@@ -84,13 +84,13 @@ public sealed class FolderItemStore<T> where T : class
         string[] files;
         try
         {
-            files = Directory.GetFiles(Folder, _o.SearchPattern, SearchOption.TopDirectoryOnly);
+            files = Directory.GetFiles(Folder, _options.SearchPattern, SearchOption.TopDirectoryOnly);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException
                                 or System.Security.SecurityException)
         {
             // 폴더 자체가 못 읽힘 — 빈 목록으로 덮지 않는다(09-10).
-            DiagLog.Warn(_o.LogArea, $"폴더 목록을 못 읽음 — 빈 목록(저장으로 덮지 말 것): {Folder}: {ex.Message}");
+            DiagLog.Warn(_options.LogArea, $"폴더 목록을 못 읽음 — 빈 목록(저장으로 덮지 말 것): {Folder}: {ex.Message}");
             return new FolderItemLoadResult<T>(items, failed, quarantined, true);
         }
 
@@ -103,7 +103,7 @@ public sealed class FolderItemStore<T> where T : class
         {
             // GetFiles matches short 8.3 names on Windows, so a pattern like "*.json" can also
             // return "x.json5"; the exact extension check drops those.
-            if (!string.Equals(Path.GetExtension(file), _o.Extension, StringComparison.OrdinalIgnoreCase))
+            if (!string.Equals(Path.GetExtension(file), _options.Extension, StringComparison.OrdinalIgnoreCase))
                 continue;
 
             var item = ReadOne(file, quarantined, out var skip);
@@ -118,7 +118,7 @@ public sealed class FolderItemStore<T> where T : class
             // Only empty or whitespace keys are filled from the file name, and only when SetKey
             // exists; without SetKey the item keeps no key and never takes part in duplicate
             // resolution.
-            if (string.IsNullOrWhiteSpace(SafeKey(item)) && _o.SetKey is { } setKey)
+            if (string.IsNullOrWhiteSpace(SafeKey(item)) && _options.SetKey is { } setKey)
             {
                 // 열쇠 없는 항목 — 파일 이름을 열쇠로 붙인다.
                 setKey(item, Path.GetFileNameWithoutExtension(file));
@@ -128,7 +128,7 @@ public sealed class FolderItemStore<T> where T : class
 
         // 파일 이름이 열쇠와 맞는 항목이 먼저 자리를 잡고, 맞지 않는 항목은 뒤로 민다 —
         // 그래야 중복일 때 갈래가 붙는 쪽이 이름과 어긋난 항목이 된다(식별은 안 바뀐다).
-        var taken = new HashSet<string>(_o.KeyComparer);
+        var taken = new HashSet<string>(_options.KeyComparer);
         // Reference equality is used so two items that compare equal by value still get their own
         // key entry.
         var keyOf = new Dictionary<T, string>(ReferenceEqualityComparer.Instance);
@@ -140,14 +140,14 @@ public sealed class FolderItemStore<T> where T : class
             var key = SafeKey(r.item);
             // Add returns false on a duplicate. Without SetKey the duplicate is left as is, and
             // both items are remembered under the same key.
-            if (!string.IsNullOrEmpty(key) && !taken.Add(key) && _o.SetKey is not null)
+            if (!string.IsNullOrEmpty(key) && !taken.Add(key) && _options.SetKey is not null)
             {
                 // 같은 열쇠가 둘 — 한쪽은 갈래를 따서 구분한다.
-                var unique = _o.MakeUniqueKey is { } makeUnique
+                var unique = _options.MakeUniqueKey is { } makeUnique
                     ? makeUnique(r.item, key, taken.Contains)
                     : UniqueKey(key, taken.Contains);
-                DiagLog.Info(_o.LogArea, $"같은 열쇠가 둘 — '{unique}' 로 구분: {r.path}");
-                _o.SetKey!(r.item, unique);
+                DiagLog.Info(_options.LogArea, $"같은 열쇠가 둘 — '{unique}' 로 구분: {r.path}");
+                _options.SetKey!(r.item, unique);
                 key = unique;
                 // The new key is added to taken so a later item cannot be given the same "(n)"
                 // suffix.
@@ -206,7 +206,7 @@ public sealed class FolderItemStore<T> where T : class
         ArgumentNullException.ThrowIfNull(item);
         // With no remembered path, the name is rebuilt from the key; if the item was saved under a
         // suffixed name, that is not the file deleted.
-        var path = PathOf(item) ?? Path.Combine(Folder, SafeStem(item) + _o.Extension);
+        var path = PathOf(item) ?? Path.Combine(Folder, SafeStem(item) + _options.Extension);
         // On lock timeout the delete goes ahead without the lock, and true is returned even when
         // no file existed.
         using (FileLock.Acquire(path, LockTimeout, LockTimeoutPolicy.ProceedUnlocked))
@@ -229,7 +229,7 @@ public sealed class FolderItemStore<T> where T : class
     private string NewPathFor(T item, string? allowExisting)
     {
         var stem = SafeStem(item);
-        return FileNames.UniqueFilePath(Folder, stem, _o.Extension,
+        return FileNames.UniqueFilePath(Folder, stem, _options.Extension,
             p => !FileNames.SamePath(p, allowExisting) && (File.Exists(p) || IsTracked(p)),
             "file");
     }
@@ -250,23 +250,23 @@ public sealed class FolderItemStore<T> where T : class
         string? raw;
         // FileStemOf, when given, decides the file name; otherwise the key does. KeyOf throwing
         // NullReference or InvalidOperation falls back to FallbackStem.
-        try { raw = (_o.FileStemOf ?? _o.KeyOf)(item); }
+        try { raw = (_options.FileStemOf ?? _options.KeyOf)(item); }
         catch (Exception ex) when (ex is NullReferenceException or InvalidOperationException)
         { raw = null; }
-        return FileNames.MakeSafe(raw, _o.FallbackStem);
+        return FileNames.MakeSafe(raw, _options.FallbackStem);
     }
 
     private string? SafeKey(T item)
     {
-        try { return _o.KeyOf(item); }
+        try { return _options.KeyOf(item); }
         catch (Exception ex) when (ex is NullReferenceException or InvalidOperationException)
         { return null; }
     }
 
     /// <summary>파일 이름이 항목의 열쇠와 맞는가 — 맞는 항목이 중복 가르기에서 먼저 자리를 잡는다.</summary>
     private bool KeyFromField((T item, string path) r)
-        => _o.KeyComparer.Equals(Path.GetFileNameWithoutExtension(r.path),
-            FileNames.MakeSafe(SafeKey(r.item), _o.FallbackStem));
+        => _options.KeyComparer.Equals(Path.GetFileNameWithoutExtension(r.path),
+            FileNames.MakeSafe(SafeKey(r.item), _options.FallbackStem));
 
     private void Remember(T item, string path, string? key)
     {
@@ -275,9 +275,9 @@ public sealed class FolderItemStore<T> where T : class
 
     private string SerializeItem(T item)
     {
-        return _o.Serialize is { } s
+        return _options.Serialize is { } s
             ? s(item)
-            : JsonSerializer.Serialize(item, _o.JsonOptions ?? JsonOptions.PrettyCaseInsensitive);
+            : JsonSerializer.Serialize(item, _options.JsonOptions ?? JsonOptions.PrettyCaseInsensitive);
     }
 
     // ── 내부 일꾼: 한 파일 읽기 ─────────────────────────────────────────────
@@ -288,12 +288,12 @@ public sealed class FolderItemStore<T> where T : class
         try
         {
             // A MaxFileBytes of zero or less turns the size check off.
-            if (_o.MaxFileBytes > 0)
+            if (_options.MaxFileBytes > 0)
             {
                 long size = new FileInfo(file).Length;
-                if (size > _o.MaxFileBytes)
+                if (size > _options.MaxFileBytes)
                 {
-                    DiagLog.Warn(_o.LogArea, $"너무 큰 파일 — 건너뜀({size}B): {file}");
+                    DiagLog.Warn(_options.LogArea, $"너무 큰 파일 — 건너뜀({size}B): {file}");
                     skip = true;
                     return null;
                 }
@@ -305,7 +305,7 @@ public sealed class FolderItemStore<T> where T : class
             if (read == SharedReadStatus.Failed)
             {
                 // 파일은 그대로 남아 다음 훑기에 다시 잡힌다.
-                DiagLog.Warn(_o.LogArea, $"읽기 실패(잠김·권한) — 건너뜀, 파일은 그대로: {file}");
+                DiagLog.Warn(_options.LogArea, $"읽기 실패(잠김·권한) — 건너뜀, 파일은 그대로: {file}");
                 skip = true;
                 return null;
             }
@@ -315,18 +315,18 @@ public sealed class FolderItemStore<T> where T : class
             {
                 // Deserializing the JSON literal null gives a null item and is handled like
                 // corrupt content below.
-                item = _o.Deserialize is { } de ? de(text) : JsonSerializer.Deserialize<T>(text, _o.JsonOptions ?? JsonOptions.PrettyCaseInsensitive);
+                item = _options.Deserialize is { } de ? de(text) : JsonSerializer.Deserialize<T>(text, _options.JsonOptions ?? JsonOptions.PrettyCaseInsensitive);
             }
             catch (Exception ex) when (ex is JsonException or NotSupportedException
                                     or FormatException or ArgumentException or InvalidOperationException)
             {
                 // 로그에 남긴다 — 옮길지는 아래에서 옵션에 따라 정한다.
-                DiagLog.Warn(_o.LogArea, $"깨진 파일: {file}: {ex.Message}");
+                DiagLog.Warn(_options.LogArea, $"깨진 파일: {file}: {ex.Message}");
                 item = null;
             }
             if (item is null)
             {
-                if (_o.QuarantineCorrupt)
+                if (_options.QuarantineCorrupt)
                 {
                     var moved = TryQuarantine(file);
                     if (moved is not null) quarantined.Add(moved);
@@ -338,10 +338,10 @@ public sealed class FolderItemStore<T> where T : class
 
             // Normalize may change the item in place; returning false rejects it, but the file is
             // left untouched and counted as failed.
-            if (_o.Normalize is { } normalize && !normalize(item, file))
+            if (_options.Normalize is { } normalize && !normalize(item, file))
             {
                 // 손보기가 거절한 항목은 건너뛴다.
-                DiagLog.Warn(_o.LogArea, $"손보기에서 거절 — 건너뜀: {file}");
+                DiagLog.Warn(_options.LogArea, $"손보기에서 거절 — 건너뜀: {file}");
                 skip = true;
                 return null;
             }
@@ -353,7 +353,7 @@ public sealed class FolderItemStore<T> where T : class
         {
             // This catch also covers exceptions thrown by the Deserialize and Normalize delegates
             // outside the inner catch, so one bad file never stops the folder scan.
-            DiagLog.Warn(_o.LogArea, $"파일 하나를 건너뜀({ex.GetType().Name}): {file}: {ex.Message}");
+            DiagLog.Warn(_options.LogArea, $"파일 하나를 건너뜀({ex.GetType().Name}): {file}: {ex.Message}");
             skip = true;
             return null;
         }
@@ -373,12 +373,12 @@ public sealed class FolderItemStore<T> where T : class
         try
         {
             File.Move(file, quarantined);
-            DiagLog.Warn(_o.LogArea, "깨진 파일을 옮김 → " + quarantined);
+            DiagLog.Warn(_options.LogArea, "깨진 파일을 옮김 → " + quarantined);
             return quarantined;
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
-            DiagLog.Warn(_o.LogArea, "깨진 파일 옮기기 실패(그대로 둠): " + file + ": " + ex.Message);
+            DiagLog.Warn(_options.LogArea, "깨진 파일 옮기기 실패(그대로 둠): " + file + ": " + ex.Message);
             return null;
         }
     }

@@ -623,18 +623,18 @@ public static class FlowDragReorder
 
     private sealed class PanelHost : Host
     {
-        private readonly Panel _p;
+        private readonly Panel _panel;
         private readonly Func<IReadOnlyList<FrameworkElement>> _items;
         private readonly Func<FrameworkElement, DependencyObject, bool> _isHandle;
 
         public PanelHost(Panel p, Func<IReadOnlyList<FrameworkElement>> items, Func<FrameworkElement, DependencyObject, bool> isHandle)
         {
-            _p = p;
+            _panel = p;
             _items = items;
             _isHandle = isHandle;
         }
 
-        public override FrameworkElement Element => _p;
+        public override FrameworkElement Element => _panel;
 
         /// <summary>
         /// The getter is called on every access, so Count, ItemAt and BoundsOf always see the
@@ -655,7 +655,7 @@ public static class FlowDragReorder
             }
             try
             {
-                return fe.TransformToAncestor(_p).TransformBounds(new Rect(0d, 0d, fe.ActualWidth, fe.ActualHeight));
+                return fe.TransformToAncestor(_panel).TransformBounds(new Rect(0d, 0d, fe.ActualWidth, fe.ActualHeight));
             }
             catch (InvalidOperationException)
             {
@@ -666,7 +666,7 @@ public static class FlowDragReorder
         public override int IndexOfSource(DependencyObject src)
         {
             var list = List;
-            for (var cur = src; cur != null && cur != _p; cur = FlowVisualTree.GetParent(cur))
+            for (var cur = src; cur != null && cur != _panel; cur = FlowVisualTree.GetParent(cur))
             {
                 if (cur is FrameworkElement fe)
                 {
@@ -687,7 +687,7 @@ public static class FlowDragReorder
 
         public override IReadOnlyList<int> SelectedIndices()
         {
-            var surface = FlowSelectionSurface.Get(_p);
+            var surface = FlowSelectionSurface.Get(_panel);
             if (surface == null)
             {
                 return Array.Empty<int>();
